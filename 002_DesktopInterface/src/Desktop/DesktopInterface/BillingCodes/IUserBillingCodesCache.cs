@@ -1,0 +1,7 @@
+namespace DesktopInterface.BillingCodes
+{
+	public interface IUserBillingCodesCache
+	{
+		IBillingCodesCache this[string userName] { get; }
+	}
+}

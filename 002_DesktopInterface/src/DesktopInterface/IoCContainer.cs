@@ -1,0 +1,7 @@
+namespace DesktopInterface
+{
+    public static class IoCContainer
+    {
+        public static Castle.Windsor.IWindsorContainer Container { get; set; }
+    }
+}

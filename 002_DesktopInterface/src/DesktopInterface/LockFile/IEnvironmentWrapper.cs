@@ -1,0 +1,9 @@
+using System;
+
+namespace DesktopInterface.LockFile
+{
+	internal interface IEnvironmentWrapper
+	{
+		string GetFolderPath(Environment.SpecialFolder folder);
+	}
+}

@@ -1,0 +1,9 @@
+using System.IO;
+
+namespace DesktopInterface.LockFile
+{
+	internal interface ILockFileService
+	{
+		FileStream CreateLock(string lockPath);
+	}
+}

@@ -1,0 +1,7 @@
+namespace DesktopInterface
+{
+  public interface IDomainService
+  {
+    string GetUserPrincipalName();
+  }
+}

@@ -1,0 +1,10 @@
+using Contracts;
+
+namespace DesktopInterface
+{
+	public interface IHttpAuthenticationFactory
+	{
+		IHttpAuthentication Create(HttpAuthenticationMethod method);
+		void Release(IHttpAuthentication component);
+	}
+}

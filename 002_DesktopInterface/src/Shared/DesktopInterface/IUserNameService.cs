@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace DesktopInterface
+{
+  public interface IUserNameService
+  {
+    Task<string> GetUsername();
+  }
+}

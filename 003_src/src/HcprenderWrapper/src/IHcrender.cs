@@ -1,0 +1,7 @@
+namespace HcprenderWrapper
+{
+    public interface IHcprender
+    {
+        bool Render(Options options);
+    }
+}

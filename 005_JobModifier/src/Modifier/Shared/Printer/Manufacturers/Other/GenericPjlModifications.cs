@@ -1,0 +1,28 @@
+using Contracts;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+
+namespace JobModifier
+{
+    class SyvevikPjlModifications : IHeaderModificationGroup
+    {
+        public List<HeaderModification> Modifications { get; }
+
+        public string InsertionLinePrefix
+        {
+            get { return "@PJL ENTER"; }
+        }
+
+        public string StopDoingModificationsAfterThis { get; }
+
+        public SyvevikPjlModifications(PrintRequest request)
+        {
+            Modifications = new List<HeaderModification>();
+
+            foreach (PjlReplace pjlReplace in request.PrintJob.FinishingOptions.PjlReplace)
+            {
+                Modifications.Replace($".*{Regex.Escape(pjlReplace.Find)}", pjlReplace.Replace, pjlReplace.AddWhenNotFound);
+            }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using DocumentStore;
+
+namespace JobStores
+{
+    public interface IDocumentStoreFactory
+    {
+        IDocumentStore CreateLocal();
+        IDocumentStore CreateRemote();
+    }
+}

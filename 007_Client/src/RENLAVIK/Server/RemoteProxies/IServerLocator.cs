@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace RemoteProxies
+{
+    public interface IServerLocator
+    {
+        Task<bool> Start();
+
+        void Stop();
+    }
+}
