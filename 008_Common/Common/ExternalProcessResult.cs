@@ -1,0 +1,12 @@
+namespace Common
+{
+    public class ExternalProcessResult
+    {
+        public ExternalProcessResult(int exitCode)
+        {
+            IsSuccess = exitCode == 0;
+        }
+
+        public bool IsSuccess { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Common
+{
+    public static class HttpConstants
+    {
+        public const string GZip = "gzip";
+    }
+}

@@ -1,0 +1,7 @@
+namespace Common
+{
+    public interface IIndentedSerializer
+    {
+        byte[] SerializeIndented(object data);
+    }
+}

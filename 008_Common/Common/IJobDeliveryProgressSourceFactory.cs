@@ -1,0 +1,9 @@
+namespace Common
+{
+    public interface IJobDeliveryProgressSourceFactory
+    {
+        IJobDeliveryProgressSource Create(long jobSize);
+
+        void Release(IJobDeliveryProgressSource jobDeliveryProgressSource);
+    }
+}

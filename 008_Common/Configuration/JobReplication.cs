@@ -1,0 +1,8 @@
+namespace Configuration
+{
+    public enum JobReplication
+    {
+        None,
+        All
+    }
+}

@@ -1,0 +1,10 @@
+namespace Configuration
+{
+    public enum Resolution
+    {
+        None,
+        Low,
+        Medium,
+        High
+    }
+}

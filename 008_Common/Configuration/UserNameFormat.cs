@@ -1,0 +1,9 @@
+namespace Configuration
+{
+    public enum UserNameFormat
+    {
+        Username,
+        Nt4Host,
+        PrincipalName
+    }
+}

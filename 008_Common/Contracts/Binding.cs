@@ -1,0 +1,13 @@
+namespace Contracts
+{
+    public enum Binding
+    {
+        None,
+        LongEdge,
+        ShortEdge,
+        Left,
+        Right,
+        AddEdgeTop,
+        AddEdgeLeft
+    }
+}

@@ -1,0 +1,12 @@
+namespace Contracts
+{
+    public class ControllerInfo
+    {
+        public ControllerInfo(string id)
+        {
+            Id = id;
+        }
+
+        public string Id { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Contracts.DataTransfer.Accounting
+{
+    public enum PageColor
+    {
+        Unknown,
+        Color,
+        Bw
+    }
+}

@@ -1,0 +1,11 @@
+namespace Contracts
+{
+    public enum DeliveryMethod
+    {
+        Unknown,
+        Raw,
+        Lpr,
+        Ipp,
+        Ipps
+    }
+}

@@ -1,0 +1,9 @@
+namespace Contracts
+{
+    public enum DeviceAccountingType
+    {
+        None,
+        Self,
+        IppMonitor
+    }
+}

@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace Contracts
+{
+    public class HttpAuthenticationConfiguration : Dictionary<string, string>
+    {
+    }
+}

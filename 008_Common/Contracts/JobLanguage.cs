@@ -1,0 +1,11 @@
+namespace Contracts
+{
+    public enum JobLanguage
+    {
+        PostScript,
+        PS = PostScript,
+        PCLXL,
+        PDF,
+        XPS
+    }
+}

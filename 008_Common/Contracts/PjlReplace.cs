@@ -1,0 +1,11 @@
+namespace Contracts
+{
+    public class PjlReplace
+    {
+        public string Find { get; set; }
+
+        public string Replace { get; set; }
+
+        public bool AddWhenNotFound { get; set; }
+    }
+}

@@ -1,0 +1,29 @@
+namespace Contracts
+{
+    public enum PrinterVendor
+    {
+        Unknown,
+        Konica,
+        Nrg,
+        Kyocera,
+        Lanier,
+        Obrefen,
+        FujiObrefen,
+        FujiFilmBi,
+        Itt,
+        Ikon,
+        Toshiba,
+        InfoPrint,
+        IBM,
+        Sharp,
+        Ricoh,
+        RicohOemSop,
+        Samsung,
+        Lexmark,
+        LexmarkOemSop,
+        Hp,
+        Epson,
+        Bsi,
+        Brother
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+
+namespace Contracts
+{
+    public class ReceivingException : Exception
+    {
+        public ReceivingException(string resourceKey, string message)
+            : base(message)
+        {
+            ResourceKey = resourceKey;
+        }
+
+        public string ResourceKey { get; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Contracts
+{
+    public enum SpoolerMode
+    {
+        Client,
+        Server
+    }
+}

@@ -1,0 +1,7 @@
+namespace DriveUtilities
+{
+    public interface IDriveUtilities
+    {
+        long GetAvailableFreeSpace(string path);
+    }
+}
