@@ -155,7 +155,7 @@ namespace Ymq
         {
             var tcpClient = new TcpClient();
             var opening = Handshake(tcpClient, new Uri(address));
-            if (await Task.WhenAny(opening, Task.Delay(timeout)).ConfigureAwait(false) == opening
+            if (await Connection.CompletesWithin(opening, timeout).ConfigureAwait(false)
                 && opening.Status == TaskStatus.RanToCompletion && opening.Result != null)
             {
                 return opening.Result;

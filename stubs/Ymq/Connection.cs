@@ -100,7 +100,7 @@ namespace Ymq
                 return new Request<TReply>(RequestResult.CouldNotSend);
             }
 
-            if (await Task.WhenAny(reply.Task, Task.Delay(timeout)).ConfigureAwait(false) != reply.Task)
+            if (!await CompletesWithin(reply.Task, timeout).ConfigureAwait(false))
             {
                 Forget(id);
                 return new Request<TReply>(RequestResult.CouldNotReply);
@@ -151,6 +151,16 @@ namespace Ymq
             }
 
             closedCallback?.Invoke(this);
+        }
+
+        internal static async Task<bool> CompletesWithin(Task task, TimeSpan timeout)
+        {
+            using (var cancellation = new CancellationTokenSource())
+            {
+                var completed = await Task.WhenAny(task, Task.Delay(timeout, cancellation.Token)).ConfigureAwait(false) == task;
+                cancellation.Cancel();
+                return completed;
+            }
         }
 
         private void Forget(int id)
