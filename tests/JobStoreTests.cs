@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Contracts;
 using DriveUtilities;
 using JobStores;
+using RemoteProxies;
 using Xunit;
 
 namespace Tests
@@ -22,7 +23,7 @@ namespace Tests
 
         private IJobStore CreateJobStore()
         {
-            Install(new JobStoreInstaller());
+            Install(new JobStoreInstaller(), new RemoteProxiesInstaller());
             var jobStore = container.Resolve<IJobStore>();
             Assert.True(jobStore.Initialize());
             return jobStore;
@@ -194,7 +195,7 @@ namespace Tests
         [Fact]
         public async Task CronTriggerRunsItsActionAndPersistsTheLastTriggerTime()
         {
-            Install(new JobStoreInstaller());
+            Install(new JobStoreInstaller(), new RemoteProxiesInstaller());
             var name = Path.Combine(folder, "cleaner");
             var triggered = new SemaphoreSlim(0);
             using (var trigger = container.Resolve<CronTrigger>())
@@ -216,7 +217,7 @@ namespace Tests
         [Fact]
         public async Task CronTriggerWithAnInvalidRuleNeverRuns()
         {
-            Install(new JobStoreInstaller());
+            Install(new JobStoreInstaller(), new RemoteProxiesInstaller());
             var ran = false;
             using (var trigger = container.Resolve<CronTrigger>())
             {

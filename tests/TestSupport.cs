@@ -2,16 +2,10 @@ using System;
 using System.Reflection;
 using System.Configuration;
 using System.IO;
-using System.Text;
 using Castle.Facilities.TypedFactory;
-using Castle.MicroKernel.Registration;
 using Castle.Windsor;
-using Common;
 using Configuration;
-using DriveUtilities;
 using JobStores;
-using Newtonsoft.Json;
-using Performance;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -40,16 +34,7 @@ namespace Tests
             container.AddFacility<TypedFactoryFacility>();
             container.Install(new Configuration.ConfigurationInstaller());
             container.Install(installers);
-            container.Register(
-                Component.For<IPerformance>().ImplementedBy<ProcessPerformance>(),
-                Component.For<IDriveUtilities>().ImplementedBy<DriveSpace>(),
-                Component.For<ISpaceChecker>().ImplementedBy<SpaceChecker>().LifestyleTransient(),
-                Component.For<ISpaceCheckerFactory>().AsFactory(),
-                Component.For<IEventLogState>().ImplementedBy<EventLogState>());
-            if (!container.Kernel.HasComponent(typeof(DocumentStore.IDataSerializer)))
-            {
-                container.Register(Component.For<DocumentStore.IDataSerializer>().ImplementedBy<JsonDataSerializer>());
-            }
+            container.Install(new Spooler.SpoolerInstaller());
         }
 
         protected static void SetSetting(string key, string value)
@@ -83,13 +68,5 @@ namespace Tests
             {
             }
         }
-    }
-
-    // Until RemoteProxies builds: the job store's serializer, JSON as RemoteProxies.JsonSerializer writes it.
-    public class JsonDataSerializer : DocumentStore.IDataSerializer
-    {
-        public byte[] Serialize(object data) => Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(data));
-
-        public T Deserialize<T>(byte[] data) => JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(data));
     }
 }

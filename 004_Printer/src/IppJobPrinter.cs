@@ -503,7 +503,7 @@ namespace JobDeliverer
             httpWebRequest.Method = "POST";
             httpWebRequest.ContentType = "application/ipp";
             httpWebRequest.SendChunked = true;
-            httpWebRequest.Timeout = deliveryConfiguration.IppPrinterConnectionTimeout;
+            httpWebRequest.Timeout = (int)TimeSpan.FromSeconds(deliveryConfiguration.IppPrinterConnectionTimeout).TotalMilliseconds;
             httpWebRequest.KeepAlive = false;
             httpWebRequest.AllowWriteStreamBuffering = false;
 

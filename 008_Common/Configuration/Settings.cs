@@ -27,6 +27,7 @@ namespace Configuration
         private readonly Timer refreshTimer;
         private Dictionary<string, string> remote = new Dictionary<string, string>();
         private bool remoteApplied;
+        private bool refreshed;
 
         public Settings(IKernel kernel)
         {
@@ -137,7 +138,8 @@ namespace Configuration
             try
             {
                 Dictionary<string, string> configuration = null;
-                var provider = Find<IRemoteConfigurationProvider>();
+                // The provider is asked from the second refresh on: the first comes before the host has started it.
+                var provider = refreshed ? Find<IRemoteConfigurationProvider>() : null;
                 if (provider != null && !provider.OfflineMode)
                 {
                     var getting = provider.GetConfiguration();
@@ -166,6 +168,7 @@ namespace Configuration
             }
             finally
             {
+                refreshed = true;
                 try
                 {
                     refreshTimer.Change(RemoteConfigurationRefreshInterval, System.Threading.Timeout.InfiniteTimeSpan);

@@ -71,7 +71,7 @@ namespace Services
             logger.Debug($"Request for service [{service}] ended with status [{response.Status}].");
             
             HttpResponseMessage responseMessage;
-            if (response.Status == Response<byte[]>.RequestStatus.OK)
+            if (response.Status == ResponseStatus.Succeeded)
             {
                 responseMessage = new HttpResponseMessage(HttpStatusCode.OK);
                 responseMessage.Content = new ByteArrayContent(response.Data);

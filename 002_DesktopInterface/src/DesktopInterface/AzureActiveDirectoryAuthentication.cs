@@ -68,10 +68,10 @@ namespace DesktopInterface
         {
             if (userIdentifier != null)
             {
-                return authenticationContext.AcquireToken(configuration["AzureApplicationIdUri"], configuration["AzureNativeClientId"], new(configuration["AzureNativeClientRedirectUri"]), promptBehavior, userIdentifier);
+                return authenticationContext.AcquireTokenAsync(configuration["AzureApplicationIdUri"], configuration["AzureNativeClientId"], new(configuration["AzureNativeClientRedirectUri"]), new PlatformParameters(promptBehavior), userIdentifier).GetAwaiter().GetResult();
             }
 
-            return authenticationContext.AcquireToken(configuration["AzureApplicationIdUri"], configuration["AzureNativeClientId"], new(configuration["AzureNativeClientRedirectUri"]), promptBehavior);
+            return authenticationContext.AcquireTokenAsync(configuration["AzureApplicationIdUri"], configuration["AzureNativeClientId"], new(configuration["AzureNativeClientRedirectUri"]), new PlatformParameters(promptBehavior)).GetAwaiter().GetResult();
         }
     }
 }

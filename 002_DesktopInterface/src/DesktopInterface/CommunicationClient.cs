@@ -83,7 +83,7 @@ namespace DesktopInterface
 
         public async Task<Response> TrySend<TMessage>(string service, TMessage data)
         {
-            var status = await ymqClient.TrySend(service, data).ConfigureAwait(false) ? ResponseStatus.Ok : ResponseStatus.Fail;
+            var status = await ymqClient.TrySend(service, data).ConfigureAwait(false) ? ResponseStatus.Succeeded : ResponseStatus.Failed;
 
             return new (status);
         }

@@ -10,7 +10,7 @@ namespace RemoteProxies
     using System.IO;
     using System.Threading.Tasks;
 
-    internal class ServerProxy : UserServer, IServerProxy
+    internal class ServerProxy : UserServer, IServerProxy, IJobListProvider, IPrintNotifier, IRemoteConfigurationProvider
     {
         private readonly Dictionary<Type, string> jobsServiceMapping = new Dictionary<Type, string>
         {
@@ -41,7 +41,7 @@ namespace RemoteProxies
 
         public async Task<string> GetSpocId()
         {
-            var result = await Client.TryRequest<byte, string>("ConfigurationService.getSpocGuid").ConfigureAwait(false);
+            var result = await Client.TryRequest<byte, string>("ConfigurationService.getSpocGuid", 0).ConfigureAwait(false);
             return result.Data;
         }
 
@@ -197,7 +197,7 @@ namespace RemoteProxies
         {
             var jobId = (Guid)jobTicket.GetType().GetField("JobGuid").GetValue(jobTicket);
             logger.Info($"Sending job ticket [{jobTicket}] to Spooler Controller [{Client.Address}], jobId=[{jobId}], jobStatus=[metadataComplete].");
-            var response = await Client.TryRequest<T, JobTicketStatus>(jobsServiceMapping[jobTicket.GetType()], jobTicket, retrySend: true).ConfigureAwait(false);
+            var response = await Client.TryRequest<T, JobTicketStatus>(jobsServiceMapping[jobTicket.GetType()], jobTicket, shouldRetry: true).ConfigureAwait(false);
             var status = response.Status == ResponseStatus.Succeeded ? response.Data : new JobTicketStatus(false, "Could not obtain job ticket status from Controller, keeping job.", retryJobAcceptance: true);
 
             logger.Info($"Job ticket for job [{jobId}] {(status.JobAccepted ? "has been" : "could not be")} accepted by Spooler Controller [{Client.Address}] {(status.JobAccepted ? "" : $" reason: [{status.MessageToDisplay}]")}.");
@@ -220,7 +220,7 @@ namespace RemoteProxies
         public async Task<bool> AuthorizeInIms()
         {
             logger.Info($"Requesting authorization on IMS of current spooler [{configuration.SpoolerId}] from [{Client.Address}].");
-            var response = await Client.TryRequest<string, bool>("IMSService.authorizeFsp", configuration.SpoolerId.ToString(), retrySend: true).ConfigureAwait(false);
+            var response = await Client.TryRequest<string, bool>("IMSService.authorizeFsp", configuration.SpoolerId.ToString(), shouldRetry: true).ConfigureAwait(false);
             return response.Status == ResponseStatus.Succeeded && response.Data;
         }
 

@@ -113,7 +113,7 @@ namespace RemoteProxies
 
 			var reply = await TryRequestWithActivity<HttpAuthenticationConfiguration, string>(connectedDesktopInterfaces.FirstUsername(), "UiService.GetAuthenticationToken", httpAuthenticationConfiguration, true).ConfigureAwait(false);
 
-            return reply.Result == RequestResult.ReceivedReply ? reply.Reply : null;
+            return reply.Result == RequestResult.Succeeded ? reply.Reply : null;
         }
 
         public async Task<long?> GetBillingCodeId(string username, JobInfo jobInfo)
@@ -122,7 +122,7 @@ namespace RemoteProxies
 
             var reply = await TryRequestWithActivity<JobInfo, long?>(username, "UiService.GetBillingCodeId", jobInfo, true).ConfigureAwait(false);
 
-            if (reply.Result != RequestResult.ReceivedReply)
+            if (reply.Result != RequestResult.Succeeded)
 			{
                 throw new ApplicationException("Failed to get billing code from Desktop Interface.");
 			}
@@ -188,7 +188,7 @@ namespace RemoteProxies
 
             var reply = await TryRequestWithActivity<List<Printer>, Printer>(username, "UiService.GetOfflinePrinter", printers, true).ConfigureAwait(false);
 
-            if (reply.Result != RequestResult.ReceivedReply)
+            if (reply.Result != RequestResult.Succeeded)
                 throw new ApplicationException("Failed to obtain user selection of offline printer.");
             
 			return reply.Reply;
@@ -209,7 +209,7 @@ namespace RemoteProxies
         {
 			var reply = await TryRequestWithActivity<string, string>(username, "UiService.GetCurrentUserName", template, false).ConfigureAwait(false);
 
-            if (reply.Result != RequestResult.ReceivedReply)
+            if (reply.Result != RequestResult.Succeeded)
                 throw new ApplicationException("Failed to obtain username in required format.");
 
             return reply.Reply;

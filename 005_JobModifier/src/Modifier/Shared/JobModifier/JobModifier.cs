@@ -96,7 +96,7 @@ namespace JobModifier
             var bufferActual = buffer;
             var readBytesActual = readBytes;
 
-            if (request.PrintJob.JobLanguages.Contains(JobLanguage.PS) && !request.JobWillContainXcpt())
+            if (request.PrintJob.JobLanguages.Contains(JobLanguage.PostScript) && !request.JobWillContainXcpt())
             {
                 bufferActual = buffer.EnsureFirstPjlCommandOnSeparateLine(readBytes);
                 readBytesActual = bufferActual.Length;

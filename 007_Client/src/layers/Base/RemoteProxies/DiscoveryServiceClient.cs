@@ -54,7 +54,7 @@ namespace RemoteProxies
 
                     if (await Task.WhenAny(networkEntriesResponse, cancelation).ConfigureAwait(false) == networkEntriesResponse)
                     {
-                        if (networkEntriesResponse.Result.Result == RequestResult.success)
+                        if (networkEntriesResponse.Result.Result == RequestResult.Succeeded)
                         {
                             return networkEntriesResponse.Result.Reply;
                         }

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace DesktopInterface.Windows
+{
+    public class WpfApplication : Application
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace DesktopInterface
+{
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            new Ui().Run();
+        }
+    }
+}

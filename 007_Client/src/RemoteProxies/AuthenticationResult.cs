@@ -1,0 +1,33 @@
+namespace RemoteProxies
+{
+    /// <summary>
+    /// The Controller's answer to an authentication (in RemoteProxies, since ADAL's AuthenticationResult meets Contracts
+    /// in the Desktop Interface).
+    /// </summary>
+    public class AuthenticationResult
+    {
+        public AuthenticationResult(AuthenticationStatus status, long id, string userName)
+        {
+            Status = status;
+            Id = id;
+            UserName = userName;
+        }
+
+        public AuthenticationStatus Status { get; }
+
+        public long Id { get; }
+
+        public string UserName { get; }
+
+        public override string ToString()
+        {
+            return $"Status [{Status}], id [{Id}], user [{UserName}]";
+        }
+    }
+
+    public enum AuthenticationStatus
+    {
+        Ok,
+        Invalid
+    }
+}

@@ -1,0 +1,8 @@
+namespace SafeQ.Api.SpoolerController.Models
+{
+    public enum JobStatus
+    {
+        Completed,
+        Failed
+    }
+}

@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace SpoolerInterface
+{
+    public interface IRemoteProxy
+    {
+        Task<bool> Start();
+
+        void Stop();
+    }
+}

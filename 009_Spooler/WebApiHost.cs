@@ -1,0 +1,141 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Http;
+using System.Web.Http.Controllers;
+using System.Web.Http.Dispatcher;
+using Castle.Windsor;
+using Common;
+using Configuration;
+using Microsoft.Owin;
+using NLog;
+
+namespace Spooler
+{
+    /// <summary>
+    /// Hosts the Web API controllers (attribute routes, resolved from the container) on the spooler port of the loopback
+    /// and of this machine's addresses: an HttpListener hands each request to a System.Web.Http.HttpServer, with the
+    /// caller's address in MS_OwinContext.
+    /// </summary>
+    internal class WebApiHost : IDisposable
+    {
+        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+        private readonly HttpListener listener = new HttpListener();
+        private readonly HttpMessageInvoker server;
+
+        public WebApiHost(IWindsorContainer container, IHttpConfiguration configuration)
+        {
+            var httpConfiguration = new HttpConfiguration();
+            httpConfiguration.MapHttpAttributeRoutes();
+            httpConfiguration.Services.Replace(typeof(IHttpControllerActivator), new ContainerControllerActivator(container));
+            server = new HttpMessageInvoker(new HttpServer(httpConfiguration));
+
+            var scheme = configuration.Secure ? "https" : "http";
+            foreach (var host in new[] { "localhost", "127.0.0.1" }.Concat(CurrentPlatform.GetLocalIps()))
+            {
+                listener.Prefixes.Add($"{scheme}://{host}:{configuration.SpoolerPort}/");
+            }
+        }
+
+        public void Start()
+        {
+            listener.Start();
+            logger.Info($"Web API listening on [{string.Join(", ", listener.Prefixes)}].");
+            Task.Run(Listen);
+        }
+
+        private async Task Listen()
+        {
+            while (listener.IsListening)
+            {
+                try
+                {
+                    var context = await listener.GetContextAsync().ConfigureAwait(false);
+                    _ = Task.Run(() => Handle(context));
+                }
+                catch (Exception e) when (!listener.IsListening)
+                {
+                    logger.Trace(e, "Web API host stopped.");
+                }
+            }
+        }
+
+        private async Task Handle(HttpListenerContext context)
+        {
+            try
+            {
+                using (var request = new HttpRequestMessage(new HttpMethod(context.Request.HttpMethod), context.Request.Url))
+                {
+                    request.Content = new StreamContent(context.Request.InputStream);
+                    foreach (var name in context.Request.Headers.AllKeys)
+                    {
+                        var values = context.Request.Headers.GetValues(name);
+                        if (!request.Headers.TryAddWithoutValidation(name, values))
+                        {
+                            request.Content.Headers.TryAddWithoutValidation(name, values);
+                        }
+                    }
+                    request.Properties["MS_OwinContext"] = new OwinContext { Request = { RemoteIpAddress = context.Request.RemoteEndPoint?.Address.ToString() } };
+
+                    using (var response = await server.SendAsync(request, CancellationToken.None).ConfigureAwait(false))
+                    {
+                        context.Response.StatusCode = (int)response.StatusCode;
+                        foreach (var header in response.Headers)
+                        {
+                            context.Response.Headers.Add(header.Key, string.Join(", ", header.Value));
+                        }
+                        if (response.Content != null)
+                        {
+                            context.Response.ContentType = response.Content.Headers.ContentType?.ToString();
+                            await response.Content.CopyToAsync(context.Response.OutputStream).ConfigureAwait(false);
+                        }
+                    }
+                }
+                context.Response.Close();
+            }
+            catch (Exception e)
+            {
+                logger.Error(e, $"Request [{context.Request.Url}] failed.");
+                context.Response.Abort();
+            }
+        }
+
+        public void Dispose()
+        {
+            listener.Close();
+            server.Dispose();
+        }
+
+        private class ContainerControllerActivator : IHttpControllerActivator
+        {
+            private readonly IWindsorContainer container;
+
+            public ContainerControllerActivator(IWindsorContainer container)
+            {
+                this.container = container;
+            }
+
+            public IHttpController Create(HttpRequestMessage request, HttpControllerDescriptor controllerDescriptor, Type controllerType)
+            {
+                var controller = (IHttpController)container.Resolve(controllerType);
+                request.RegisterForDispose(new Release(() => container.Release(controller)));
+                return controller;
+            }
+        }
+
+        private class Release : IDisposable
+        {
+            private readonly Action release;
+
+            public Release(Action release)
+            {
+                this.release = release;
+            }
+
+            public void Dispose() => release();
+        }
+    }
+}

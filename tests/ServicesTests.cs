@@ -1,0 +1,361 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Castle.MicroKernel.Registration;
+using Configuration;
+using Contracts;
+using DesktopInterfaceUtils;
+using JobDeliverer;
+using JobModifier;
+using JobReceiver;
+using JobStores;
+using Logging;
+using RemoteProxies;
+using Services;
+using Spooler;
+using Xunit;
+using Ymq;
+
+namespace Tests
+{
+    /// <summary>
+    /// The spooler's services joined as the program joins them (RemoteProxies, JobStores, JobDeliverer, JobModifier and
+    /// Services installers), with the job store under the test folder, linked over Ymq to a test-side Controller.
+    /// </summary>
+    public abstract class ServicesTestBase : RemoteProxiesTestBase
+    {
+        protected const string spoolerName = "5f1d2c3b-1111-4000-8000-000000000001";
+        protected readonly string store;
+        protected ISpoolerService spooler;
+        private IServer controller;
+
+        protected ServicesTestBase()
+        {
+            store = Path.Combine(folder, "JobStore");
+            SetSetting("spoolerId", spoolerName);
+            SetSetting("lastUsedPrintersFileName", Path.Combine(folder, "lastUsedPrinters.json"));
+            SetSetting("remoteConfigurationRefreshInterval", "1");
+        }
+
+        protected void InstallSpooler()
+        {
+            Install(new RemoteProxiesInstaller(), new JobStoreInstaller(), new JobDelivererInstaller(), new JobModifierInstaller(), new ServicesInstaller());
+        }
+
+        protected async Task StartSpoolerService(Action<IServices> controllerServices = null)
+        {
+            controller = StartController("127.0.0.1", controllerServices);
+            InstallSpooler();
+            spooler = container.Resolve<ISpoolerService>();
+            Assert.True(await spooler.Start());
+            await Until(() => received.Contains("connected to 127.0.0.1"));
+        }
+
+        protected Task<Request<TReply>> Request<TRequest, TReply>(string service, TRequest data) =>
+            controller.TryRequest<TRequest, TReply>(spoolerName, service, data, TimeSpan.FromSeconds(30));
+
+        protected async Task<TReply> Reply<TRequest, TReply>(string service, TRequest data) => (await Request<TRequest, TReply>(service, data)).Reply;
+
+        protected Task<bool> Send<T>(string service, T data) => controller.TrySend(spoolerName, service, data);
+
+        protected async Task<Guid> AddJob(JobInfo jobInfo, byte[] data)
+        {
+            var jobStore = container.Resolve<IJobStore>();
+            jobInfo.Id = Guid.NewGuid();
+            using (var stream = jobStore.Create(jobInfo.Id))
+            {
+                await stream.WriteAsync(data, 0, data.Length);
+            }
+            await jobStore.Save(jobInfo.Id, jobInfo);
+            return jobInfo.Id;
+        }
+
+        protected async Task ConnectDesktopInterfaceOfAlice(Action<IServices> register)
+        {
+            Assert.True(container.Resolve<IUiProxy>().Start());
+            await ConnectDesktopInterface(@"TEST\alice", register);
+            await Until(() => container.Resolve<IDesktopInterfaceTracker>().IsDesktopInterfaceConnected("alice"));
+        }
+
+        protected static Printer Printer(string hostName, PrinterVendor vendor = PrinterVendor.Hp) =>
+            new Printer(hostName, 9100, vendor, DeliveryMethod.Raw, "Printer " + hostName, "Floor 1", DeviceAccountingType.None, "utf-8", "", new Tag[0]);
+
+        public override void Dispose()
+        {
+            spooler?.Stop().Wait();
+            base.Dispose();
+            // OfflinePrinter.Dispose disposes the semaphore its instances share (static): the next container needs a new one.
+            typeof(OfflinePrinter).GetField("printerPersistingSemaphore", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, new SemaphoreSlim(1));
+        }
+    }
+
+    public class ServicesTests : ServicesTestBase
+    {
+        private static readonly byte[] postScript = Encoding.ASCII.GetBytes("%!PS-Adobe-3.0\nshowpage\n%%EOF\n");
+
+        [Fact]
+        public async Task DeleteJobs_DeletesTheListedJobs()
+        {
+            await StartSpoolerService();
+            var kept = await AddJob(new JobInfo(), postScript);
+            var deleted = await AddJob(new JobInfo(), postScript);
+
+            Assert.True(await Send("SpoolerService.DeleteJobs", new List<string> { "not-a-job-id", deleted.ToString() }));
+
+            await Until(() => Directory.GetFiles(store, deleted + ".*").Length == 0);
+            Assert.Equal(2, Directory.GetFiles(store, kept + ".*").Length);
+        }
+
+        [Fact]
+        public async Task GetJobPreview_Renders2DJobsWithParserProcess_AndNoneWhenThePreviewResolutionIsNone()
+        {
+            await StartSpoolerService();
+            var rendered = await AddJob(new JobInfo { IsParsable = true, JobLanguages = new[] { JobLanguage.PostScript } }, postScript);
+            var notRendered = await AddJob(new JobInfo { IsParsable = true, JobLanguages = new[] { JobLanguage.PostScript } }, postScript);
+
+            var preview = Convert.FromBase64String((await Reply<string, JobPreview>("SpoolerService.GetJobPreview", rendered.ToString())).PreviewBase64);
+            SetSetting("previewResolution", "None");
+            var none = await Request<string, JobPreview>("SpoolerService.GetJobPreview", notRendered.ToString());
+
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, preview.Take(4));
+            Assert.Equal(preview, File.ReadAllBytes(Path.Combine(store, rendered + ".preview")));
+            Assert.Equal((RequestResult.Succeeded, (JobPreview)null), (none.Result, none.Reply));
+            Assert.False(File.Exists(Path.Combine(store, notRendered + ".preview")));
+        }
+
+        [Fact]
+        public async Task GetJobPreview_Takes3DJobPreviewsFromTheirPackageThumbnail()
+        {
+            await StartSpoolerService();
+            var thumbnail = new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 1, 2, 3 };
+            var withThumbnail = await AddJob(new JobInfo { IsParsable = true, Is3DJob = true }, Package(("3D/3dmodel.model", new byte[] { 1 }), ("Metadata/thumbnail.png", thumbnail)));
+            var withoutThumbnail = await AddJob(new JobInfo { IsParsable = true, Is3DJob = true }, Package(("3D/3dmodel.model", new byte[] { 1 })));
+
+            var preview = await Request<string, JobPreview>("SpoolerService.GetJobPreview", withThumbnail.ToString());
+            var none = await Request<string, JobPreview>("SpoolerService.GetJobPreview", withoutThumbnail.ToString());
+
+            Assert.Equal(thumbnail, Convert.FromBase64String(preview.Reply.PreviewBase64));
+            Assert.Equal((RequestResult.Succeeded, (JobPreview)null), (none.Result, none.Reply));
+        }
+
+        [Fact]
+        public async Task ChangeLocation_MakesTheLocationCurrentSavesItAndReconnects()
+        {
+            File.WriteAllText(Path.Combine(folder, "locations.json"),
+                "{ \"Locations\": [ { \"Id\": \"floor-2\", \"Name\": \"Floor 2\", \"Spooling\": true, \"Addresses\": [ \"127.0.0.1\" ] } ] }");
+            await StartSpoolerService();
+
+            Assert.True(await Send("SpoolerService.ChangeLocation", "floor-2"));
+
+            await Until(() => received.Count(message => message == "connected to 127.0.0.1") == 2);
+            Assert.Equal("floor-2", container.Resolve<ILocationConfiguration>().CurrentLocationId);
+            Assert.Equal("floor-2", new LocationConfiguration(container.Resolve<Settings>()).CurrentLocationId);
+        }
+
+        [Fact]
+        public async Task CancelJobDeliveryAndGetJobDeliveryProgress_AreRefusedWhenTheirFeatureIsOff()
+        {
+            await StartSpoolerService();
+            var jobId = Guid.NewGuid().ToString();
+
+            Assert.False(await Reply<string, bool>("SpoolerService.CancelJobDelivery", jobId));
+            Assert.Equal(RequestResult.Succeeded, (await Request<string, JobDeliveryProgressDto>("SpoolerService.GetJobDeliveryProgress", jobId)).Result);
+
+            SetSetting("allowJobDeliveryCancellation", "false");
+            SetSetting("allowJobDeliveryProgress", "false");
+            Assert.Equal(RequestResult.Failed, (await Request<string, bool>("SpoolerService.CancelJobDelivery", jobId)).Result);
+            Assert.Equal(RequestResult.Failed, (await Request<string, JobDeliveryProgressDto>("SpoolerService.GetJobDeliveryProgress", jobId)).Result);
+        }
+
+        [Fact]
+        public async Task NotifyUser_ReachesTheUsersDesktopInterface()
+        {
+            await StartSpoolerService();
+            await ConnectDesktopInterfaceOfAlice(services => services.Register<ActivityIdWrapper<WindowNotification>>("UiService.ShowWindowNotification",
+                notification => received.Enqueue("window " + notification.Payload.Message)));
+
+            Assert.True(await Send("SpoolerService.NotifyUser", new WindowNotification { Username = "alice", Message = "Your job was printed." }));
+
+            await Until(() => received.Contains("window Your job was printed."));
+        }
+
+        [Fact]
+        public async Task GetCurrentSpocAddressAndGetConfigurationAsMap_AnswerFromTheControllerLink()
+        {
+            var configuration = new Dictionary<string, string> { { "displayName", "Floor 1 spooler" }, { "smtpPassword", "secret" } };
+            await StartSpoolerService(services => services.Register<object, Dictionary<string, string>>("ConfigurationService.getConfigurationAsMap", _ => configuration));
+            await Until(() => container.Resolve<IConfigurationProvider>().RemoteConfiguration.Count == 2);
+
+            Assert.Equal("127.0.0.1", await Reply<object, string>("SpoolerService.GetCurrentSpocAddress", null));
+            Assert.Equal(configuration, await Reply<object, Dictionary<string, string>>("ConfigurationService.getConfigurationAsMap", null));
+        }
+
+        [Fact]
+        public async Task UserServices_AreAnsweredByTheController_AndFailWhenItFails()
+        {
+            var authentications = new[] { "AuthenticateUserByUsernameAndPassword", "AuthenticateByCardNumber", "AuthenticateByUserPin" };
+            await StartSpoolerService(services =>
+            {
+                foreach (var service in authentications)
+                {
+                    services.Register<UserCredentials, AuthenticationResult>("AuthenticationService." + service, credentials => new AuthenticationResult(AuthenticationStatus.Ok, 7, service));
+                }
+                services.Register<string, bool>("UserService.checkUserExists", userName => userName != "mallory" ? userName == "alice" : throw new InvalidOperationException());
+                services.Register<BillingCodeRequest, BillingCode[]>("BillingCodeService.loadRootBillingCodes", request => new[] { new BillingCode { Id = 10 } });
+                services.Register<BillingCodeRequest, BillingCode>("BillingCodeService.loadBillingCodeById", request => new BillingCode { Id = request.Id });
+                services.Register<BillingCodeRequest, bool>("BillingCodeService.selectBillingCode", request => request.Id == 12);
+                services.Register<BillingCodeRequest, BillingCode[]>("BillingCodeService.loadRecentlyUsedBillingCodes", request => new[] { new BillingCode { Id = 13 } });
+                services.Register<BillingCodeSearchRequest, BillingCode[]>("BillingCodeService.searchBillingCodes", request => new[] { new BillingCode { Id = 14 } });
+            });
+            var alice = new BillingCodeRequest("alice", 12);
+
+            foreach (var service in authentications)
+            {
+                Assert.Equal(service, (await Reply<UserCredentials, AuthenticationResult>("AuthenticationService." + service, new UserCredentials { UserName = "alice" })).UserName);
+            }
+            Assert.True(await Reply<string, bool>("UserService.checkUserExists", "alice"));
+            Assert.Equal(RequestResult.Failed, (await Request<string, bool>("UserService.checkUserExists", "mallory")).Result);
+            Assert.Equal(10, (await Reply<BillingCodeRequest, BillingCode[]>("BillingCodeService.loadRootBillingCodes", alice)).Single().Id);
+            Assert.Equal(12, (await Reply<BillingCodeRequest, BillingCode>("BillingCodeService.loadBillingCodeById", alice)).Id);
+            Assert.True(await Reply<BillingCodeRequest, bool>("BillingCodeService.selectBillingCode", alice));
+            Assert.Equal(13, (await Reply<BillingCodeRequest, BillingCode[]>("BillingCodeService.loadRecentlyUsedBillingCodes", alice)).Single().Id);
+            Assert.Equal(14, (await Reply<BillingCodeSearchRequest, BillingCode[]>("BillingCodeService.searchBillingCodes", new BillingCodeSearchRequest("alice", "1*"))).Single().Id);
+        }
+
+        [Fact]
+        public async Task Start_FailsWhenTheJobStoreCannotInitialize()
+        {
+            File.WriteAllText(Path.Combine(folder, "file"), "");
+            SetSetting("path", Path.Combine(folder, "file", "JobStore"));
+            InstallSpooler();
+
+            Assert.False(await container.Resolve<ISpoolerService>().Start());
+        }
+
+        [Fact]
+        public async Task Stop_HandsUnsentNotificationsToTheQueue_WhichDeliversThemOnceItStopsQueuing()
+        {
+            await StartSpoolerService(services => services.Register<PrintResult>("JobsService.JobWasPrinted", result => received.Enqueue($"printed {result.JobGuid} {result.ResultCode}")));
+            container.Register(Component.For<SpoolerService>().Named("restarted").LifestyleTransient());
+            var restarted = container.Resolve<SpoolerService>("restarted");
+            var request = new PrintRequest("7:spoc1:127.0.0.1", new PrintJob(7, Guid.NewGuid(), "Q3 report", Guid.Parse(spoolerName), new FinishingOptions(), null),
+                new User("alice", "Alice"), Printer("printer-1"));
+            var cancelled = new CancellationTokenSource();
+            cancelled.Cancel();
+
+            await spooler.Stop(restarted.PrintNotificationQueue);
+            Assert.Equal(ResultCode.Failed, (await ((IPrinter)spooler).Print(request, true, cancelled)).ResultCode);
+            await Task.Delay(500);
+            Assert.DoesNotContain(received, message => message.StartsWith("printed"));
+
+            spooler = restarted;
+            Assert.True(await restarted.Start());
+
+            await Until(() => received.Contains($"printed {request.PrintJob.JobGuid} Failed"));
+        }
+
+        [Fact]
+        public async Task OfflinePrinter_PersistLastUsedPrinter_KeepsEachPrinterOnce()
+        {
+            InstallSpooler();
+            var offlinePrinter = container.Resolve<IOfflinePrinter>();
+
+            foreach (var hostName in new[] { "printer-1", "printer-2", "printer-1" })
+            {
+                await offlinePrinter.PersistLastUsedPrinter(Printer(hostName));
+            }
+
+            var persisted = new RemoteProxies.JsonSerializer().Deserialize<List<Printer>>(File.ReadAllBytes(Path.Combine(folder, "lastUsedPrinters.json")));
+            Assert.Equal(new[] { "printer-1", "printer-2" }, persisted.Select(printer => printer.HostName));
+        }
+
+        [Fact]
+        public async Task OfflinePrinter_GetPrintRequest_ForTheUsersChoice_WithTheRicohUserIdFromThePrinter()
+        {
+            var ricoh = StartRicohServlet("ricoh-user-42");
+            InstallSpooler();
+            var offlinePrinter = container.Resolve<IOfflinePrinter>();
+            await offlinePrinter.PersistLastUsedPrinter(Printer(ricoh.Host, PrinterVendor.Ricoh));
+            await offlinePrinter.PersistLastUsedPrinter(Printer("printer-2"));
+            await ConnectDesktopInterfaceOfAlice(services => services.Register<ActivityIdWrapper<List<Printer>>, Printer>("UiService.GetOfflinePrinter", printers =>
+            {
+                received.Enqueue("offered " + string.Join(",", printers.Payload.Select(printer => printer.HostName)));
+                return printers.Payload.Last();
+            }));
+            var jobTicket = new JobTicket(Guid.NewGuid(), "Q3 report", "alice");
+
+            var request = await offlinePrinter.GetPrintRequest(jobTicket, new List<Printer> { Printer(ricoh.Host, PrinterVendor.Ricoh) }, "alice");
+
+            Assert.Contains($"offered printer-2,{ricoh.Host}", received);
+            Assert.Equal((ricoh.Host, jobTicket.JobGuid, "alice", true), (request.Printer.HostName, request.PrintJob.JobGuid, request.User.UserName, request.Offline));
+            Assert.Equal("ricoh-user-42", request.PrintJob.VendorSpecifics.UserIdHolder);
+            Assert.Contains("POST /sqet/OfflinePrintServlet jobId=0&username=alice&jobTitle=Q3+report", received);
+            ricoh.Listener.Close();
+        }
+
+        [Fact]
+        public async Task OfflinePrinter_GetPrintRequest_GivesNoneWithoutPersistedPrinters()
+        {
+            InstallSpooler();
+
+            Assert.Null(await container.Resolve<IOfflinePrinter>().GetPrintRequest(new JobTicket(Guid.NewGuid(), "Q3 report", "alice"), new List<Printer>(), "alice"));
+        }
+
+        private static byte[] Package(params (string Name, byte[] Content)[] entries)
+        {
+            using (var memory = new MemoryStream())
+            {
+                using (var package = new ZipArchive(memory, ZipArchiveMode.Create, true))
+                {
+                    foreach (var entry in entries)
+                    {
+                        using (var stream = package.CreateEntry(entry.Name).Open())
+                        {
+                            stream.Write(entry.Content, 0, entry.Content.Length);
+                        }
+                    }
+                }
+                return memory.ToArray();
+            }
+        }
+
+        // RicohConnector calls the printer's servlet on port 8080, so the listener takes a free loopback address instead.
+        private (HttpListener Listener, string Host) StartRicohServlet(string userId)
+        {
+            var random = new Random();
+            while (true)
+            {
+                var host = $"127.{random.Next(1, 255)}.{random.Next(0, 256)}.{random.Next(1, 255)}";
+                var listener = new HttpListener();
+                listener.Prefixes.Add($"http://{host}:8080/");
+                try
+                {
+                    listener.Start();
+                }
+                catch (Exception)
+                {
+                    continue;
+                }
+                Task.Run(async () =>
+                {
+                    var context = await listener.GetContextAsync();
+                    using (var reader = new StreamReader(context.Request.InputStream))
+                    {
+                        received.Enqueue($"{context.Request.HttpMethod} {context.Request.Url.AbsolutePath} {reader.ReadToEnd()}");
+                    }
+                    var reply = Encoding.UTF8.GetBytes(userId);
+                    context.Response.OutputStream.Write(reply, 0, reply.Length);
+                    context.Response.Close();
+                });
+                return (listener, host);
+            }
+        }
+    }
+}
