@@ -56,9 +56,9 @@ namespace Spooler
                     var context = await listener.GetContextAsync().ConfigureAwait(false);
                     _ = Task.Run(() => Handle(context));
                 }
-                catch (Exception e) when (!listener.IsListening)
+                catch (Exception e)
                 {
-                    logger.Trace(e, "Web API host stopped.");
+                    logger.Debug(e, "The Web API host took no request.");
                 }
             }
         }

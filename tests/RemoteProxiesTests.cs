@@ -151,12 +151,14 @@ namespace Tests
             Install(new RemoteProxiesInstaller());
             var client = container.Resolve<ICommunicationClient>();
 
+            var locationsFile = Path.Combine(folder, "locations.json");
+
             Assert.True(await client.Connect());
 
-            await Until(() => client.Id == "spoc1" && container.Resolve<IServerCache>().ControllerIps?.Length == 2);
+            await Until(() => client.Id == "spoc1" && File.Exists(locationsFile) && File.ReadAllText(locationsFile).Contains("127.0.0.3"));
             Assert.Equal(new Uri($"tcp://127.0.0.1:{controllerPort}"), client.Address);
+            Assert.Equal(new[] { "127.0.0.1", "127.0.0.3" }, container.Resolve<IServerCache>().ControllerIps);
             Assert.Equal(new[] { "127.0.0.1", "127.0.0.3" }, container.Resolve<ILocationConfiguration>().Current.Addresses);
-            Assert.Contains("127.0.0.3", File.ReadAllText(Path.Combine(folder, "locations.json")));
         }
 
         [Fact]
