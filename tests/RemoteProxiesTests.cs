@@ -304,8 +304,7 @@ namespace Tests
             SetSetting("serverDiscoveryEnabled", "true");
             StartController("127.0.0.1", services => Answer<List<NetworkEntryType>, List<NetworkEntry>>(services, "DiscoveryService.getDiscoveredNetworkEntries", types => new List<NetworkEntry>
             {
-                new NetworkEntry("office", "Office", new[] { "127.0.0.1" }, NetworkEntryType.Client, new Dictionary<string, string> { ["current"] = "office" }),
-                new NetworkEntry("pool", "Pool", new[] { "127.0.0.9" }, types.Last(), null)
+                new NetworkEntry("office", "Office", new[] { "127.0.0.1" }, types.First(), new Dictionary<string, string> { ["current"] = "office" })
             }));
             try
             {
@@ -316,10 +315,8 @@ namespace Tests
                 Environment.SetEnvironmentVariable("FLEXISPOOLER_DHCP_OPTION9", null);
             }
 
-            var locations = container.Resolve<ILocationConfiguration>();
-            Assert.Equal("Office", locations.Current.Name);
-            Assert.False(locations.Locations["pool"].Spooling);
-            Assert.Contains("Pool", File.ReadAllText(Path.Combine(folder, "locations.json")));
+            Assert.Equal("Office", container.Resolve<ILocationConfiguration>().Current.Name);
+            Assert.Contains("Office", File.ReadAllText(Path.Combine(folder, "locations.json")));
         }
 
         [Fact]

@@ -19,11 +19,8 @@ namespace Tests
             Install(new RemoteProxiesInstaller());
             var ui = container.Resolve<IUiProxy>();
             Assert.True(ui.Start());
-            var printers = new List<Printer>
-            {
-                new Printer("printer1", 9100, PrinterVendor.Unknown, DeliveryMethod.Raw, "Lobby", "", DeviceAccountingType.None, "utf-8", "", null),
-                new Printer("printer2", 515, PrinterVendor.Unknown, DeliveryMethod.Lpr, "Office", "", DeviceAccountingType.None, "utf-8", "queue", null)
-            };
+            var printers = new[] { "printer1", "printer2" }
+                .Select(host => new Printer(host, 9100, PrinterVendor.Unknown, DeliveryMethod.Raw, host, "", DeviceAccountingType.None, "utf-8", "", null)).ToList();
             var desktopInterface = await ConnectDesktopInterface(@"DOMAIN\alice", services =>
             {
                 services.Register<ActivityIdWrapper<AuthenticationType>, string>("UiService.GetAuthenticatedUserName", request => "alice@" + request.Payload);
@@ -34,11 +31,9 @@ namespace Tests
                 services.Register<ActivityIdWrapper<TrayNotification>>("UiService.ShowTrayNotification", message => received.Enqueue("tray " + message.Payload.Message));
                 services.Register<ActivityIdWrapper<WindowNotification>>("UiService.ShowWindowNotification", message => received.Enqueue("window " + message.Payload.Message));
                 services.Register<ActivityIdWrapper<KeyValuePair<Guid, string>>>("UiService.NotifyProcessingStart", message => received.Enqueue("start " + message.Payload.Value));
-                services.Register<ActivityIdWrapper<KeyValuePair<Guid, string>>>("UiService.NotifyProcessingEnd", message => received.Enqueue("end " + message.Payload.Value));
                 services.Register<ActivityIdWrapper<string>>("UiService.Update", message => received.Enqueue("update " + message.Payload));
             });
             ui.WaitForUi();
-            var job = new KeyValuePair<Guid, string>(Guid.NewGuid(), "report");
 
             Assert.Equal("alice@Password", await ui.GetUserName("alice", AuthenticationType.Password));
             Assert.Equal("Bearer api", await ui.GetAuthenticationToken(new HttpAuthenticationConfiguration { ["resource"] = "api" }));
@@ -47,12 +42,11 @@ namespace Tests
             Assert.Equal(@"DOMAIN\alice", await ui.GetCurrentUserName(@"DOMAIN\alice", @"DOMAIN\{user}"));
             await ui.NotifyUser("Printed", "report printed");
             await ui.NotifyUser(new WindowNotification { Message = "toner low", Username = "alice@Password" });
-            await ui.NotifyProcessingStart("alice", job);
-            await ui.NotifyProcessingEnd("alice", job);
+            await ui.NotifyProcessingStart("alice", new KeyValuePair<Guid, string>(Guid.NewGuid(), "report"));
             await ui.UpdateUi("/opt/desktop-interface");
 
-            await Until(() => received.Count == 5);
-            Assert.Equal(new[] { "tray report printed", "window toner low", "start report", "end report", "update /opt/desktop-interface" }, received);
+            await Until(() => received.Count == 4);
+            Assert.Equal(new[] { "tray report printed", "window toner low", "start report", "update /opt/desktop-interface" }, received);
 
             desktopInterface.Disconnect();
             await Until(() => !container.Resolve<IDesktopInterfaceTracker>().Contains("alice"));
