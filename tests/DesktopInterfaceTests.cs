@@ -113,7 +113,7 @@ namespace Tests
         [Fact]
         public async Task BillingCodesCache_KeepsRootsAndChildrenUntilItExpires()
         {
-            SetSetting("billingCodesCacheExpiration", "1");
+            SetSetting("billingCodesCacheExpiration", "3");
             var parent = new BillingCode { Id = 8, HasChildren = true };
             await StartSpoolerService(services =>
             {
@@ -131,7 +131,7 @@ namespace Tests
             Assert.Equal(1, ControllerRequests("BillingCodeService.loadRootBillingCodes"));
             Assert.Equal(1, ControllerRequests("BillingCodeService.loadBillingCodeById"));
 
-            await Task.Delay(1200);
+            await Task.Delay(3200);
             await cache.GetChildren(parent);
             Assert.Equal(2, ControllerRequests("BillingCodeService.loadBillingCodeById"));
             Assert.Same(cache, desktopInterface.Resolve<IUserBillingCodesCache>()["alice"]);

@@ -22,7 +22,6 @@ namespace Tests
     /// </summary>
     public class JobDelivererTests : SpoolerTestBase
     {
-        private static readonly string repository = FindRepository();
         private static readonly byte[] postScript = Encoding.ASCII.GetBytes(
             "%!PS-Adobe-3.0\n%%Pages: 2\n%%EndComments\n%%Page: 1 1\nshowpage\n%%Page: 2 2\nshowpage\n%%EOF\n");
 
@@ -39,7 +38,7 @@ namespace Tests
             var result = await Deliver<RawJobPrinter>(Request(DeliveryMethod.Raw, port), postScript);
 
             Assert.Equal(ResultCode.Ok, result.ResultCode);
-            var saved = WaitFor(() => Directory.GetFiles(spool, "*.prn").FirstOrDefault(f => new FileInfo(f).Length > 0));
+            var saved = Until(() => Directory.GetFiles(spool, "*.prn").FirstOrDefault(f => new FileInfo(f).Length > 0));
             Assert.Equal(postScript, File.ReadAllBytes(saved));
         }
 
@@ -67,7 +66,7 @@ namespace Tests
 
             Assert.Equal(ResultCode.Ok, result.ResultCode);
             Assert.Contains($"\x03{postScript.Length} dfA", Encoding.ASCII.GetString(wire.ToArray()));
-            var job = WaitFor(() => Directory.GetDirectories(spool).FirstOrDefault(d => !d.EndsWith(".part")));
+            var job = Until(() => Directory.GetDirectories(spool).FirstOrDefault(d => !d.EndsWith(".part")));
             Assert.EndsWith("-queue1", job);
             var controlFile = File.ReadAllText(Directory.GetFiles(job, "cfA*").Single());
             Assert.Contains("Palice\n", controlFile);
@@ -90,7 +89,7 @@ namespace Tests
 
             Assert.Equal(ResultCode.ConfigError, secure.ResultCode);
             Assert.Equal(ResultCode.Ok, (await direct).ResultCode);
-            var job = WaitFor(() => Directory.GetDirectories(spool).FirstOrDefault(d => !d.EndsWith(".part")));
+            var job = Until(() => Directory.GetDirectories(spool).FirstOrDefault(d => !d.EndsWith(".part")));
             Assert.Equal(postScript, File.ReadAllBytes(Directory.GetFiles(job, "dfA*").Single()));
         }
 
@@ -104,7 +103,7 @@ namespace Tests
             var result = await Deliver<IppJobPrinter>(Request(DeliveryMethod.Ipp, port, "ipp/print"), postScript);
 
             Assert.Equal(ResultCode.Ok, result.ResultCode);
-            WaitFor(() => Directory.GetFiles(spool, "*.ps").FirstOrDefault(f => File.ReadAllBytes(f).SequenceEqual(postScript)));
+            Until(() => Directory.GetFiles(spool, "*.ps").FirstOrDefault(f => File.ReadAllBytes(f).SequenceEqual(postScript)));
         }
 
         [Fact]
@@ -122,7 +121,7 @@ namespace Tests
             Assert.Equal(2, result.PrintedPageCount);
             Assert.True(result.PrintedMonochrome);
             // Create-Job names no job, so the printer keeps the document as "Untitled".
-            WaitFor(() => Directory.GetFiles(spool, "*-untitled.ps").FirstOrDefault(f => File.ReadAllBytes(f).SequenceEqual(postScript)));
+            Until(() => Directory.GetFiles(spool, "*-untitled.ps").FirstOrDefault(f => File.ReadAllBytes(f).SequenceEqual(postScript)));
         }
 
         [Fact]
@@ -148,7 +147,7 @@ namespace Tests
             var result = await Deliver<IppsJobPrinter>(Request(DeliveryMethod.Ipps, port, "ipp/print"), postScript);
 
             Assert.Equal(ResultCode.Ok, result.ResultCode);
-            WaitFor(() => Directory.GetFiles(spool, "*.ps").FirstOrDefault(f => File.ReadAllBytes(f).SequenceEqual(postScript)));
+            Until(() => Directory.GetFiles(spool, "*.ps").FirstOrDefault(f => File.ReadAllBytes(f).SequenceEqual(postScript)));
         }
 
         [Fact]
@@ -225,7 +224,7 @@ namespace Tests
             var program = script.EndsWith(".py") ? "python3" : "sh";
             var arguments = $"\"{Path.Combine(repository, "stubs", "printers", script)}\" {port} \"{spool}\" {option}";
             printers.Add(Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false }));
-            WaitFor(() => Listening(port) ? spool : null);
+            Until(() => Listening(port) ? spool : null);
             return port;
         }
 
@@ -285,54 +284,6 @@ namespace Tests
             }
 
             to.Client.Shutdown(SocketShutdown.Send);
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        private static bool Listening(int port)
-        {
-            try
-            {
-                using (new TcpClient("127.0.0.1", port))
-                {
-                    return true;
-                }
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
-        }
-
-        private static string WaitFor(Func<string> find)
-        {
-            var watch = Stopwatch.StartNew();
-            string found;
-            while ((found = find()) == null && watch.Elapsed < TimeSpan.FromSeconds(15))
-            {
-                Thread.Sleep(100);
-            }
-
-            Assert.NotNull(found);
-            return found;
-        }
-
-        private static string FindRepository()
-        {
-            var directory = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(directory, "stubs", "printers")))
-            {
-                directory = Path.GetDirectoryName(directory);
-            }
-
-            return directory;
         }
 
         public override void Dispose()

@@ -39,15 +39,6 @@ namespace Tests
             SetSetting("connectionLostTimeout", "2");
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         /// <summary>
         /// The Controller on the given address: it answers getSpocGuid with "spoc1" and the services registered.
         /// </summary>

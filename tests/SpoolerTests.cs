@@ -28,7 +28,6 @@ namespace Tests
     {
         private const string spoolerId = "5f1d2c3b-2222-4000-8000-000000000008";
         private const string requestId = "7:spoc-1:127.0.0.1";
-        private static readonly string repository = FindRepository();
         private static readonly byte[] postScript = Encoding.ASCII.GetBytes("%!PS-Adobe-3.0\n%%Page: 1 1\n72 720 moveto (Report) show showpage\n%%EOF\n");
         private readonly ITestOutputHelper output;
         private readonly IServer controller;
@@ -294,56 +293,10 @@ namespace Tests
             }
         }
 
-        private static bool Listening(int port)
-        {
-            try
-            {
-                using (new TcpClient("127.0.0.1", port))
-                {
-                    return true;
-                }
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        private static T Until<T>(Func<T> find)
-        {
-            var watch = Stopwatch.StartNew();
-            T found;
-            while (EqualityComparer<T>.Default.Equals(found = find(), default))
-            {
-                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), "Timed out waiting.");
-                Thread.Sleep(100);
-            }
-            return found;
-        }
-
         private static async Task<T> Until<T>(Task<T> task)
         {
             Assert.True(await task.Before(TimeSpan.FromSeconds(30)), "Timed out waiting.");
             return task.Result;
-        }
-
-        private static string FindRepository()
-        {
-            var directory = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(directory, "009_Spooler")))
-            {
-                directory = Path.GetDirectoryName(directory);
-            }
-            return directory;
         }
 
         public override void Dispose()

@@ -1,4 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Reflection;
 using System.Configuration;
 using System.IO;
@@ -55,6 +60,58 @@ namespace Tests
                 var configuration = (System.Configuration.Configuration)system.GetType().GetProperty("Configuration", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(system);
                 return configuration.AppSettings.Settings;
             }
+        }
+
+        protected static readonly string repository = FindRepository();
+
+        private static string FindRepository()
+        {
+            var directory = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(directory, "stubs", "printers")))
+            {
+                directory = Path.GetDirectoryName(directory);
+            }
+
+            return directory;
+        }
+
+        protected static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        protected static bool Listening(int port)
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.1", port))
+                {
+                    return true;
+                }
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Waits until find gives something, for 30 s at most.
+        /// </summary>
+        protected static T Until<T>(Func<T> find)
+        {
+            var watch = Stopwatch.StartNew();
+            T found;
+            while (EqualityComparer<T>.Default.Equals(found = find(), default))
+            {
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), "Timed out waiting.");
+                Thread.Sleep(100);
+            }
+            return found;
         }
 
         public virtual void Dispose()
