@@ -56,6 +56,10 @@ namespace Spooler
                     var context = await listener.GetContextAsync().ConfigureAwait(false);
                     _ = Task.Run(() => Handle(context));
                 }
+                catch (ObjectDisposedException)
+                {
+                    return;
+                }
                 catch (Exception e)
                 {
                     logger.Debug(e, "The Web API host took no request.");

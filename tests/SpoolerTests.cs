@@ -77,7 +77,7 @@ namespace Tests
         {
             var spool = Path.Combine(folder, "spool");
             var printer = Printer(method, StartPrinter(script, spool), queue, DeviceAccountingType.Self);
-            StartSpooler();
+            var spooler = StartSpooler();
             var job = AddJob(postScript);
 
             Assert.True(await Request("SpoolerService.PrintJob", new PrintRequest(requestId, PrintJob(job, Guid.Parse(spoolerId)), Alice, printer)));
@@ -87,6 +87,11 @@ namespace Tests
             Assert.Equal(postScript, Printed(spool, printed));
             Until(() => received.Any(r => r.StartsWith("rest POST /accountedPrintJobs") && r.Contains("\"jobId\":7")));
             Assert.Contains($"\"port\":{printer.Port}", File.ReadAllText(Until(() => Directory.GetFiles(folder, "lastUsedPrinters.json").FirstOrDefault())));
+
+            // SIGTERM stops the spooler.
+            Process.Start("kill", $"-TERM {spooler.Id}").WaitForExit();
+            Assert.True(spooler.WaitForExit(15000));
+            Assert.Equal(0, spooler.ExitCode);
         }
 
         [Fact]
@@ -234,7 +239,7 @@ namespace Tests
 
         // The build folder copied to <folder>/bin with the test's settings in its FlexiSpooler.exe.config; the spooler's
         // working directory is then the test folder.
-        private void StartSpooler(params (string key, string value)[] more)
+        private Process StartSpooler(params (string key, string value)[] more)
         {
             var build = Path.Combine(repository, "009_Spooler", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48");
             var bin = Path.Combine(folder, "bin");
@@ -254,8 +259,9 @@ namespace Tests
             }
             configuration.Save(Path.Combine(bin, "FlexiSpooler.exe.config"));
 
-            Start("mono", $"\"{Path.Combine(bin, "FlexiSpooler.exe")}\"", true);
+            var spooler = Start("mono", $"\"{Path.Combine(bin, "FlexiSpooler.exe")}\"", true);
             Until(() => received.Contains("connected " + spoolerId));
+            return spooler;
         }
 
         private int StartPrinter(string script, string spool)
@@ -266,7 +272,7 @@ namespace Tests
             return port;
         }
 
-        private void Start(string program, string arguments, bool keepOutput = false)
+        private Process Start(string program, string arguments, bool keepOutput = false)
         {
             var process = new Process { StartInfo = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = keepOutput, RedirectStandardError = keepOutput } };
             process.OutputDataReceived += (sender, e) => { lock (spoolerOutput) spoolerOutput.AppendLine(e.Data); };
@@ -278,6 +284,7 @@ namespace Tests
                 process.BeginErrorReadLine();
             }
             processes.Insert(0, process);
+            return process;
         }
 
         private async Task ServeRest()

@@ -20,15 +20,25 @@ namespace JobModifier
         private static string GetModifierName(PrintRequest request, Job job)
         {
             if (request is PrintRequest3D)
+            {
                 return nameof(JobModifier3D);
+            }
 
             var languages = job.JobInfo.JobLanguages;
             if (languages.Contains(JobLanguage.PDF))
+            {
                 return nameof(PdfJobModifier);
+            }
+
             if (languages.Contains(JobLanguage.PCLXL) || languages.Contains(JobLanguage.XPS))
+            {
                 return nameof(PclXpsJobModifier);
+            }
+
             if (request.Printer.Vendor == PrinterVendor.Unknown)
+            {
                 return nameof(JobModifierHcprender);
+            }
 
             return nameof(JobModifier);
         }
