@@ -63,6 +63,8 @@ namespace Tests
             StartUiProxy();
             StartDesktopInterface();
             await WaitForUi();
+            // The spooler sees the link before the Desktop Interface does: its own requests need its side up too.
+            Assert.True(await desktopInterface.Resolve<IUserServer>().Start());
         }
 
         private async Task WaitForUi() => Assert.True(await Task.Run(uiProxy.WaitForUi).Before(TimeSpan.FromSeconds(15)));

@@ -60,6 +60,7 @@ namespace Tests
             Assert.True(ui.Start());
             await ConnectDesktopInterface(@"DOMAIN\alice", services => services.Register("UiService.GetBillingCodeId",
                 new Func<ActivityIdWrapper<JobInfo>, long?>(request => throw new InvalidOperationException("Dialog closed."))));
+            ui.WaitForUi();
 
             await Assert.ThrowsAsync<ApplicationException>(() => ui.GetBillingCodeId("alice", new JobInfo()));
         }
