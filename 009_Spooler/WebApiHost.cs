@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
@@ -10,8 +12,10 @@ using System.Web.Http.Dispatcher;
 using Castle.Windsor;
 using Common;
 using Configuration;
+using JobDeliverer;
 using Microsoft.Owin;
 using NLog;
+using Services;
 
 namespace Spooler
 {
@@ -20,7 +24,7 @@ namespace Spooler
     /// and of this machine's addresses: an HttpListener hands each request to a System.Web.Http.HttpServer, with the
     /// caller's address in MS_OwinContext.
     /// </summary>
-    internal class WebApiHost : IDisposable
+    public class WebApiHost : IDisposable
     {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
         private readonly HttpListener listener = new HttpListener();
@@ -31,6 +35,7 @@ namespace Spooler
             var httpConfiguration = new HttpConfiguration();
             httpConfiguration.MapHttpAttributeRoutes();
             httpConfiguration.Services.Replace(typeof(IHttpControllerActivator), new ContainerControllerActivator(container));
+            httpConfiguration.Services.Replace(typeof(IAssembliesResolver), new ControllerAssemblies());
             server = new HttpMessageInvoker(new HttpServer(httpConfiguration));
 
             var scheme = configuration.Secure ? "https" : "http";
@@ -128,6 +133,12 @@ namespace Spooler
                 request.RegisterForDispose(new Release(() => container.Release(controller)));
                 return controller;
             }
+        }
+
+        // Only the controllers' assemblies: a process that also holds the Desktop Interface (the tests) can't load its WPF types.
+        private class ControllerAssemblies : IAssembliesResolver
+        {
+            public ICollection<Assembly> GetAssemblies() => new[] { typeof(HttpServiceController).Assembly, typeof(HttpJobDataController).Assembly };
         }
 
         private class Release : IDisposable

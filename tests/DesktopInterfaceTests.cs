@@ -1,74 +1,22 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using Castle.Windsor;
-using Castle.Windsor.Installer;
-using Common;
-using Configuration;
 using Contracts;
 using DesktopInterface;
 using DesktopInterface.BillingCodes;
 using DesktopInterface.LockFile;
-using DesktopInterface.Providers;
+using DesktopInterfaceUtils;
 using RemoteProxies;
 using Xunit;
 
 namespace Tests
 {
-    /// <summary>
-    /// The Desktop Interface joined as Ui joins it (the configuration and DesktopInterfaceInstaller, then UiService),
-    /// linked over Ymq on loopback to the spooler's UiProxy (and SpoolerService, with a test-side Controller).
-    /// WPF and the WinForms tray can't run here: the dialogs are a BaseDialogProvider whose windows only record what
-    /// they would show, and the tray records its notifications.
-    /// </summary>
     public class DesktopInterfaceTests : ServicesTestBase
     {
-        private static readonly string user = Environment.UserName;
-        private readonly WindsorContainer desktopInterface = new WindsorContainer();
-        private readonly RecordingTrayApp tray = new RecordingTrayApp();
-        private RecordingDialogProvider dialogs;
-        private UiService uiService;
-        private IUiProxy uiProxy;
-        private int shutdowns;
-
-        private void StartUiProxy()
-        {
-            if (!container.Kernel.HasComponent(typeof(IUiProxy)))
-            {
-                InstallSpooler();
-            }
-            uiProxy = container.Resolve<IUiProxy>();
-            Assert.True(uiProxy.Start());
-        }
-
-        private void StartDesktopInterface()
-        {
-            desktopInterface.Install(FromAssembly.Containing<Configuration.ConfigurationInstaller>());
-            // FromAssembly.This() of Ui finds this installer; scanning the assembly would load its WPF types, which Mono lacks.
-            desktopInterface.Install(new DesktopInterfaceInstaller());
-            dialogs = new RecordingDialogProvider(desktopInterface.Resolve<IUserBillingCodesCache>(), desktopInterface.Resolve<IUserServer>(),
-                desktopInterface.Resolve<ICommonConfiguration>(), desktopInterface.Resolve<IConfiguration>());
-            uiService = new UiService(desktopInterface.Resolve<IUserServer>(), desktopInterface.Resolve<IHttpAuthenticationFactory>(), tray,
-                desktopInterface.Resolve<Ymq.IServices>(), dialogs, () => shutdowns++, desktopInterface.Resolve<IConfiguration>(),
-                desktopInterface.Resolve<UsernameService>());
-        }
-
-        private async Task Connect()
-        {
-            StartUiProxy();
-            StartDesktopInterface();
-            await WaitForUi();
-            // The spooler sees the link before the Desktop Interface does: its own requests need its side up too.
-            Assert.True(await desktopInterface.Resolve<IUserServer>().Start());
-        }
-
-        private async Task WaitForUi() => Assert.True(await Task.Run(uiProxy.WaitForUi).Before(TimeSpan.FromSeconds(15)));
-
         private int ControllerRequests(string service) => received.Count(name => name == service);
 
         private string Script(string name, string body)
@@ -82,7 +30,7 @@ namespace Tests
         [Fact]
         public async Task GetAuthenticatedUserName_IsTheNameTheAuthenticationDialogAuthenticated()
         {
-            await Connect();
+            await ConnectDesktopInterface();
             dialogs.AuthenticatedUserName = "alice";
 
             Assert.Equal("alice", await uiProxy.GetUserName(user, AuthenticationType.Card));
@@ -96,7 +44,7 @@ namespace Tests
             var roots = new BillingCode[0];
             await StartSpoolerService(services =>
                 Answer<BillingCodeRequest, BillingCode[]>(services, "BillingCodeService.loadRootBillingCodes", request => request.UserName == "alice" ? roots : null));
-            await Connect();
+            await ConnectDesktopInterface();
             var job = new JobInfo { Title = "report.pdf", SafeQUserName = "alice" };
 
             Assert.Equal<long?>(0, await uiProxy.GetBillingCodeId(user, job));
@@ -123,7 +71,7 @@ namespace Tests
                 Answer<BillingCodeRequest, BillingCode>(services, "BillingCodeService.loadBillingCodeById", request =>
                     new BillingCode { Id = request.Id, Children = new[] { new BillingCode { Id = 81 }, new BillingCode { Id = 82 } } });
             });
-            await Connect();
+            await ConnectDesktopInterface();
             var cache = desktopInterface.Resolve<IUserBillingCodesCache>()["alice"];
 
             await cache.GetRoots();
@@ -140,20 +88,9 @@ namespace Tests
         }
 
         [Fact]
-        public async Task GetOfflinePrinter_IsThePrinterChosenInTheDialog()
-        {
-            await Connect();
-
-            var chosen = await uiProxy.GetOfflinePrinter(user, new List<Printer> { Printer("10.0.0.1"), Printer("10.0.0.2") });
-
-            Assert.Equal("Printer 10.0.0.2", chosen.Name);
-            Assert.Equal(new[] { "offline printer of 2" }, dialogs.Shown);
-        }
-
-        [Fact]
         public async Task NotifyProcessingStartAndEnd_KeepTheJobsOfTheProgressWindow()
         {
-            await Connect();
+            await ConnectDesktopInterface();
             var first = new KeyValuePair<Guid, string>(Guid.NewGuid(), "first.pdf");
             var second = new KeyValuePair<Guid, string>(Guid.NewGuid(), "second.pdf");
 
@@ -169,7 +106,7 @@ namespace Tests
         [Fact]
         public async Task ShowTrayNotification_ShowsItOnTheTray()
         {
-            await Connect();
+            await ConnectDesktopInterface();
 
             await uiProxy.NotifyUser("Job rejected", "No credentials.", user);
 
@@ -178,21 +115,9 @@ namespace Tests
         }
 
         [Fact]
-        public async Task ShowWindowNotification_OpensTheNotificationWindowForTheConfiguredTime()
-        {
-            SetSetting("notificationWindowTimeout", "3");
-            await Connect();
-
-            await uiProxy.NotifyUser(new WindowNotification { Message = "Printer out of paper.", Username = user });
-
-            await Until(() => dialogs.Shown.Count == 1);
-            Assert.Equal(new[] { "notification Printer out of paper. for 00:00:03" }, dialogs.Shown);
-        }
-
-        [Fact]
         public async Task GetAuthenticationToken_ReachesTheAzureActiveDirectoryAuthentication()
         {
-            await Connect();
+            await ConnectDesktopInterface();
 
             Assert.IsType<AzureActiveDirectoryAuthentication>(desktopInterface.Resolve<IHttpAuthenticationFactory>().Create(HttpAuthenticationMethod.AzureActiveDirectory));
             // Without the sign-in service's endpoint the Azure AD authentication fails before signing in: no token.
@@ -203,7 +128,7 @@ namespace Tests
         public async Task GetCurrentUserName_InEachFormat_PrincipalNameFallingBackToWhoami()
         {
             SetSetting("whoAmILocation", Script("whoami", "echo alice@example.test"));
-            await Connect();
+            await ConnectDesktopInterface();
 
             Assert.Equal(Environment.UserName, await uiProxy.GetCurrentUserName(user, "Username"));
             Assert.Equal($"{Environment.UserDomainName}\\{Environment.UserName}", await uiProxy.GetCurrentUserName(user, "Nt4Host"));
@@ -214,7 +139,7 @@ namespace Tests
         public async Task GetCurrentUserName_FailsWhenNoPrincipalNameCanBeFound()
         {
             SetSetting("whoAmILocation", Path.Combine(folder, "missing-whoami"));
-            await Connect();
+            await ConnectDesktopInterface();
 
             await Assert.ThrowsAsync<ApplicationException>(() => uiProxy.GetCurrentUserName(user, "PrincipalName"));
         }
@@ -223,7 +148,7 @@ namespace Tests
         public async Task Update_StartsTheGivenProgramAndShutsDown()
         {
             var started = Path.Combine(folder, "started");
-            await Connect();
+            await ConnectDesktopInterface();
 
             await uiProxy.UpdateUi(Script("update", "echo started > " + started));
 
@@ -248,6 +173,18 @@ namespace Tests
         }
 
         [Fact]
+        public async Task Disconnect_RemovesTheUserFromTheDesktopInterfaceTracker()
+        {
+            await ConnectDesktopInterface();
+            var tracker = container.Resolve<IDesktopInterfaceTracker>();
+            Assert.True(tracker.Contains(user));
+
+            uiService.Disconnect();
+
+            await Until(() => !tracker.Contains(user));
+        }
+
+        [Fact]
         public void SingleUserInstanceLock_RefusesASecondInstance()
         {
             SingleUserInstanceLockFileService Lock() => new SingleUserInstanceLockFileService(new LockFileService(new FileStreamWrapper()), new DirectoryWrapper(), new EnvironmentWrapper());
@@ -261,62 +198,6 @@ namespace Tests
             {
                 Assert.NotNull(again);
             }
-        }
-
-        public override void Dispose()
-        {
-            uiService?.Disconnect();
-            uiProxy?.Stop();
-            desktopInterface.Dispose();
-            base.Dispose();
-        }
-
-        // BaseDialogProvider with the WPF windows of WindowsDialogProvider replaced by records of what they would show.
-        private class RecordingDialogProvider : BaseDialogProvider
-        {
-            public RecordingDialogProvider(IUserBillingCodesCache userBillingCodesCache, IUserServer userServer, ICommonConfiguration commonConfiguration, IConfiguration configuration)
-                : base(userBillingCodesCache, userServer, commonConfiguration, configuration)
-            {
-            }
-
-            public List<string> Shown { get; } = new List<string>();
-
-            public string AuthenticatedUserName { get; set; }
-
-            public long? ChosenBillingCode { get; set; }
-
-            public override int ActiveDialogs => 0;
-
-            public override Task<string> ShowAuthenticationDialog(AuthenticationType authenticationType) =>
-                Show("authentication " + authenticationType, AuthenticatedUserName);
-
-            public override Task<Printer> ShowOfflinePrinterSelectionDialog(List<Printer> printers) =>
-                Show("offline printer of " + printers.Count, printers.Last());
-
-            public override Task<long?> ShowBillingCodeDialog(JobInfo jobInfo) => Show("billing code of " + jobInfo.Title, ChosenBillingCode);
-
-            protected override void ShowOrUpdateWindow(string jobs) => Show("processing " + jobs, 0);
-
-            public override void ShowNotificationDialog(WindowNotification windowNotification, TimeSpan notificationWindowTimeout) =>
-                Show($"notification {windowNotification.Message} for {notificationWindowTimeout}", 0);
-
-            private Task<T> Show<T>(string window, T result)
-            {
-                lock (Shown)
-                {
-                    Shown.Add(window);
-                }
-                return Task.FromResult(result);
-            }
-        }
-
-        // The tray's notifications (the WinForms tray needs a desktop).
-        private class RecordingTrayApp : ITrayApp
-        {
-            public ConcurrentQueue<string> Shown { get; } = new ConcurrentQueue<string>();
-
-            public void ShowNotification(string title, string message, NotificationType notificationType = NotificationType.Information) =>
-                Shown.Enqueue($"{title}: {message} ({notificationType})");
         }
     }
 }

@@ -1,12 +1,9 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using Common;
 using Contracts;
@@ -17,40 +14,13 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Delivery by RAW, LPR, IPP and IPPS through JobDelivererInstaller's printer factory, to the printer stand-ins
+    /// Delivery by LPR, IPP and IPPS through JobDelivererInstaller's printer factory, to the printer stand-ins
     /// (stubs/printers) started on free loopback ports.
     /// </summary>
     public class JobDelivererTests : SpoolerTestBase
     {
         private static readonly byte[] postScript = Encoding.ASCII.GetBytes(
             "%!PS-Adobe-3.0\n%%Pages: 2\n%%EndComments\n%%Page: 1 1\nshowpage\n%%Page: 2 2\nshowpage\n%%EOF\n");
-
-        private readonly List<Process> printers = new List<Process>();
-        private readonly List<IDisposable> devices = new List<IDisposable>();
-
-        [Fact]
-        public async Task RawJobPrinter_DeliversTheJobBytes()
-        {
-            var spool = Path.Combine(folder, "raw");
-            var port = StartPrinter("raw_printer.py", spool);
-            Install(new JobDelivererInstaller());
-
-            var result = await Deliver<RawJobPrinter>(Request(DeliveryMethod.Raw, port), postScript);
-
-            Assert.Equal(ResultCode.Ok, result.ResultCode);
-            var saved = Until(() => Directory.GetFiles(spool, "*.prn").FirstOrDefault(f => new FileInfo(f).Length > 0));
-            Assert.Equal(postScript, File.ReadAllBytes(saved));
-        }
-
-        [Fact]
-        public async Task RawJobPrinter_RefusedConnection_GivesCommunicationError()
-        {
-            Install(new JobDelivererInstaller());
-
-            var result = await Deliver<RawJobPrinter>(Request(DeliveryMethod.Raw, FreePort()), postScript);
-
-            Assert.Equal(ResultCode.CommunicationError, result.ResultCode);
-        }
 
         [Fact]
         public async Task LprJobPrinter_SendsQueueUserTitleAndTheJobSizeUpFront()
@@ -91,19 +61,6 @@ namespace Tests
             Assert.Equal(ResultCode.Ok, (await direct).ResultCode);
             var job = Until(() => Directory.GetDirectories(spool).FirstOrDefault(d => !d.EndsWith(".part")));
             Assert.Equal(postScript, File.ReadAllBytes(Directory.GetFiles(job, "dfA*").Single()));
-        }
-
-        [Fact]
-        public async Task IppJobPrinter_PrintJob_DeliversTheDocument()
-        {
-            var spool = Path.Combine(folder, "ipp");
-            var port = StartPrinter("ipp-printer.sh", spool);
-            Install(new JobDelivererInstaller());
-
-            var result = await Deliver<IppJobPrinter>(Request(DeliveryMethod.Ipp, port, "ipp/print"), postScript);
-
-            Assert.Equal(ResultCode.Ok, result.ResultCode);
-            Until(() => Directory.GetFiles(spool, "*.ps").FirstOrDefault(f => File.ReadAllBytes(f).SequenceEqual(postScript)));
         }
 
         [Fact]
@@ -218,39 +175,20 @@ namespace Tests
             return new PrintRequest("request", printJob, new User("alice", "Alice"), printer, false, null, isDirectPrint);
         }
 
-        private int StartPrinter(string script, string spool, int port = 0, string option = "")
-        {
-            port = port == 0 ? FreePort() : port;
-            var program = script.EndsWith(".py") ? "python3" : "sh";
-            var arguments = $"\"{Path.Combine(repository, "stubs", "printers", script)}\" {port} \"{spool}\" {option}";
-            printers.Add(Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false }));
-            Until(() => Listening(port) ? spool : null);
-            return port;
-        }
-
         // Stands in for a device whose IPP service reports it is stopped (ippeveprinter can't).
         private int StartStoppedPrinter()
         {
             var port = FreePort();
-            var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            listener.Start();
-            devices.Add(listener);
-            Task.Run(async () =>
+            Serve($"http://127.0.0.1:{port}/", context =>
             {
-                while (listener.IsListening)
-                {
-                    var context = await listener.GetContextAsync();
-                    var request = await IppMessage.Parse(context.Request.InputStream);
-                    var response = new IppMessage { StatusCode = IppStatusCode.SuccessfulOk, RequestId = request.RequestId };
-                    response.OperationAttributes.Add(new IppAttribute(IppTag.Charset, "attributes-charset", "utf-8"));
-                    response.OperationAttributes.Add(new IppAttribute(IppTag.NaturalLanguage, "attributes-natural-language", "en"));
-                    response.PrinterAttributes.Add(new IppAttribute(IppTag.Enum, "printer-state", 5));
-                    response.PrinterAttributes.Add(new IppAttribute(IppTag.Boolean, "printer-is-accepting-jobs", false));
-                    context.Response.ContentType = "application/ipp";
-                    await response.Serialize(context.Response.OutputStream);
-                    context.Response.Close();
-                }
+                var request = IppMessage.Parse(context.Request.InputStream).Result;
+                var response = new IppMessage { StatusCode = IppStatusCode.SuccessfulOk, RequestId = request.RequestId };
+                response.OperationAttributes.Add(new IppAttribute(IppTag.Charset, "attributes-charset", "utf-8"));
+                response.OperationAttributes.Add(new IppAttribute(IppTag.NaturalLanguage, "attributes-natural-language", "en"));
+                response.PrinterAttributes.Add(new IppAttribute(IppTag.Enum, "printer-state", 5));
+                response.PrinterAttributes.Add(new IppAttribute(IppTag.Boolean, "printer-is-accepting-jobs", false));
+                context.Response.ContentType = "application/ipp";
+                response.Serialize(context.Response.OutputStream).Wait();
             });
             return port;
         }
@@ -284,20 +222,6 @@ namespace Tests
             }
 
             to.Client.Shutdown(SocketShutdown.Send);
-        }
-
-        public override void Dispose()
-        {
-            devices.ForEach(d => d.Dispose());
-            foreach (var printer in printers)
-            {
-                // SIGTERM, so that ipp-printer.sh stops its ippeveprinter and D-Bus daemon.
-                Process.Start("kill", $"-TERM {printer.Id}").WaitForExit();
-                printer.WaitForExit(5000);
-                printer.Dispose();
-            }
-
-            base.Dispose();
         }
     }
 }

@@ -1,19 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Http;
-using System.Web.Http.Controllers;
-using System.Web.Http.Dispatcher;
-using Castle.Windsor;
 using Common;
 using Contracts;
 using JobDeliverer;
@@ -45,8 +38,8 @@ namespace Tests
 
         private readonly string spool;
         private readonly List<string> printed = new List<string>();
-        private Process printer;
         private int printerPort;
+        private System.Net.Http.HttpClient webApi;
 
         public JobModifierTests()
         {
@@ -273,7 +266,7 @@ namespace Tests
             });
             InstallSpooler();
             Assert.True(await container.Resolve<IServerProxy>().Start());
-            var jobId = await Store(new JobInfo { Id = Guid.NewGuid(), Title = "Report", JobLanguages = new[] { JobLanguage.PostScript } }, body);
+            var jobId = await AddJob(new JobInfo { Title = "Report", JobLanguages = new[] { JobLanguage.PostScript } }, latin1.GetBytes(body));
 
             Assert.Equal((HttpStatusCode.OK, body), await GetJobData(jobId, "Card", "1234"));
             Assert.Equal((HttpStatusCode.OK, body), await GetJobData(jobId, "Password", "alice:secret"));
@@ -308,7 +301,7 @@ namespace Tests
         {
             var jobStore = container.Resolve<IJobStore>();
             var jobInfo = new JobInfo { Id = request.PrintJob.JobGuid, Title = "Report", Size = job.Length, JobLanguages = languages };
-            await Store(jobInfo, job);
+            await AddJob(jobInfo, latin1.GetBytes(job));
             using (var data = jobStore.Open(jobInfo.Id))
             {
                 beforePrint?.Invoke(jobStore.GetPathToJob(jobInfo.Id));
@@ -318,45 +311,12 @@ namespace Tests
             }
         }
 
-        private async Task<Guid> Store(JobInfo jobInfo, string job)
-        {
-            var jobStore = container.Resolve<IJobStore>();
-            using (var stream = jobStore.Create(jobInfo.Id))
-            {
-                var bytes = latin1.GetBytes(job);
-                await stream.WriteAsync(bytes, 0, bytes.Length);
-            }
-            await jobStore.Save(jobInfo.Id, jobInfo);
-            return jobInfo.Id;
-        }
-
         private int PrinterPort => printerPort != 0 ? printerPort : printerPort = StartPrinter();
 
+        // The printer's first file is the one of the port probe.
         private int StartPrinter()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var directory = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(directory, "stubs", "printers")))
-            {
-                directory = Path.GetDirectoryName(directory);
-            }
-            var script = Path.Combine(directory, "stubs", "printers", "raw_printer.py");
-            printer = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" {port} \"{spool}\"") { UseShellExecute = false });
-            WaitFor(() =>
-            {
-                try
-                {
-                    using (new TcpClient("127.0.0.1", port))
-                        return "";
-                }
-                catch (SocketException)
-                {
-                    return null;
-                }
-            });
+            var port = StartPrinter("raw_printer.py", spool);
             ReadPrinted();
             return port;
         }
@@ -364,64 +324,17 @@ namespace Tests
         // The next file the RAW printer saved (one per connection).
         private string ReadPrinted()
         {
-            var file = WaitFor(() => Directory.Exists(spool) ? Directory.GetFiles(spool, "*.prn").Except(printed).FirstOrDefault() : null);
+            var file = Until(() => Directory.Exists(spool) ? Directory.GetFiles(spool, "*.prn").Except(printed).FirstOrDefault() : null);
             printed.Add(file);
             return latin1.GetString(File.ReadAllBytes(file));
         }
 
         private async Task<(HttpStatusCode, string)> GetJobData(Guid jobId, string scheme, string credentials)
         {
-            var configuration = new HttpConfiguration();
-            configuration.MapHttpAttributeRoutes();
-            var controllers = new JobDelivererControllers(container);
-            configuration.Services.Replace(typeof(IHttpControllerActivator), controllers);
-            configuration.Services.Replace(typeof(IAssembliesResolver), controllers);
-            using (var server = new HttpMessageInvoker(new HttpServer(configuration)))
-            {
-                var request = new HttpRequestMessage(HttpMethod.Get, $"http://localhost/JobData/{jobId}");
-                request.Headers.Authorization = new AuthenticationHeaderValue(scheme, Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials)));
-                var response = await server.SendAsync(request, CancellationToken.None);
-                return (response.StatusCode, response.Content == null ? null : latin1.GetString(await response.Content.ReadAsByteArrayAsync()));
-            }
-        }
-
-        private static T WaitFor<T>(Func<T> find) where T : class
-        {
-            var watch = Stopwatch.StartNew();
-            T found;
-            while ((found = find()) == null)
-            {
-                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(15), "Timed out waiting.");
-                Thread.Sleep(50);
-            }
-            return found;
-        }
-
-        public override void Dispose()
-        {
-            if (printer != null)
-            {
-                printer.Kill();
-                printer.WaitForExit();
-                printer.Dispose();
-            }
-            base.Dispose();
-        }
-
-        // The JobDeliverer assembly's controllers, resolved from the container.
-        private class JobDelivererControllers : IHttpControllerActivator, IAssembliesResolver
-        {
-            private readonly IWindsorContainer container;
-
-            public JobDelivererControllers(IWindsorContainer container)
-            {
-                this.container = container;
-            }
-
-            public IHttpController Create(HttpRequestMessage request, HttpControllerDescriptor controllerDescriptor, Type controllerType) =>
-                (IHttpController)container.Resolve(controllerType);
-
-            public ICollection<System.Reflection.Assembly> GetAssemblies() => new[] { typeof(HttpJobDataController).Assembly };
+            var request = new HttpRequestMessage(HttpMethod.Get, $"JobData/{jobId}");
+            request.Headers.Authorization = new AuthenticationHeaderValue(scheme, Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials)));
+            var response = await (webApi ??= StartWebApi()).SendAsync(request);
+            return (response.StatusCode, latin1.GetString(await response.Content.ReadAsByteArrayAsync()));
         }
     }
 }

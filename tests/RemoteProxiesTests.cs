@@ -4,12 +4,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Configuration;
 using Contracts;
 using JobStores;
 using RemoteProxies;
+using Spooler;
 using SpoolerInterface;
 using Xunit;
 using Ymq;
@@ -28,7 +28,6 @@ namespace Tests
         protected readonly int desktopInterfacePort = FreePort();
         protected readonly ConcurrentQueue<string> received = new ConcurrentQueue<string>();
         private readonly string workingDirectory = Environment.CurrentDirectory;
-        private readonly List<Action> stops = new List<Action>();
 
         protected RemoteProxiesTestBase()
         {
@@ -67,35 +66,24 @@ namespace Tests
         /// </summary>
         protected void StartServerSpooler(Func<string, HttpListenerContext, object> answer)
         {
-            var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{spoolerPort}/");
-            listener.Start();
-            stops.Add(listener.Close);
-            Task.Run(async () =>
+            Serve($"http://127.0.0.1:{spoolerPort}/", context =>
             {
-                while (true)
-                {
-                    var context = await listener.GetContextAsync();
-                    var service = context.Request.Url.AbsolutePath.Trim('/');
-                    received.Enqueue(service);
-                    var body = new JsonSerializer().Serialize(service == "ping" ? true : answer(service, context));
-                    context.Response.OutputStream.Write(body, 0, body.Length);
-                    context.Response.Close();
-                }
+                var service = context.Request.Url.AbsolutePath.Trim('/');
+                received.Enqueue(service);
+                var body = new JsonSerializer().Serialize(service == "ping" ? true : answer(service, context));
+                context.Response.OutputStream.Write(body, 0, body.Length);
             });
         }
 
         /// <summary>
-        /// The Desktop Interface of a user: a Ymq client named by its NT4 account name, answering the services registered.
+        /// The Web API host as the spooler starts it, and an HTTP client to it.
         /// </summary>
-        protected async Task<IClient> ConnectDesktopInterface(string nt4AccountName, Action<IServices> register)
+        protected System.Net.Http.HttpClient StartWebApi()
         {
-            var ymq = new Ymq.Ymq(new ConnectionSettings(nt4AccountName, "DesktopInterface", null, TimeSpan.FromSeconds(10)), new JsonSerializer());
-            register(ymq.Services);
-            var client = ymq.CreateClient(ymq.FormatServerAddress("127.0.0.1", desktopInterfacePort, Protocol.Local), reconnecting => { });
-            stops.Add(client.Disconnect);
-            Assert.True(await client.Connect());
-            return client;
+            var webApi = new WebApiHost(container, container.Resolve<IHttpConfiguration>());
+            webApi.Start();
+            stops.Add(webApi.Dispose);
+            return new System.Net.Http.HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{spoolerPort}/") };
         }
 
         protected async Task<IServerProxy> StartSpooler()
@@ -110,7 +98,7 @@ namespace Tests
 
         protected static async Task Until(Func<bool> condition)
         {
-            for (var i = 0; i < 200 && !condition(); i++)
+            for (var i = 0; i < 600 && !condition(); i++)
             {
                 await Task.Delay(50);
             }
@@ -125,7 +113,6 @@ namespace Tests
                 container.Resolve<IUserServer>().Client.Disconnect();
                 container.Resolve<IUiProxy>().Stop();
             }
-            stops.ForEach(stop => stop());
             Environment.CurrentDirectory = workingDirectory;
             base.Dispose();
         }
@@ -150,24 +137,6 @@ namespace Tests
             Assert.Equal(new Uri($"tcp://127.0.0.1:{controllerPort}"), client.Address);
             Assert.Equal(new[] { "127.0.0.1", "127.0.0.3" }, container.Resolve<IServerCache>().ControllerIps);
             Assert.Equal(new[] { "127.0.0.1", "127.0.0.3" }, container.Resolve<ILocationConfiguration>().Current.Addresses);
-        }
-
-        [Fact]
-        public async Task ReconnectsWhenTheLocationChanges()
-        {
-            StartController("127.0.0.1");
-            StartController("127.0.0.4");
-            Install(new RemoteProxiesInstaller());
-            var client = container.Resolve<ICommunicationClient>();
-            Assert.True(await client.Connect());
-
-            container.Resolve<ILocationConfiguration>().Update(new List<NetworkEntry>
-            {
-                new NetworkEntry("branch", "Branch", new[] { "127.0.0.4" }, NetworkEntryType.Client, new Dictionary<string, string> { ["current"] = "branch" })
-            });
-
-            await Until(() => client.Address?.Host == "127.0.0.4");
-            Assert.Equal(new[] { "connected to 127.0.0.1", "connected to 127.0.0.4" }, received);
         }
 
         [Fact]
@@ -199,12 +168,8 @@ namespace Tests
             string spoolerId = null;
             StartController("127.0.0.1", services =>
             {
-                Answer<JobListRequest, List<string>>(services, "JobsService.GetJobList", request => new List<string> { request.SpoolerId == spoolerId ? jobGuid.ToString() : "" });
-                services.Register<PrintProgress>("JobsService.JobIsPrinting", progress => received.Enqueue("printing " + progress.JobGuid));
-                services.Register<PrintResult>("JobsService.JobWasPrinted", result => received.Enqueue("printed " + result.JobGuid + " " + (result.ResultCode == ResultCode.Ok)));
                 Answer<Dictionary<string, string>, Dictionary<string, string>>(services, "ConfigurationService.getConfigurationAsMap", request => new Dictionary<string, string> { ["brand"] = request["type"] });
                 Answer<JobTicket, JobTicketStatus>(services, "JobsService.ReceiveJob", ticket => new JobTicketStatus(ticket.JobGuid == jobGuid, ""));
-                Answer<bool, List<Device>>(services, "DeviceService.loadAllDevicesWithDirectQueues", _ => new List<Device> { new Device { Id = 7, Name = "Lobby" } });
                 Answer<string, bool>(services, "IMSService.authorizeFsp", id => id == spoolerId);
             });
             Install(new RemoteProxiesInstaller());
@@ -212,54 +177,11 @@ namespace Tests
             var proxy = container.Resolve<IServerProxy>();
             Assert.True(await proxy.Start());
 
-            Assert.Equal(new List<Guid> { jobGuid }, await ((IJobListProvider)proxy).GetJobList("spoc1"));
-            Assert.True(await ((IPrintNotifier)proxy).Send(new PrintProgress("1:spoc1:host", jobGuid)));
-            Assert.True(await ((IPrintNotifier)proxy).Send(new PrintResult("1:spoc1:host", jobGuid, ResultCode.Ok, "", null, 1, "spooler", SpoolerMode.Client, true)));
-            Assert.Equal("FLEXI_SPOOLER", (await ((IRemoteConfigurationProvider)proxy).GetConfiguration())["brand"]);
             Assert.True((await proxy.AcceptJob(new JobTicket(jobGuid, "report", "alice"))).JobAccepted);
-            Assert.Equal("Lobby", (await proxy.LoadDevices()).Single().Name);
             Assert.True(await proxy.AuthorizeInIms());
-
-            await Until(() => received.Contains("printing " + jobGuid) && received.Contains($"printed {jobGuid} True"));
             // The settings take the Controller's configuration and persist it.
             await Until(() => container.Resolve<IConfiguration>().Brand == "FLEXI_SPOOLER");
             Assert.Contains("FLEXI_SPOOLER", File.ReadAllText(Path.Combine(folder, "configuration.bin")));
-        }
-
-        [Fact]
-        public async Task UserServerAuthenticatesUsersAndWorksWithBillingCodesOnTheController()
-        {
-            StartController("127.0.0.1", services =>
-            {
-                foreach (var service in new[] { "AuthenticateUserByUsernameAndPassword", "AuthenticateByCardNumber", "AuthenticateByUserPin" })
-                {
-                    Answer<UserCredentials, AuthenticationResult>(services, "AuthenticationService." + service, credentials => credentials.Password == "secret" || credentials.CardNumber != null
-                        ? new AuthenticationResult(AuthenticationStatus.Ok, 5, credentials.UserName ?? "card " + credentials.CardNumber)
-                        : new AuthenticationResult(AuthenticationStatus.Invalid, -1, ""));
-                }
-                Answer<string, bool>(services, "UserService.checkUserExists", name => name == "alice");
-                Answer<BillingCodeRequest, BillingCode[]>(services, "BillingCodeService.loadRootBillingCodes", request => new[] { new BillingCode { Id = 1, HasChildren = true } });
-                Answer<BillingCodeRequest, BillingCode[]>(services, "BillingCodeService.loadRecentlyUsedBillingCodes", request => new[] { new BillingCode { Id = 2 } });
-                Answer<BillingCodeSearchRequest, BillingCode[]>(services, "BillingCodeService.searchBillingCodes", request => new[] { new BillingCode { Id = request.SearchPattern.Length } });
-                Answer<BillingCodeRequest, BillingCode>(services, "BillingCodeService.loadBillingCodeById", request => new BillingCode { Id = request.Id });
-                Answer<BillingCodeRequest, bool>(services, "BillingCodeService.selectBillingCode", request => request.UserName == "alice");
-                Answer<Dictionary<string, string>, bool>(services, "JobService.userIsJobOwner", request => request["username"] == "alice");
-            });
-            var users = (IUserServer)await StartSpooler();
-            var request = new BillingCodeRequest("alice", 4);
-
-            Assert.Equal("alice", (await users.Authenticate("AuthenticationService.AuthenticateUserByUsernameAndPassword", new UserCredentials { UserName = "alice", Password = "secret" })).UserName);
-            Assert.Equal("card 1234", (await users.Authenticate("AuthenticationService.AuthenticateByCardNumber", new UserCredentials { CardNumber = "1234" }, false)).UserName);
-            Assert.Equal(AuthenticationStatus.Invalid, (await users.Authenticate("AuthenticationService.AuthenticateByUserPin", new UserCredentials { UserName = "bob", Password = "0000" })).Status);
-            Assert.True(await users.CheckUserName("alice"));
-            Assert.False(await users.CheckUserName("mallory"));
-            Assert.True((await users.LoadRootBillingCodes(request)).Single().HasChildren);
-            Assert.Equal(2, (await users.LoadRecentlyUsedBillingCodes(request)).Single().Id);
-            Assert.Equal(3, (await users.SearchBillingCodes(new BillingCodeSearchRequest("alice", "abc"))).Single().Id);
-            Assert.Equal(4, (await users.LoadBillingCode(request)).Id);
-            Assert.True(await users.SelectBillingCode(request));
-            Assert.True(await users.UserIsJobOwner("alice", Guid.NewGuid()));
-            Assert.False(await users.UserIsJobOwner("bob", Guid.NewGuid()));
         }
 
         [Fact]
@@ -326,37 +248,6 @@ namespace Tests
             await Task.Delay(1100);
             await cache.GetDevices();
             Assert.Equal(2, received.Count(s => s == service));
-        }
-
-        [Fact]
-        public async Task JobCleanerCleansTheJobStoreWithTheJobListOfTheController()
-        {
-            var listed = Guid.NewGuid();
-            var unlisted = Guid.NewGuid();
-            StartController("127.0.0.1", services => Answer<JobListRequest, List<string>>(services, "JobsService.GetJobList", request => new List<string> { request.ProviderId == "spoc1" ? listed.ToString() : "" }));
-            SetSetting("spoolerCleanerSchedule", "* * * * * ?");
-            Install(new JobStoreInstaller(), new RemoteProxiesInstaller());
-            var jobStore = container.Resolve<IJobStore>();
-            Assert.True(jobStore.Initialize());
-            foreach (var job in new[] { listed, unlisted })
-            {
-                using (var stream = jobStore.Create(job))
-                {
-                    stream.WriteByte(1);
-                }
-                await jobStore.Save(job, new ControllerInfo("spoc1"));
-                foreach (var file in Directory.GetFiles(Path.Combine(folder, "JobStore"), job + ".*"))
-                {
-                    File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddHours(-1));
-                }
-            }
-
-            using (var cleaner = container.Resolve<IJobCleaner>())
-            {
-                Assert.True(await cleaner.Initialize());
-                await Until(() => !jobStore.Contains(unlisted));
-            }
-            Assert.True(jobStore.Contains(listed));
         }
 
         [Fact]

@@ -1,22 +1,26 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Castle.MicroKernel.Registration;
+using Castle.Windsor;
+using Castle.Windsor.Installer;
+using Common;
 using Configuration;
 using Contracts;
-using DesktopInterfaceUtils;
+using DesktopInterface;
+using DesktopInterface.BillingCodes;
+using DesktopInterface.Providers;
 using JobDeliverer;
 using JobModifier;
 using JobReceiver;
 using JobStores;
-using Logging;
 using RemoteProxies;
 using Services;
 using Spooler;
@@ -27,12 +31,22 @@ namespace Tests
 {
     /// <summary>
     /// The spooler's services joined as the program joins them (RemoteProxies, JobStores, JobDeliverer, JobModifier and
-    /// Services installers), with the job store under the test folder, linked over Ymq to a test-side Controller.
+    /// Services installers), with the job store under the test folder, linked over Ymq to a test-side Controller; and the
+    /// Desktop Interface joined as Ui joins it (the configuration and DesktopInterfaceInstaller, then UiService), linked
+    /// over Ymq on loopback to the spooler's UiProxy. WPF and the WinForms tray can't run here: the dialogs are a
+    /// BaseDialogProvider whose windows only record what they would show, and the tray records its notifications.
     /// </summary>
     public abstract class ServicesTestBase : RemoteProxiesTestBase
     {
         protected const string spoolerName = "5f1d2c3b-1111-4000-8000-000000000001";
+        protected static readonly string user = Environment.UserName;
         protected readonly string store;
+        protected readonly WindsorContainer desktopInterface = new WindsorContainer();
+        protected readonly RecordingTrayApp tray = new RecordingTrayApp();
+        protected RecordingDialogProvider dialogs;
+        private protected UiService uiService;
+        protected IUiProxy uiProxy;
+        protected int shutdowns;
         protected ISpoolerService spooler;
         private IServer controller;
 
@@ -65,34 +79,99 @@ namespace Tests
 
         protected Task<bool> Send<T>(string service, T data) => controller.TrySend(spoolerName, service, data);
 
-        protected async Task<Guid> AddJob(JobInfo jobInfo, byte[] data)
+        protected void StartUiProxy()
         {
-            var jobStore = container.Resolve<IJobStore>();
-            jobInfo.Id = Guid.NewGuid();
-            using (var stream = jobStore.Create(jobInfo.Id))
+            if (!container.Kernel.HasComponent(typeof(IUiProxy)))
             {
-                await stream.WriteAsync(data, 0, data.Length);
+                InstallSpooler();
             }
-            await jobStore.Save(jobInfo.Id, jobInfo);
-            return jobInfo.Id;
+            uiProxy = container.Resolve<IUiProxy>();
+            Assert.True(uiProxy.Start());
         }
 
-        protected async Task ConnectDesktopInterfaceOfAlice(Action<IServices> register)
+        protected void StartDesktopInterface()
         {
-            Assert.True(container.Resolve<IUiProxy>().Start());
-            await ConnectDesktopInterface(@"TEST\alice", register);
-            await Until(() => container.Resolve<IDesktopInterfaceTracker>().IsDesktopInterfaceConnected("alice"));
+            desktopInterface.Install(FromAssembly.Containing<Configuration.ConfigurationInstaller>());
+            // FromAssembly.This() of Ui finds this installer; scanning the assembly would load its WPF types, which Mono lacks.
+            desktopInterface.Install(new DesktopInterfaceInstaller());
+            dialogs = new RecordingDialogProvider(desktopInterface.Resolve<IUserBillingCodesCache>(), desktopInterface.Resolve<IUserServer>(),
+                desktopInterface.Resolve<ICommonConfiguration>(), desktopInterface.Resolve<IConfiguration>());
+            uiService = new UiService(desktopInterface.Resolve<IUserServer>(), desktopInterface.Resolve<IHttpAuthenticationFactory>(), tray,
+                desktopInterface.Resolve<Ymq.IServices>(), dialogs, () => shutdowns++, desktopInterface.Resolve<IConfiguration>(),
+                desktopInterface.Resolve<UsernameService>());
         }
+
+        protected async Task ConnectDesktopInterface()
+        {
+            StartUiProxy();
+            StartDesktopInterface();
+            await WaitForUi();
+            // The spooler sees the link before the Desktop Interface does: its own requests need its side up too.
+            Assert.True(await desktopInterface.Resolve<IUserServer>().Start());
+        }
+
+        protected async Task WaitForUi() => Assert.True(await Task.Run(uiProxy.WaitForUi).Before(TimeSpan.FromSeconds(15)));
 
         protected static Printer Printer(string hostName, PrinterVendor vendor = PrinterVendor.Hp) =>
             new Printer(hostName, 9100, vendor, DeliveryMethod.Raw, "Printer " + hostName, "Floor 1", DeviceAccountingType.None, "utf-8", "", new Tag[0]);
 
         public override void Dispose()
         {
+            uiService?.Disconnect();
+            uiProxy?.Stop();
+            desktopInterface.Dispose();
             spooler?.Stop().Wait();
             base.Dispose();
             // OfflinePrinter.Dispose disposes the semaphore its instances share (static): the next container needs a new one.
             typeof(OfflinePrinter).GetField("printerPersistingSemaphore", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, new SemaphoreSlim(1));
+        }
+
+        // BaseDialogProvider with the WPF windows of WindowsDialogProvider replaced by records of what they would show.
+        protected class RecordingDialogProvider : BaseDialogProvider
+        {
+            public RecordingDialogProvider(IUserBillingCodesCache userBillingCodesCache, IUserServer userServer, ICommonConfiguration commonConfiguration, IConfiguration configuration)
+                : base(userBillingCodesCache, userServer, commonConfiguration, configuration)
+            {
+            }
+
+            public List<string> Shown { get; } = new List<string>();
+
+            public string AuthenticatedUserName { get; set; }
+
+            public long? ChosenBillingCode { get; set; }
+
+            public override int ActiveDialogs => 0;
+
+            public override Task<string> ShowAuthenticationDialog(AuthenticationType authenticationType) =>
+                Show("authentication " + authenticationType, AuthenticatedUserName);
+
+            public override Task<Printer> ShowOfflinePrinterSelectionDialog(List<Printer> printers) =>
+                Show("offline printer of " + printers.Count, printers.Last());
+
+            public override Task<long?> ShowBillingCodeDialog(JobInfo jobInfo) => Show("billing code of " + jobInfo.Title, ChosenBillingCode);
+
+            protected override void ShowOrUpdateWindow(string jobs) => Show("processing " + jobs, 0);
+
+            public override void ShowNotificationDialog(WindowNotification windowNotification, TimeSpan notificationWindowTimeout) =>
+                Show($"notification {windowNotification.Message} for {notificationWindowTimeout}", 0);
+
+            private Task<T> Show<T>(string window, T result)
+            {
+                lock (Shown)
+                {
+                    Shown.Add(window);
+                }
+                return Task.FromResult(result);
+            }
+        }
+
+        // The tray's notifications (the WinForms tray needs a desktop).
+        protected class RecordingTrayApp : ITrayApp
+        {
+            public ConcurrentQueue<string> Shown { get; } = new ConcurrentQueue<string>();
+
+            public void ShowNotification(string title, string message, NotificationType notificationType = NotificationType.Information) =>
+                Shown.Enqueue($"{title}: {message} ({notificationType})");
         }
     }
 
@@ -175,15 +254,16 @@ namespace Tests
         }
 
         [Fact]
-        public async Task NotifyUser_ReachesTheUsersDesktopInterface()
+        public async Task NotifyUser_OpensTheNotificationWindowOfTheUsersDesktopInterfaceForTheConfiguredTime()
         {
+            SetSetting("notificationWindowTimeout", "3");
             await StartSpoolerService();
-            await ConnectDesktopInterfaceOfAlice(services => services.Register<ActivityIdWrapper<WindowNotification>>("UiService.ShowWindowNotification",
-                notification => received.Enqueue("window " + notification.Payload.Message)));
+            await ConnectDesktopInterface();
 
-            Assert.True(await Send("SpoolerService.NotifyUser", new WindowNotification { Username = "alice", Message = "Your job was printed." }));
+            Assert.True(await Send("SpoolerService.NotifyUser", new WindowNotification { Username = user, Message = "Printer out of paper." }));
 
-            await Until(() => received.Contains("window Your job was printed."));
+            await Until(() => dialogs.Shown.Count == 1);
+            Assert.Equal(new[] { "notification Printer out of paper. for 00:00:03" }, dialogs.Shown);
         }
 
         [Fact]
@@ -282,22 +362,18 @@ namespace Tests
             var ricoh = StartRicohServlet("ricoh-user-42");
             InstallSpooler();
             var offlinePrinter = container.Resolve<IOfflinePrinter>();
-            await offlinePrinter.PersistLastUsedPrinter(Printer(ricoh.Host, PrinterVendor.Ricoh));
+            await offlinePrinter.PersistLastUsedPrinter(Printer(ricoh, PrinterVendor.Ricoh));
             await offlinePrinter.PersistLastUsedPrinter(Printer("printer-2"));
-            await ConnectDesktopInterfaceOfAlice(services => services.Register<ActivityIdWrapper<List<Printer>>, Printer>("UiService.GetOfflinePrinter", printers =>
-            {
-                received.Enqueue("offered " + string.Join(",", printers.Payload.Select(printer => printer.HostName)));
-                return printers.Payload.Last();
-            }));
-            var jobTicket = new JobTicket(Guid.NewGuid(), "Q3 report", "alice");
+            await ConnectDesktopInterface();
+            var jobTicket = new JobTicket(Guid.NewGuid(), "Q3 report", user);
 
-            var request = await offlinePrinter.GetPrintRequest(jobTicket, new List<Printer> { Printer(ricoh.Host, PrinterVendor.Ricoh) }, "alice");
+            // The dialog chooses the last printer it offers: the Ricoh, the least recently used.
+            var request = await offlinePrinter.GetPrintRequest(jobTicket, new List<Printer> { Printer(ricoh, PrinterVendor.Ricoh) }, user);
 
-            Assert.Contains($"offered printer-2,{ricoh.Host}", received);
-            Assert.Equal((ricoh.Host, jobTicket.JobGuid, "alice", true), (request.Printer.HostName, request.PrintJob.JobGuid, request.User.UserName, request.Offline));
+            Assert.Equal(new[] { "offline printer of 2" }, dialogs.Shown);
+            Assert.Equal((ricoh, jobTicket.JobGuid, user, true), (request.Printer.HostName, request.PrintJob.JobGuid, request.User.UserName, request.Offline));
             Assert.Equal("ricoh-user-42", request.PrintJob.VendorSpecifics.UserIdHolder);
-            Assert.Contains("POST /sqet/OfflinePrintServlet jobId=0&username=alice&jobTitle=Q3+report", received);
-            ricoh.Listener.Close();
+            Assert.Contains($"POST /sqet/OfflinePrintServlet jobId=0&username={user}&jobTitle=Q3+report", received);
         }
 
         [Fact]
@@ -326,35 +402,29 @@ namespace Tests
             }
         }
 
-        // RicohConnector calls the printer's servlet on port 8080, so the listener takes a free loopback address instead.
-        private (HttpListener Listener, string Host) StartRicohServlet(string userId)
+        // RicohConnector calls the printer's servlet on port 8080, so the servlet takes a free loopback address instead.
+        private string StartRicohServlet(string userId)
         {
             var random = new Random();
             while (true)
             {
                 var host = $"127.{random.Next(1, 255)}.{random.Next(0, 256)}.{random.Next(1, 255)}";
-                var listener = new HttpListener();
-                listener.Prefixes.Add($"http://{host}:8080/");
                 try
                 {
-                    listener.Start();
+                    Serve($"http://{host}:8080/", context =>
+                    {
+                        using (var reader = new StreamReader(context.Request.InputStream))
+                        {
+                            received.Enqueue($"{context.Request.HttpMethod} {context.Request.Url.AbsolutePath} {reader.ReadToEnd()}");
+                        }
+                        var reply = Encoding.UTF8.GetBytes(userId);
+                        context.Response.OutputStream.Write(reply, 0, reply.Length);
+                    });
+                    return host;
                 }
                 catch (Exception)
                 {
-                    continue;
                 }
-                Task.Run(async () =>
-                {
-                    var context = await listener.GetContextAsync();
-                    using (var reader = new StreamReader(context.Request.InputStream))
-                    {
-                        received.Enqueue($"{context.Request.HttpMethod} {context.Request.Url.AbsolutePath} {reader.ReadToEnd()}");
-                    }
-                    var reply = Encoding.UTF8.GetBytes(userId);
-                    context.Response.OutputStream.Write(reply, 0, reply.Length);
-                    context.Response.Close();
-                });
-                return (listener, host);
             }
         }
     }

@@ -1,19 +1,18 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Common;
 using Contracts;
+using JobStores;
 using Newtonsoft.Json;
+using RemoteProxies;
 using Xunit;
 using Xunit.Abstractions;
 using Ymq;
@@ -24,47 +23,45 @@ namespace Tests
     /// FlexiSpooler.exe run under Mono from a copy of its build folder, its settings pointing at the test folder, a
     /// test-side Controller (Ymq server and REST API) and the printer stand-ins of stubs/printers.
     /// </summary>
-    public class SpoolerTests : SpoolerTestBase
+    public class SpoolerTests : RemoteProxiesTestBase
     {
         private const string spoolerId = "5f1d2c3b-2222-4000-8000-000000000008";
-        private const string requestId = "7:spoc-1:127.0.0.1";
+        private const string requestId = "7:spoc1:127.0.0.1";
         private static readonly byte[] postScript = Encoding.ASCII.GetBytes("%!PS-Adobe-3.0\n%%Page: 1 1\n72 720 moveto (Report) show showpage\n%%EOF\n");
         private readonly ITestOutputHelper output;
         private readonly IServer controller;
-        private readonly HttpListener rest = new HttpListener();
-        private readonly ConcurrentQueue<string> received = new ConcurrentQueue<string>();
-        private readonly List<Process> processes = new List<Process>();
         private readonly StringBuilder spoolerOutput = new StringBuilder();
         private readonly Dictionary<string, string> settings;
         private readonly string store;
-        private readonly int spoolerPort = FreePort();
         private List<string> jobList = new List<string>();
 
         public SpoolerTests(ITestOutputHelper output)
         {
             this.output = output;
             store = Path.Combine(folder, "JobStore");
-            Directory.CreateDirectory(store);
-            var ymq = new Ymq.Ymq(new ConnectionSettings("Controller", "test", null, TimeSpan.FromSeconds(5)), new RemoteProxies.JsonSerializer());
-            ymq.Services.Register<byte, string>("ConfigurationService.getSpocGuid", _ => "spoc-1");
-            ymq.Services.Register<object, Dictionary<string, string>>("ConfigurationService.getConfigurationAsMap",
-                _ => new Dictionary<string, string> { { "displayName", "Floor 1" }, { "smtpPassword", "secret" } });
-            ymq.Services.Register<JobListRequest, List<string>>("JobsService.GetJobList", _ => jobList);
-            ymq.Services.Register<PrintProgress>("JobsService.JobIsPrinting", progress => received.Enqueue($"printing {progress.JobGuid}"));
-            ymq.Services.Register<PrintResult>("JobsService.JobWasPrinted", result => received.Enqueue($"printed {result.JobGuid} {result.ResultCode}"));
-            var controllerPort = FreePort();
-            controller = ymq.CreateServer(ymq.FormatServerAddress("127.0.0.1", controllerPort), peer => received.Enqueue("connected " + peer), null);
-            Assert.True(controller.Start());
-
+            Install(new JobStoreInstaller(), new RemoteProxiesInstaller());
+            Assert.True(container.Resolve<IJobStore>().Initialize());
+            controller = StartController("127.0.0.1", services =>
+            {
+                services.Register<object, Dictionary<string, string>>("ConfigurationService.getConfigurationAsMap",
+                    _ => new Dictionary<string, string> { { "displayName", "Floor 1" }, { "smtpPassword", "secret" } });
+                services.Register<JobListRequest, List<string>>("JobsService.GetJobList", _ => jobList);
+                services.Register<PrintProgress>("JobsService.JobIsPrinting", progress => received.Enqueue($"printing {progress.JobGuid}"));
+                services.Register<PrintResult>("JobsService.JobWasPrinted", result => received.Enqueue($"printed {result.JobGuid} {result.ResultCode}"));
+            });
             var restPort = FreePort();
-            rest.Prefixes.Add($"http://127.0.0.1:{restPort}/");
-            rest.Start();
-            Task.Run(ServeRest);
+            Serve($"http://127.0.0.1:{restPort}/", context =>
+            {
+                using (var reader = new StreamReader(context.Request.InputStream))
+                {
+                    received.Enqueue($"rest {context.Request.HttpMethod} {context.Request.Url.AbsolutePath}: {reader.ReadToEnd()}");
+                }
+            });
 
             settings = new Dictionary<string, string>
             {
                 { "spoolerId", spoolerId }, { "controllerPort", controllerPort.ToString() }, { "controllerHttpRestApiPort", restPort.ToString() },
-                { "spoolerPort", spoolerPort.ToString() }, { "desktopInterfacePort", FreePort().ToString() }, { "path", store },
+                { "spoolerPort", spoolerPort.ToString() }, { "desktopInterfacePort", desktopInterfacePort.ToString() }, { "path", store },
                 { "remoteConfigurationRefreshInterval", "1" }
             };
         }
@@ -77,15 +74,15 @@ namespace Tests
         {
             var spool = Path.Combine(folder, "spool");
             var printer = Printer(method, StartPrinter(script, spool), queue, DeviceAccountingType.Self);
-            var spooler = StartSpooler();
-            var job = AddJob(postScript);
+            var spooler = await StartSpooler();
+            var job = await AddJob(postScript);
 
             Assert.True(await Request("SpoolerService.PrintJob", new PrintRequest(requestId, PrintJob(job, Guid.Parse(spoolerId)), Alice, printer)));
 
-            Until(() => received.Contains($"printed {job} Success"));
+            await Until(() => received.Contains($"printed {job} Success"));
             Assert.Contains($"printing {job}", received);
             Assert.Equal(postScript, Printed(spool, printed));
-            Until(() => received.Any(r => r.StartsWith("rest POST /accountedPrintJobs") && r.Contains("\"jobId\":7")));
+            await Until(() => received.Any(r => r.StartsWith("rest POST /accountedPrintJobs") && r.Contains("\"jobId\":7")));
             Assert.Contains($"\"port\":{printer.Port}", File.ReadAllText(Until(() => Directory.GetFiles(folder, "lastUsedPrinters.json").FirstOrDefault())));
 
             // SIGTERM stops the spooler.
@@ -97,12 +94,12 @@ namespace Tests
         [Fact]
         public async Task PrintJob_ToAPrinterThatIsOff_IsReportedAsACommunicationError()
         {
-            StartSpooler();
-            var job = AddJob(postScript);
+            await StartSpooler();
+            var job = await AddJob(postScript);
 
             Assert.True(await Request("SpoolerService.PrintJob", new PrintRequest(requestId, PrintJob(job), Alice, Printer(DeliveryMethod.Raw, FreePort()))));
 
-            Until(() => received.Contains($"printed {job} CommunicationError"));
+            await Until(() => received.Contains($"printed {job} CommunicationError"));
             Assert.DoesNotContain($"printing {job}", received);
         }
 
@@ -111,15 +108,15 @@ namespace Tests
         {
             var spool = Path.Combine(folder, "spool");
             var printer = Printer(DeliveryMethod.Raw, StartPrinter("raw_printer.py", spool));
-            StartSpooler();
-            var withoutData = AddJob(postScript);
+            await StartSpooler();
+            var withoutData = await AddJob(postScript);
             File.Delete(Path.Combine(store, withoutData + ".job"));
-            var next = AddJob(postScript);
+            var next = await AddJob(postScript);
 
             var batch = new PrintRequestBatch(requestId, new[] { PrintJob(withoutData), PrintJob(next) }, Alice, printer, null, false);
             Assert.True(await Request("SpoolerService.PrintJobBatch", batch));
 
-            Until(() => received.Contains($"printed {next} Failed"));
+            await Until(() => received.Contains($"printed {next} Failed"));
             Assert.Contains($"printed {withoutData} Failed", received);
             Assert.All(Directory.GetFiles(spool), file => Assert.Equal(0, new FileInfo(file).Length));
         }
@@ -129,7 +126,7 @@ namespace Tests
         {
             var spool = Path.Combine(folder, "spool");
             var printer = Printer(DeliveryMethod.Raw, StartPrinter("raw_printer.py", spool));
-            StartSpooler();
+            await StartSpooler();
             byte[] package;
             using (var memory = new MemoryStream())
             {
@@ -139,51 +136,50 @@ namespace Tests
                 }
                 package = memory.ToArray();
             }
-            var job = AddJob(package, true);
+            var job = await AddJob(package, true);
 
             Assert.True(await Request("SpoolerService.Print3DJob", new PrintRequest3D(requestId, PrintJob(job), Alice, printer)));
 
-            Until(() => received.Contains($"printed {job} Success"));
+            await Until(() => received.Contains($"printed {job} Success"));
             Assert.Equal(package, Printed(spool, "*.prn"));
         }
 
         [Fact]
         public async Task PrintJob_FarRoaming_IsForwardedOverHttpToTheNextSpoolerOnThePath()
         {
-            var nextSpooler = new HttpListener();
-            nextSpooler.Prefixes.Add($"http://127.0.0.2:{spoolerPort}/");
-            nextSpooler.Start();
-            var receiving = nextSpooler.GetContextAsync();
-            StartSpooler();
-            var job = AddJob(postScript);
+            HttpListenerRequest forwarded = null;
+            var data = new MemoryStream();
+            Serve($"http://127.0.0.2:{spoolerPort}/", context =>
+            {
+                context.Request.InputStream.CopyTo(data);
+                forwarded = context.Request;
+            });
+            await StartSpooler();
+            var job = await AddJob(postScript);
             var printer = Printer(DeliveryMethod.Raw, 9100);
 
             var request = new PrintRequest(requestId, PrintJob(job), Alice, printer, false, new Queue<string>(new[] { "127.0.0.2" }));
             Assert.True(await Request("SpoolerService.PrintJob", request));
 
-            var context = await Until(receiving);
-            var data = new MemoryStream();
-            context.Request.InputStream.CopyTo(data);
-            context.Response.Close();
-            nextSpooler.Close();
-            Assert.EndsWith("/ReceiveJob", context.Request.Url.AbsolutePath);
+            var next = Until(() => forwarded);
+            Assert.EndsWith("/ReceiveJob", next.Url.AbsolutePath);
             Assert.Equal(postScript, data.ToArray());
-            Assert.Equal(job, JsonConvert.DeserializeObject<JobInfo>(context.Request.Headers["JobInfo"].Base64Decode()).Id);
-            var forwarded = JsonConvert.DeserializeObject<PrintRequest>(context.Request.Headers["PrintRequest"].Base64Decode());
-            Assert.Equal((job, printer.Port), (forwarded.PrintJob.JobGuid, forwarded.Printer.Port));
+            Assert.Equal(job, JsonConvert.DeserializeObject<JobInfo>(next.Headers["JobInfo"].Base64Decode()).Id);
+            var forwardedRequest = JsonConvert.DeserializeObject<PrintRequest>(next.Headers["PrintRequest"].Base64Decode());
+            Assert.Equal((job, printer.Port), (forwardedRequest.PrintJob.JobGuid, forwardedRequest.Printer.Port));
         }
 
         [Fact]
         public async Task HttpApi_AnswersPingAndTheRemoteConfigurationWithoutSecrets()
         {
-            StartSpooler();
+            await StartSpooler();
 
             using (var http = new System.Net.Http.HttpClient())
             {
                 Task<string> Post(string service) => http.PostAsync($"http://127.0.0.1:{spoolerPort}/{service}", new System.Net.Http.StringContent("")).Result.Content.ReadAsStringAsync();
 
                 Assert.Equal("true", await Post("ping"));
-                Until(() => Post("ConfigurationService.getConfigurationAsMap").Result.Contains("displayName"));
+                await Until(() => Post("ConfigurationService.getConfigurationAsMap").Result.Contains("displayName"));
                 Assert.Equal("{\"displayName\":\"Floor 1\"}", await Post("ConfigurationService.getConfigurationAsMap"));
             }
         }
@@ -191,17 +187,17 @@ namespace Tests
         [Fact]
         public async Task JobCleaner_DeletesTheOldJobsTheControllerNoLongerLists()
         {
-            var kept = AddJob(postScript);
-            var dropped = AddJob(postScript);
+            var kept = await AddJob(postScript);
+            var dropped = await AddJob(postScript);
             jobList = new List<string> { kept.ToString() };
             foreach (var file in Directory.GetFiles(store))
             {
                 File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddHours(-1));
             }
 
-            StartSpooler(("spoolerCleanerSchedule", "0/1 * * * * ?"));
+            await StartSpooler(("spoolerCleanerSchedule", "0/1 * * * * ?"));
 
-            Until(() => Directory.GetFiles(store, dropped + ".*").Length == 0);
+            await Until(() => Directory.GetFiles(store, dropped + ".*").Length == 0);
             Assert.Equal(new[] { ".job", ".jobinfo" }, Directory.GetFiles(store, kept + ".*").Select(Path.GetExtension).OrderBy(e => e));
         }
 
@@ -213,19 +209,11 @@ namespace Tests
         private static Printer Printer(DeliveryMethod method, int port, string queue = "", DeviceAccountingType accounting = DeviceAccountingType.None) =>
             new Printer("127.0.0.1", port, PrinterVendor.Unknown, method, "Printer", "Floor 1", accounting, "utf-8", queue, new Tag[0]);
 
-        // <guid>.job and its JobInfo document, as the receiver leaves them in the job store.
-        private Guid AddJob(byte[] data, bool is3D = false)
+        private Task<Guid> AddJob(byte[] data, bool is3D = false) => AddJob(new JobInfo
         {
-            var id = Guid.NewGuid();
-            File.WriteAllBytes(Path.Combine(store, id + ".job"), data);
-            var jobInfo = new JobInfo
-            {
-                Id = id, Title = "Report", Size = data.Length, IsParsable = true, Is3DJob = is3D, JobLanguages = is3D ? new JobLanguage[0] : new[] { JobLanguage.PostScript },
-                FinishingOptions = new FinishingOptions(), Properties = new PrintJobProperties { CopiesCount = 1, PaperFormats = new List<Contracts.DataTransfer.Accounting.PaperFormat>() }
-            };
-            File.WriteAllBytes(Path.Combine(store, id + ".jobinfo"), new RemoteProxies.JsonSerializer().Serialize(jobInfo));
-            return id;
-        }
+            Title = "Report", Size = data.Length, IsParsable = true, Is3DJob = is3D, JobLanguages = is3D ? new JobLanguage[0] : new[] { JobLanguage.PostScript },
+            FinishingOptions = new FinishingOptions(), Properties = new PrintJobProperties { CopiesCount = 1, PaperFormats = new List<Contracts.DataTransfer.Accounting.PaperFormat>() }
+        }, data);
 
         // What a printer stand-in received: its first complete, non-empty file (a port probe leaves an empty one).
         private static byte[] Printed(string spool, string pattern) => File.ReadAllBytes(Until(() => Directory.GetFiles(spool, pattern, SearchOption.AllDirectories)
@@ -239,7 +227,7 @@ namespace Tests
 
         // The build folder copied to <folder>/bin with the test's settings in its FlexiSpooler.exe.config; the spooler's
         // working directory is then the test folder.
-        private Process StartSpooler(params (string key, string value)[] more)
+        private async Task<Process> StartSpooler(params (string key, string value)[] more)
         {
             var build = Path.Combine(repository, "009_Spooler", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48");
             var bin = Path.Combine(folder, "bin");
@@ -259,70 +247,21 @@ namespace Tests
             }
             configuration.Save(Path.Combine(bin, "FlexiSpooler.exe.config"));
 
-            var spooler = Start("mono", $"\"{Path.Combine(bin, "FlexiSpooler.exe")}\"", true);
-            Until(() => received.Contains("connected " + spoolerId));
+            var spooler = Start(new ProcessStartInfo("mono", $"\"{Path.Combine(bin, "FlexiSpooler.exe")}\"") { RedirectStandardOutput = true, RedirectStandardError = true });
+            DataReceivedEventHandler keep = (sender, e) => { lock (spoolerOutput) spoolerOutput.AppendLine(e.Data); };
+            spooler.OutputDataReceived += keep;
+            spooler.ErrorDataReceived += keep;
+            spooler.BeginOutputReadLine();
+            spooler.BeginErrorReadLine();
+            await Until(() => received.Contains("connected to 127.0.0.1"));
             return spooler;
-        }
-
-        private int StartPrinter(string script, string spool)
-        {
-            var port = FreePort();
-            Start(script.EndsWith(".py") ? "python3" : "sh", $"\"{Path.Combine(repository, "stubs", "printers", script)}\" {port} \"{spool}\"");
-            Until(() => Listening(port));
-            return port;
-        }
-
-        private Process Start(string program, string arguments, bool keepOutput = false)
-        {
-            var process = new Process { StartInfo = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = keepOutput, RedirectStandardError = keepOutput } };
-            process.OutputDataReceived += (sender, e) => { lock (spoolerOutput) spoolerOutput.AppendLine(e.Data); };
-            process.ErrorDataReceived += (sender, e) => { lock (spoolerOutput) spoolerOutput.AppendLine(e.Data); };
-            process.Start();
-            if (keepOutput)
-            {
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-            }
-            processes.Insert(0, process);
-            return process;
-        }
-
-        private async Task ServeRest()
-        {
-            while (rest.IsListening)
-            {
-                var context = await rest.GetContextAsync();
-                using (var reader = new StreamReader(context.Request.InputStream))
-                {
-                    received.Enqueue($"rest {context.Request.HttpMethod} {context.Request.Url.AbsolutePath}: {reader.ReadToEnd()}");
-                }
-                context.Response.Close();
-            }
-        }
-
-        private static async Task<T> Until<T>(Task<T> task)
-        {
-            Assert.True(await task.Before(TimeSpan.FromSeconds(30)), "Timed out waiting.");
-            return task.Result;
         }
 
         public override void Dispose()
         {
-            foreach (var process in processes)
-            {
-                // SIGTERM: the spooler stops its services, ipp-printer.sh its ippeveprinter and D-Bus daemon.
-                Process.Start("kill", $"-TERM {process.Id}").WaitForExit();
-                if (!process.WaitForExit(10000))
-                {
-                    process.Kill();
-                }
-                process.Dispose();
-            }
+            base.Dispose();
             output.WriteLine(spoolerOutput.ToString());
             output.WriteLine(string.Join(Environment.NewLine, received));
-            rest.Close();
-            controller.Stop();
-            base.Dispose();
         }
     }
 }

@@ -4,12 +4,13 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Reflection;
 using System.Configuration;
 using System.IO;
 using Castle.Facilities.TypedFactory;
 using Castle.Windsor;
-using Configuration;
+using Contracts;
 using JobStores;
 using Xunit;
 
@@ -18,13 +19,14 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// A temporary folder, the settings the code reads (the appSettings)
-    /// and the container joined as the spooler joins it.
+    /// A temporary folder, the settings the code reads (the appSettings), the container joined as the spooler joins it,
+    /// and the processes and servers a test starts, stopped when it ends.
     /// </summary>
     public abstract class SpoolerTestBase : IDisposable
     {
         protected readonly string folder = Path.Combine(Path.GetTempPath(), "fsp-" + Guid.NewGuid().ToString("N"));
         protected readonly WindsorContainer container = new WindsorContainer();
+        protected readonly List<Action> stops = new List<Action>();
 
         protected SpoolerTestBase()
         {
@@ -100,6 +102,69 @@ namespace Tests
         }
 
         /// <summary>
+        /// A printer stand-in of stubs/printers on a free loopback port (or the given one), saving what it receives in spool.
+        /// </summary>
+        protected int StartPrinter(string script, string spool, int port = 0, string option = "")
+        {
+            port = port == 0 ? FreePort() : port;
+            Start(new ProcessStartInfo(script.EndsWith(".py") ? "python3" : "sh", $"\"{Path.Combine(repository, "stubs", "printers", script)}\" {port} \"{spool}\" {option}"));
+            Until(() => Listening(port));
+            return port;
+        }
+
+        protected Process Start(ProcessStartInfo startInfo)
+        {
+            startInfo.UseShellExecute = false;
+            var process = Process.Start(startInfo);
+            stops.Add(() =>
+            {
+                // SIGTERM: the spooler stops its services, ipp-printer.sh its ippeveprinter and D-Bus daemon.
+                Process.Start("kill", $"-TERM {process.Id}").WaitForExit();
+                if (!process.WaitForExit(10000))
+                {
+                    process.Kill();
+                }
+                process.Dispose();
+            });
+            return process;
+        }
+
+        /// <summary>
+        /// An HTTP server on the prefix: answer writes the response to each request, which is then closed.
+        /// </summary>
+        protected void Serve(string prefix, Action<HttpListenerContext> answer)
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            stops.Add(listener.Close);
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    var context = await listener.GetContextAsync();
+                    answer(context);
+                    context.Response.Close();
+                }
+            });
+        }
+
+        /// <summary>
+        /// The job's data and info in the job store, as the receiver leaves them; a new id unless it has one.
+        /// </summary>
+        protected async Task<Guid> AddJob(JobInfo jobInfo, byte[] data)
+        {
+            var jobStore = container.Resolve<IJobStore>();
+            jobInfo.Id = jobInfo.Id == Guid.Empty ? Guid.NewGuid() : jobInfo.Id;
+            using (var stream = jobStore.Create(jobInfo.Id))
+            {
+                await stream.WriteAsync(data, 0, data.Length);
+            }
+            await jobStore.Save(jobInfo.Id, jobInfo);
+            return jobInfo.Id;
+        }
+
+        /// <summary>
         /// Waits until find gives something, for 30 s at most.
         /// </summary>
         protected static T Until<T>(Func<T> find)
@@ -116,6 +181,7 @@ namespace Tests
 
         public virtual void Dispose()
         {
+            stops.ForEach(stop => stop());
             container.Dispose();
             try
             {

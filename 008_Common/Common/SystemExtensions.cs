@@ -7,15 +7,7 @@ namespace Common
     {
         public static string Truncate(this string value, int maxLength)
         {
-            if (value == null)
-            {
-                return null;
-            }
-            if (maxLength <= 0)
-            {
-                return string.Empty;
-            }
-            return value.Length <= maxLength ? value : value.Substring(0, maxLength);
+            return value == null || value.Length <= maxLength ? value : value.Substring(0, maxLength);
         }
 
         /// <summary>
@@ -26,10 +18,6 @@ namespace Common
             if (value == null)
             {
                 return null;
-            }
-            if (maxByteCount <= 0)
-            {
-                return string.Empty;
             }
             var length = Math.Min(value.Length, maxByteCount);
             while (length > 0 &&

@@ -7,9 +7,7 @@ namespace Configuration
         /// <summary>
         /// The key of a setting: the camelCase name of its property (BillingCodesCacheExpiration -> billingCodesCacheExpiration).
         /// </summary>
-        public static string GetKey(string propertyName) => char.ToLowerInvariant(propertyName[0]) + propertyName.Substring(1);
-
-        public static string GetKey(this IConfigurationSection configuration, string propertyName) => GetKey(propertyName);
+        public static string GetKey(this IConfigurationSection configuration, string propertyName) => char.ToLowerInvariant(propertyName[0]) + propertyName.Substring(1);
 
         public static SpoolerMode GetSpoolerMode(this IConfiguration configuration) => configuration.IsServer ? SpoolerMode.Server : SpoolerMode.Client;
 

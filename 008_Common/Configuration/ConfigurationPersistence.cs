@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Serialization;
 
 namespace Configuration
 {
@@ -10,7 +9,6 @@ namespace Configuration
     /// </summary>
     public class ConfigurationPersistence : IConfigurationPersistence
     {
-        private static readonly JsonSerializerSettings serializerSettings = new JsonSerializerSettings { ContractResolver = new DefaultContractResolver() };
         private readonly FileInfo file;
 
         public ConfigurationPersistence(FileInfo file)
@@ -22,12 +20,12 @@ namespace Configuration
 
         public IDictionary<string, string> Load()
         {
-            return JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(file.FullName), serializerSettings);
+            return JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(file.FullName));
         }
 
         public void Save(IDictionary<string, string> configuration)
         {
-            File.WriteAllText(file.FullName, JsonConvert.SerializeObject(configuration, Formatting.Indented, serializerSettings));
+            File.WriteAllText(file.FullName, JsonConvert.SerializeObject(configuration, Formatting.Indented));
         }
     }
 }

@@ -194,7 +194,7 @@ namespace Configuration
             }
         }
 
-        private T Find<T>() where T : class => kernel != null && kernel.HasComponent(typeof(T)) ? kernel.Resolve<T>() : null;
+        private T Find<T>() where T : class => kernel.HasComponent(typeof(T)) ? kernel.Resolve<T>() : null;
 
         private static string GetValue(Dictionary<string, string> configuration, string key)
         {
@@ -203,7 +203,7 @@ namespace Configuration
 
         private T Get<T>(T @default, [CallerMemberName] string propertyName = null)
         {
-            var value = GetValue(remote, ConfigurationExtensions.GetKey(propertyName));
+            var value = GetValue(remote, this.GetKey(propertyName));
             return value == null ? @default : (T)Parse(value, typeof(T));
         }
 

@@ -3,7 +3,6 @@ namespace Contracts
     public enum JobLanguage
     {
         PostScript,
-        PS = PostScript,
         PCLXL,
         PDF,
         XPS

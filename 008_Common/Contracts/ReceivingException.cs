@@ -7,9 +7,6 @@ namespace Contracts
         public ReceivingException(string resourceKey, string message)
             : base(message)
         {
-            ResourceKey = resourceKey;
         }
-
-        public string ResourceKey { get; }
     }
 }

@@ -22,7 +22,7 @@ namespace DriveUtilities
             this.driveUtilities = driveUtilities;
             this.minimumFreeBytes = minimumFreeBytes;
             Check(null);
-            var interval = TimeSpan.FromSeconds(Math.Max(1, checkIntervalSeconds));
+            var interval = TimeSpan.FromSeconds(checkIntervalSeconds);
             timer = new Timer(Check, null, interval, interval);
         }
 

@@ -10,7 +10,6 @@ namespace Logging
     public sealed class ActivityScope : IDisposable
     {
         private readonly Guid previousActivityId;
-        private bool disposed;
 
         public ActivityScope() : this(Guid.NewGuid())
         {
@@ -31,11 +30,6 @@ namespace Logging
 
         public void Dispose()
         {
-            if (disposed)
-            {
-                return;
-            }
-            disposed = true;
             Trace.CorrelationManager.ActivityId = previousActivityId;
         }
     }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Rest;
 using SafeQ.Api.SpoolerController.Models;
@@ -14,11 +13,11 @@ namespace SafeQ.Api.SpoolerController
         /// <summary>
         /// GET hello: answers while the Controller runs. A status code that is not a success is not thrown.
         /// </summary>
-        Task<HttpOperationResponse> GetHelloWithHttpMessagesAsync(Dictionary<string, List<string>> customHeaders = null, CancellationToken cancellationToken = default);
+        Task<HttpOperationResponse> GetHelloWithHttpMessagesAsync();
 
         /// <summary>
         /// POST accountedPrintJobs: the accounting of printed jobs. Throws HttpOperationException unless it succeeds.
         /// </summary>
-        Task<HttpOperationResponse> SendAccountedPrintJobWithHttpMessagesAsync(IList<AccountedPrintJob> body, Dictionary<string, List<string>> customHeaders = null, CancellationToken cancellationToken = default);
+        Task<HttpOperationResponse> SendAccountedPrintJobWithHttpMessagesAsync(IList<AccountedPrintJob> body);
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Rest;
 using Microsoft.Rest.Serialization;
@@ -22,28 +21,23 @@ namespace SafeQ.Api.SpoolerController
             NullValueHandling = NullValueHandling.Ignore
         };
 
+        private readonly Uri baseUri;
+
         public SpoolerController(Uri baseUri, params DelegatingHandler[] handlers)
             : base(handlers)
         {
-            BaseUri = baseUri;
+            this.baseUri = baseUri;
         }
 
-        public Uri BaseUri { get; }
-
-        public async Task<HttpOperationResponse> GetHelloWithHttpMessagesAsync(Dictionary<string, List<string>> customHeaders = null, CancellationToken cancellationToken = default)
+        public async Task<HttpOperationResponse> GetHelloWithHttpMessagesAsync()
         {
-            return await Send(HttpMethod.Get, "hello", null, customHeaders, cancellationToken).ConfigureAwait(false);
+            return await Send(HttpMethod.Get, "hello", null).ConfigureAwait(false);
         }
 
-        public async Task<HttpOperationResponse> SendAccountedPrintJobWithHttpMessagesAsync(IList<AccountedPrintJob> body, Dictionary<string, List<string>> customHeaders = null, CancellationToken cancellationToken = default)
+        public async Task<HttpOperationResponse> SendAccountedPrintJobWithHttpMessagesAsync(IList<AccountedPrintJob> body)
         {
-            if (body == null)
-            {
-                throw new ValidationException(ValidationRules.CannotBeNull, nameof(body));
-            }
-
             var content = new StringContent(SafeJsonConvert.SerializeObject(body, serializationSettings), Encoding.UTF8, "application/json");
-            var operation = await Send(HttpMethod.Post, "accountedPrintJobs", content, customHeaders, cancellationToken).ConfigureAwait(false);
+            var operation = await Send(HttpMethod.Post, "accountedPrintJobs", content).ConfigureAwait(false);
             if (!operation.Response.IsSuccessStatusCode)
             {
                 var responseContent = await operation.Response.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -59,18 +53,10 @@ namespace SafeQ.Api.SpoolerController
             return operation;
         }
 
-        private async Task<HttpOperationResponse> Send(HttpMethod method, string path, HttpContent content, Dictionary<string, List<string>> customHeaders, CancellationToken cancellationToken)
+        private async Task<HttpOperationResponse> Send(HttpMethod method, string path, HttpContent content)
         {
-            var request = new HttpRequestMessage(method, new Uri(new Uri(BaseUri.AbsoluteUri.TrimEnd('/') + "/"), path)) { Content = content };
-            if (customHeaders != null)
-            {
-                foreach (var header in customHeaders)
-                {
-                    request.Headers.TryAddWithoutValidation(header.Key, header.Value);
-                }
-            }
-
-            var response = await HttpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
+            var request = new HttpRequestMessage(method, new Uri(baseUri, path)) { Content = content };
+            var response = await HttpClient.SendAsync(request).ConfigureAwait(false);
             return new HttpOperationResponse { Request = request, Response = response };
         }
     }

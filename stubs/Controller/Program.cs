@@ -1,7 +1,8 @@
 // Stand-in for the SafeQ Spooler Controller, the server that commands spoolers (not public); a plain stand-in program.
 // A Ymq server (peer name "Controller") that answers each service of the JSON data file (service name -> reply JSON),
-// takes the one-way messages of spoolers, and serves SafeQ.Api.SpoolerController's REST calls (GET /hello,
-// POST /accountedPrintJobs). Every request and message it receives is logged to stdout, one line each.
+// takes the one-way messages of spoolers, and serves SafeQ.Api.SpoolerController's REST calls from the same file
+// ("<method> <path>" -> reply JSON, e.g. "GET /hello"; 404 for the others). Every request and message it receives is
+// logged to stdout, one line each.
 // Commands from stdin: <service> [<payload-json-file>] [<peer>] | send <service> <payload-json-file> [<peer>] | peers | quit
 // Arguments: <ymqPort> <restPort> <data.json>
 using System;
@@ -32,7 +33,8 @@ namespace Controller
                 ymq.Services.Register<byte[]>(service, payload => Log("message", service, payload));
             }
 
-            foreach (var answer in JObject.Parse(File.ReadAllText(args[2])).Properties())
+            var data = JObject.Parse(File.ReadAllText(args[2]));
+            foreach (var answer in data.Properties())
             {
                 var service = answer.Name;
                 var reply = Encoding.UTF8.GetBytes(answer.Value.ToString(Formatting.None));
@@ -52,7 +54,7 @@ namespace Controller
             var rest = new HttpListener();
             rest.Prefixes.Add($"http://127.0.0.1:{args[1]}/");
             rest.Start();
-            Task.Run(() => ServeRest(rest));
+            Task.Run(() => ServeRest(rest, data));
 
             Console.WriteLine($"Controller listening: Ymq port {args[0]}, REST port {args[1]}.");
             RunCommands(server);
@@ -103,7 +105,7 @@ namespace Controller
             Thread.Sleep(Timeout.Infinite);
         }
 
-        private static async Task ServeRest(HttpListener rest)
+        private static async Task ServeRest(HttpListener rest, JObject data)
         {
             while (true)
             {
@@ -117,15 +119,16 @@ namespace Controller
 
                 Console.WriteLine($"rest {request.HttpMethod} {request.Url.AbsolutePath}: {body}");
                 var response = context.Response;
-                if (request.HttpMethod == "GET" && request.Url.AbsolutePath == "/hello")
-                {
-                    var hello = Encoding.UTF8.GetBytes("\"Hello\"");
-                    response.ContentType = "application/json";
-                    response.OutputStream.Write(hello, 0, hello.Length);
-                }
-                else if (request.HttpMethod != "POST" || request.Url.AbsolutePath != "/accountedPrintJobs")
+                var answer = data[$"{request.HttpMethod} {request.Url.AbsolutePath}"];
+                if (answer == null)
                 {
                     response.StatusCode = 404;
+                }
+                else
+                {
+                    var reply = Encoding.UTF8.GetBytes(answer.ToString(Formatting.None));
+                    response.ContentType = "application/json";
+                    response.OutputStream.Write(reply, 0, reply.Length);
                 }
 
                 response.Close();

@@ -1,5 +1,6 @@
 // Stand-in for the LPR sender library (not public): sends one job to an LPD queue (RFC 1179),
-// the control file first, then the data file streamed buffer by buffer.
+// the control file first, then the data file streamed buffer by buffer. Timeouts are in seconds. Finalize ends the data
+// file (a 0 byte when its size was announced, else by closing the sending side) and closes the connection, once.
 using System;
 using System.IO;
 using System.Net;
@@ -26,8 +27,6 @@ namespace LprSender
         private bool jobSizeKnown;
         private bool finalized;
 
-        /// <param name="connectionTimeout">Seconds to wait for the connection and for each acknowledgement.</param>
-        /// <param name="lingerTimeout">Seconds to linger on close; 0 for no linger.</param>
         public LprBufferSender(string host, int port, Encoding encoding, int connectionTimeout, int lingerTimeout, int bufferSize)
         {
             this.host = host;
@@ -38,9 +37,6 @@ namespace LprSender
             this.bufferSize = bufferSize;
         }
 
-        /// <summary>
-        /// Connects, sends the receive-job command and the control file, and announces the data file of the given size.
-        /// </summary>
         public async Task Initialize(string userName, string queue, string jobName, string fileName, CancellationToken cancellationToken, long jobSize)
         {
             client = new TcpClient { SendBufferSize = bufferSize };
@@ -49,32 +45,29 @@ namespace LprSender
                 client.LingerState = new LingerOption(true, lingerTimeout);
             }
 
-            using (cancellationToken.Register(() => client.Close()))
+            var connect = client.ConnectAsync(host, port);
+            if (await Task.WhenAny(connect, Task.Delay(TimeSpan.FromSeconds(connectionTimeout))).ConfigureAwait(false) != connect)
             {
-                var connect = client.ConnectAsync(host, port);
-                if (await Task.WhenAny(connect, Task.Delay(TimeSpan.FromSeconds(connectionTimeout))).ConfigureAwait(false) != connect)
-                {
-                    client.Close();
-                    throw new TimeoutException($"Could not connect to LPD [{host}:{port}] in [{connectionTimeout}] s.");
-                }
-
-                await connect.ConfigureAwait(false);
-                stream = client.GetStream();
-
-                var jobNumber = (Interlocked.Increment(ref lastJobNumber) % 1000).ToString("D3");
-                var localHost = Dns.GetHostName();
-                var dataFileName = $"dfA{jobNumber}{localHost}";
-                var controlFile = encoding.GetBytes($"H{localHost}\nP{userName}\nJ{jobName}\nl{dataFileName}\nN{fileName}\n");
-
-                await SendCommand(encoding.GetBytes($"\x02{queue}\n")).ConfigureAwait(false);
-                await SendCommand(encoding.GetBytes($"\x02{controlFile.Length} cfA{jobNumber}{localHost}\n")).ConfigureAwait(false);
-                await stream.WriteAsync(controlFile, 0, controlFile.Length).ConfigureAwait(false);
-                await SendCommand(new byte[] { 0 }).ConfigureAwait(false);
-                await SendCommand(encoding.GetBytes($"\x03{jobSize} {dataFileName}\n")).ConfigureAwait(false);
-
-                dataFileStarted = true;
-                jobSizeKnown = jobSize != LprConstants.WindowsMagicJobSizeConstant;
+                client.Close();
+                throw new TimeoutException($"Could not connect to LPD [{host}:{port}] in [{connectionTimeout}] s.");
             }
+
+            await connect.ConfigureAwait(false);
+            stream = client.GetStream();
+
+            var jobNumber = (Interlocked.Increment(ref lastJobNumber) % 1000).ToString("D3");
+            var localHost = Dns.GetHostName();
+            var dataFileName = $"dfA{jobNumber}{localHost}";
+            var controlFile = encoding.GetBytes($"H{localHost}\nP{userName}\nJ{jobName}\nl{dataFileName}\nN{fileName}\n");
+
+            await SendCommand(encoding.GetBytes($"\x02{queue}\n")).ConfigureAwait(false);
+            await SendCommand(encoding.GetBytes($"\x02{controlFile.Length} cfA{jobNumber}{localHost}\n")).ConfigureAwait(false);
+            await stream.WriteAsync(controlFile, 0, controlFile.Length).ConfigureAwait(false);
+            await SendCommand(new byte[] { 0 }).ConfigureAwait(false);
+            await SendCommand(encoding.GetBytes($"\x03{jobSize} {dataFileName}\n")).ConfigureAwait(false);
+
+            dataFileStarted = true;
+            jobSizeKnown = jobSize != LprConstants.WindowsMagicJobSizeConstant;
         }
 
         public Task SendBuffer(byte[] buffer)
@@ -82,10 +75,6 @@ namespace LprSender
             return stream.WriteAsync(buffer, 0, buffer.Length);
         }
 
-        /// <summary>
-        /// Ends the data file (a 0 byte when its size was announced, else by closing the sending side), optionally waits
-        /// for the printer's answer, and closes the connection. Does nothing when called again.
-        /// </summary>
         public async Task Finalize(bool waitForPrinterResponse)
         {
             if (finalized)

@@ -92,16 +92,12 @@ namespace Ymq
 
         public Task<bool> TrySend<TMessage>(string service, TMessage data)
         {
-            var link = connection;
-            return link == null ? Task.FromResult(false) : link.Send(service, data);
+            return connection?.Send(service, data) ?? Task.FromResult(false);
         }
 
         public Task<Request<TReply>> TryRequest<TRequest, TReply>(string service, TRequest data, TimeSpan timeout)
         {
-            var link = connection;
-            return link == null
-                ? Task.FromResult(new Request<TReply>(RequestResult.CouldNotSend))
-                : link.Request<TRequest, TReply>(service, data, timeout);
+            return connection?.Request<TRequest, TReply>(service, data, timeout) ?? Task.FromResult(new Request<TReply>(RequestResult.CouldNotSend));
         }
 
         private async Task<bool> ConnectToFirstReachable(TimeSpan timeout)

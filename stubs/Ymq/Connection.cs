@@ -80,11 +80,6 @@ namespace Ymq
             int id;
             lock (pendingRequests)
             {
-                if (closed == 1)
-                {
-                    return new Request<TReply>(RequestResult.CouldNotSend);
-                }
-
                 id = ++lastRequestId;
                 pendingRequests[id] = reply;
             }
@@ -155,12 +150,7 @@ namespace Ymq
 
         internal static async Task<bool> CompletesWithin(Task task, TimeSpan timeout)
         {
-            using (var cancellation = new CancellationTokenSource())
-            {
-                var completed = await Task.WhenAny(task, Task.Delay(timeout, cancellation.Token)).ConfigureAwait(false) == task;
-                cancellation.Cancel();
-                return completed;
-            }
+            return await Task.WhenAny(task, Task.Delay(timeout)).ConfigureAwait(false) == task;
         }
 
         private void Forget(int id)

@@ -47,7 +47,7 @@ namespace Ymq
             try
             {
                 certificate = settings.UsesTls ? FindCertificate(settings.Security) : null;
-                listening = new TcpListener(IPAddress.TryParse(address.Host, out var ip) ? ip : Dns.GetHostAddresses(address.Host)[0], address.Port);
+                listening = new TcpListener(IPAddress.Parse(address.Host), address.Port);
                 listening.Start();
             }
             catch (Exception)
@@ -79,16 +79,12 @@ namespace Ymq
 
         public Task<bool> TrySend<TMessage>(string peer, string service, TMessage data)
         {
-            var connection = Find(peer);
-            return connection == null ? Task.FromResult(false) : connection.Send(service, data);
+            return Find(peer)?.Send(service, data) ?? Task.FromResult(false);
         }
 
         public Task<Request<TReply>> TryRequest<TRequest, TReply>(string peer, string service, TRequest data, TimeSpan timeout)
         {
-            var connection = Find(peer);
-            return connection == null
-                ? Task.FromResult(new Request<TReply>(RequestResult.CouldNotSend))
-                : connection.Request<TRequest, TReply>(service, data, timeout);
+            return Find(peer)?.Request<TRequest, TReply>(service, data, timeout) ?? Task.FromResult(new Request<TReply>(RequestResult.CouldNotSend));
         }
 
         private Connection Find(string peer)

@@ -1,7 +1,6 @@
 // Stand-in for the maker's Ymq message-queue library (not public): RPC over TCP between named peers.
-// Addresses are tcp://host:port whatever the protocol; TLS (SslStream) is used only when the settings' Encryption is
-// not Off, and the server then needs a certificate with its private key in the configured store. Every payload and
-// reply goes through the IDataSerializer given here; clients and servers dispatch incoming requests and messages to
+// Addresses are tcp://host:port whatever the protocol (TLS only when the settings' Encryption is not Off). Every payload
+// and reply goes through the IDataSerializer given here; clients and servers dispatch incoming requests and messages to
 // the one Services registry.
 using System;
 using System.Threading.Tasks;

@@ -4,13 +4,13 @@
 # under a ".part" name and renamed when the connection ends). A data file whose announced size never arrives (Windows
 # announces a huge size when it does not know it) ends when the sender closes the connection.
 # Usage: lpd_printer.py <port> <folder>
-import itertools
 import os
 import socketserver
 import sys
 import time
 
-counter = itertools.count(1)
+sys.dont_write_bytecode = True
+from raw_printer import counter, serve
 
 
 class LpdHandler(socketserver.StreamRequestHandler):
@@ -54,18 +54,5 @@ class LpdHandler(socketserver.StreamRequestHandler):
         return True
 
 
-class Server(socketserver.ThreadingTCPServer):
-    allow_reuse_address = True
-    daemon_threads = True
-
-
-def main():
-    port, folder = int(sys.argv[1]), sys.argv[2]
-    os.makedirs(folder, exist_ok=True)
-    server = Server(("127.0.0.1", port), LpdHandler)
-    server.folder = folder
-    server.serve_forever()
-
-
 if __name__ == "__main__":
-    main()
+    serve(LpdHandler)

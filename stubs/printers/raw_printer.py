@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 # Stands in for a RAW (port 9100 style) printer device: accepts connections on a loopback port and saves everything
 # received on one connection to a file <time>-<n>.prn in the folder (written under a ".part" name and renamed when the
-# connection ends).
+# connection ends). lpd_printer.py serves the same way.
 # Usage: raw_printer.py <port> <folder>
 import itertools
 import os
@@ -29,13 +29,13 @@ class Server(socketserver.ThreadingTCPServer):
     daemon_threads = True
 
 
-def main():
+def serve(handler):
     port, folder = int(sys.argv[1]), sys.argv[2]
     os.makedirs(folder, exist_ok=True)
-    server = Server(("127.0.0.1", port), RawHandler)
+    server = Server(("127.0.0.1", port), handler)
     server.folder = folder
     server.serve_forever()
 
 
 if __name__ == "__main__":
-    main()
+    serve(RawHandler)

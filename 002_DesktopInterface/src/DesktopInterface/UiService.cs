@@ -57,10 +57,7 @@ namespace DesktopInterface
 
         async Task<string> GetAuthenticationToken(HttpAuthenticationConfiguration configuration)
         {
-            var method = configuration.TryGetValue(nameof(HttpAuthenticationMethod), out var name)
-                ? (HttpAuthenticationMethod)Enum.Parse(typeof(HttpAuthenticationMethod), name, true)
-                : HttpAuthenticationMethod.AzureActiveDirectory;
-            var authentication = httpAuthenticationFactory.Create(method);
+            var authentication = httpAuthenticationFactory.Create(HttpAuthenticationMethod.AzureActiveDirectory);
             try
             {
                 return await authentication.GetAuthenticationToken(configuration).ConfigureAwait(false);

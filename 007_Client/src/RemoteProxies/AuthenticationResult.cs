@@ -18,11 +18,6 @@ namespace RemoteProxies
         public long Id { get; }
 
         public string UserName { get; }
-
-        public override string ToString()
-        {
-            return $"Status [{Status}], id [{Id}], user [{UserName}]";
-        }
     }
 
     public enum AuthenticationStatus

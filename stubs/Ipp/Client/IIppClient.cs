@@ -1,4 +1,4 @@
-// Stand-in for the IPP client library (not public): queries a printer over IPP.
+// Stand-in for the IPP client library (not public): queries a printer over IPP (job attributes: null when the printer does not give them).
 using System.Threading.Tasks;
 
 namespace Ipp.Client
@@ -6,8 +6,6 @@ namespace Ipp.Client
     public interface IIppClient
     {
         Task<IppPrinterAttributes> GetPrinterAttributes(string printerUri);
-
-        /// <summary>Returns null when the printer does not give the job's attributes.</summary>
         Task<IppJobAttributes> GetJobAttributes(string printerUri, int jobId, string userName);
     }
 }

@@ -23,7 +23,11 @@ namespace Ipp.Client
 
         public async Task<IppPrinterAttributes> GetPrinterAttributes(string printerUri)
         {
-            var response = await Send(printerUri, GetPrinterAttributesOperation.CreateIppMessage(printerUri, ippVersion)).ConfigureAwait(false);
+            var request = IppOperation.CreateRequest(OperationId.GetPrinterAttributes, printerUri, ippVersion);
+            request.OperationAttributes.Add(new IppAttribute(IppTag.Keyword, "requested-attributes",
+                "operations-supported", "color-supported", "output-mode-supported", "print-color-mode-supported",
+                "printer-state", "printer-is-accepting-jobs", "queued-job-count"));
+            var response = await Send(printerUri, request).ConfigureAwait(false);
             if (response.StatusCode == null || !response.StatusCode.Value.IsSuccessful())
             {
                 throw new InvalidOperationException($"Get-Printer-Attributes on [{printerUri}] returned IPP status [{response.StatusCode}].");
@@ -34,7 +38,12 @@ namespace Ipp.Client
 
         public async Task<IppJobAttributes> GetJobAttributes(string printerUri, int jobId, string userName)
         {
-            var response = await Send(printerUri, GetJobAttributesOperation.CreateIppMessage(printerUri, jobId, userName, ippVersion)).ConfigureAwait(false);
+            var request = IppOperation.CreateRequest(OperationId.GetJobAttributes, printerUri, ippVersion);
+            request.OperationAttributes.Add(new IppAttribute(IppTag.Integer, "job-id", jobId));
+            request.OperationAttributes.Add(new IppAttribute(IppTag.Name, "requesting-user-name", userName));
+            request.OperationAttributes.Add(new IppAttribute(IppTag.Keyword, "requested-attributes",
+                "job-state", "job-impressions", "job-impressions-completed"));
+            var response = await Send(printerUri, request).ConfigureAwait(false);
             if (response.StatusCode == null || !response.StatusCode.Value.IsSuccessful())
             {
                 return null;

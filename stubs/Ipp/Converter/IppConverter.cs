@@ -120,16 +120,12 @@ namespace Ipp.Converter
         {
             switch (value)
             {
-                case null:
-                    return new byte[0];
                 case int number:
                     return new[] { (byte)(number >> 24), (byte)(number >> 16), (byte)(number >> 8), (byte)number };
                 case bool flag:
                     return new[] { flag ? (byte)1 : (byte)0 };
                 case string text:
                     return Encoding.UTF8.GetBytes(text);
-                case byte[] bytes:
-                    return bytes;
                 default:
                     throw new ArgumentException($"Unsupported IPP value type [{value.GetType()}].");
             }

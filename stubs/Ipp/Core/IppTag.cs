@@ -10,7 +10,6 @@ namespace Ipp.Core
         Integer = 0x21,
         Boolean = 0x22,
         Enum = 0x23,
-        Text = 0x41,
         Name = 0x42,
         Keyword = 0x44,
         Uri = 0x45,

@@ -22,7 +22,6 @@ namespace Ipp.Client.Operations
             return value;
         }
 
-        /// <summary>Starts a request with attributes-charset, attributes-natural-language and printer-uri.</summary>
         internal static IppMessage CreateRequest(OperationId operationId, string printerUri, string ippVersion)
         {
             var message = new IppMessage

@@ -5,8 +5,6 @@ namespace DesktopInterface.Utils
     [Serializable]
     public class ExternalProcessException : Exception
     {
-        public ExternalProcessException() : base() { }
-
         public ExternalProcessException(string message) : base(message) { }
 
         public ExternalProcessException(string message, Exception inner) : base(message, inner) { }

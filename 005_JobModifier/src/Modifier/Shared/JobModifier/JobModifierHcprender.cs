@@ -73,8 +73,7 @@ namespace JobModifier
             var arguments = string.Join(" ", jobGuid, Quoted(Path.GetDirectoryName(Path.GetFullPath(jobStore.GetPathToJob(jobGuid)))),
                 Quoted(outputFolder), "VENDOR_OTHER", "OUTPUT_TYPE_PDF", grayscale, ToDuplexType(options.Side), options.CopiesCount ?? 0,
                 ToPunching(options.Punching), ToStapling(options.Stapling));
-            // Beside this assembly where it was installed (CodeBase: also when the assembly runs from a shadow copy).
-            var wrapper = Path.Combine(Path.GetDirectoryName(new Uri(typeof(JobModifierHcprender).Assembly.CodeBase).LocalPath), wrapperFileName);
+            var wrapper = Path.Combine(Path.GetDirectoryName(typeof(JobModifierHcprender).Assembly.Location), wrapperFileName);
 
             logger.Info($"Rendering job [{jobGuid}]: {wrapperFileName} {arguments}");
             var startInfo = new ProcessStartInfo(wrapper, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };

@@ -1,9 +1,8 @@
-// Stand-in for the IPP client library (not public): printer-state values (RFC 8011).
+// Stand-in for the IPP client library (not public): the printer-state values the spooler names (RFC 8011).
 namespace Ipp.Core.Printers.Enums
 {
     public enum PrinterState
     {
-        Idle = 3,
         Processing = 4,
         Stopped = 5
     }
