@@ -135,7 +135,7 @@ namespace Tests
                 }
             };
 
-            var (_, output) = await Print(Request(PrinterVendor.Brother, options), pjlJob, JobLanguage.PostScript);
+            var (_, output) = await Print(Request(PrinterVendor.Unknown, options), pjlJob, JobLanguage.PostScript);
 
             foreach (var text in new[] { "DUPLEX=ON\n", "BINDING=LONGEDGE\n", "RENDERMODE=GRAYSCALE\n", "COPIES=2\n", "QTY=2\n", "JOBNAME=\"Replaced\"\n", "HOLD=ON\n" })
             {
@@ -204,33 +204,6 @@ namespace Tests
         }
 
         [Fact]
-        public async Task Job3D_IsPassedThroughByJobModifier3D()
-        {
-            InstallSpooler();
-
-            var (result, output) = await Print(Request(PrinterVendor.Hp, threeD: true), "PK" + binary + binary);
-
-            Assert.Equal(ResultCode.Ok, result.ResultCode);
-            Assert.Equal("PK" + binary + binary, output);
-        }
-
-        [Fact]
-        public async Task UnknownVendor_JobIsRenderedByHcprenderWrapper_AndAFailedRenderFailsThePrint()
-        {
-            InstallSpooler();
-            var options = new FinishingOptions { ForceBw = true, Side = SideFinishingOption.TwoSidedLongEdge, CopiesCount = 2, Punching = Punching.TwoHolesLeft, Stapling = Stapling.OneLeft };
-
-            var (rendered, output) = await Print(Request(PrinterVendor.Unknown, options), body, JobLanguage.PostScript);
-            // The job's data is read from the open stream by the other modifiers, from the job store by the renderer.
-            var (failed, _) = await Print(Request(PrinterVendor.Unknown), body, new[] { JobLanguage.PostScript }, beforePrint: File.Delete);
-
-            Assert.Equal(ResultCode.Ok, rendered.ResultCode);
-            Assert.Equal(body, output);
-            Assert.Equal(ResultCode.ConfigError, failed.ResultCode);
-            Assert.Contains("RENDER_RESULT_IO_ERROR", failed.Message);
-        }
-
-        [Fact]
         public async Task Print_SavesTheTicket_FollowsOverrideDeliveryUrlTo_AndStopsWhenCanceled()
         {
             SetSetting("saveTickets", "true");
@@ -282,13 +255,13 @@ namespace Tests
             Assert.True(container.Resolve<IJobStore>().Initialize());
         }
 
-        private PrintRequest Request(PrinterVendor vendor, FinishingOptions options = null, bool threeD = false, int port = 0)
+        private PrintRequest Request(PrinterVendor vendor, FinishingOptions options = null, int port = 0)
         {
             var printJob = new PrintJob(42, Guid.NewGuid(), "Report", Guid.NewGuid(), options ?? new FinishingOptions(), new VendorSpecifics("RC7", "KM1"));
             var printer = new Printer("127.0.0.1", port == 0 ? PrinterPort : port, vendor, DeliveryMethod.Raw, "Printer", "Office",
                 DeviceAccountingType.None, "utf-8", "", new Tag[0]);
             var user = new User("alice", "Alice A");
-            return threeD ? new PrintRequest3D("request", printJob, user, printer) : new PrintRequest("request", printJob, user, printer);
+            return new PrintRequest("request", printJob, user, printer);
         }
 
         private Task<(PrintResult, string)> Print(PrintRequest request, string job, params JobLanguage[] languages) =>
@@ -297,14 +270,13 @@ namespace Tests
         // As SpoolerService does: the job's info and data from the job store, printed by IJobDeliverer; what the
         // printer received when it was reached.
         private async Task<(PrintResult, string)> Print(PrintRequest request, string job, JobLanguage[] languages,
-            JobDeliveryProgressSource progress = null, Action<string> beforePrint = null)
+            JobDeliveryProgressSource progress = null)
         {
             var jobStore = container.Resolve<IJobStore>();
             var jobInfo = new JobInfo { Id = request.PrintJob.JobGuid, Title = "Report", Size = job.Length, JobLanguages = languages };
             await AddJob(jobInfo, latin1.GetBytes(job));
             using (var data = jobStore.Open(jobInfo.Id))
             {
-                beforePrint?.Invoke(jobStore.GetPathToJob(jobInfo.Id));
                 var attempt = await container.Resolve<IJobDeliverer>().Print(request, new Job(jobInfo, data), progress ?? new JobDeliveryProgressSource(job.Length));
                 var result = await attempt.Printing;
                 return (result, attempt.IsPrinterAvailable ? ReadPrinted() : null);

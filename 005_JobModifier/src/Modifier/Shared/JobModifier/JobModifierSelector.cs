@@ -7,8 +7,8 @@ namespace JobModifier
 {
     /// <summary>
     /// Chooses the modifier of a job: a 3D job is passed through, PDF gets its page range, PCL XL and XPS go through
-    /// the Parser, a job for a printer of no known vendor is rendered for it by HcprenderWrapper, and every other job
-    /// gets its headers modified.
+    /// the Parser, a job for a printer of no delivery method (the JobData download) is rendered by HcprenderWrapper,
+    /// and every other job gets its headers modified.
     /// </summary>
     public class JobModifierSelector : DefaultTypedFactoryComponentSelector
     {
@@ -35,7 +35,7 @@ namespace JobModifier
                 return nameof(PclXpsJobModifier);
             }
 
-            if (request.Printer.Vendor == PrinterVendor.Unknown)
+            if (request.Printer.DeliveryMethod == DeliveryMethod.Unknown)
             {
                 return nameof(JobModifierHcprender);
             }
