@@ -70,6 +70,10 @@ namespace Tests
                 Answer<BillingCodeRequest, BillingCode[]>(services, "BillingCodeService.loadRootBillingCodes", _ => new[] { parent });
                 Answer<BillingCodeRequest, BillingCode>(services, "BillingCodeService.loadBillingCodeById", request =>
                     new BillingCode { Id = request.Id, Children = new[] { new BillingCode { Id = 81 }, new BillingCode { Id = 82 } } });
+                Answer<BillingCodeRequest, BillingCode[]>(services, "BillingCodeService.loadRecentlyUsedBillingCodes", request =>
+                    request.UserName == "alice" ? new[] { new BillingCode { Id = 82 }, new BillingCode { Id = 7 } } : null);
+                Answer<BillingCodeSearchRequest, BillingCode[]>(services, "BillingCodeService.searchBillingCodes", request =>
+                    request.UserName == "alice" && request.SearchPattern == "8*" ? new[] { new BillingCode { Id = 81 } } : null);
             });
             await ConnectDesktopInterface();
             var cache = desktopInterface.Resolve<IUserBillingCodesCache>()["alice"];
@@ -85,6 +89,8 @@ namespace Tests
             await cache.GetChildren(parent);
             Assert.Equal(2, ControllerRequests("BillingCodeService.loadBillingCodeById"));
             Assert.Same(cache, desktopInterface.Resolve<IUserBillingCodesCache>()["alice"]);
+            Assert.Equal(new long[] { 82, 7 }, (await cache.GetRecentlyUsed()).Select(code => code.Id));
+            Assert.Equal(new long[] { 81 }, (await cache.SearchBillingCodes("8*")).Select(code => code.Id));
         }
 
         [Fact]

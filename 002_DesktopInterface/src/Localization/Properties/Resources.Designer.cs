@@ -115,11 +115,38 @@ namespace Localization.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Billing codes matching [{0}]:.
+        /// </summary>
+        internal static string BillingCodesControl_Found {
+            get {
+                return ResourceManager.GetString("BillingCodesControl_Found", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Select a billing code for the job [{0}]..
         /// </summary>
         internal static string BillingCodesControl_Prompt {
             get {
                 return ResourceManager.GetString("BillingCodesControl_Prompt", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Recently used billing codes:.
+        /// </summary>
+        internal static string BillingCodesControl_RecentlyUsed {
+            get {
+                return ResourceManager.GetString("BillingCodesControl_RecentlyUsed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Search.
+        /// </summary>
+        internal static string BillingCodesControl_Search {
+            get {
+                return ResourceManager.GetString("BillingCodesControl_Search", resourceCulture);
             }
         }
         

@@ -68,7 +68,7 @@ namespace RemoteProxies
 
         public async Task<BillingCode[]> SearchBillingCodes(BillingCodeSearchRequest billingCodeSearchRequest)
         {
-            logger.Debug("Searching billing codes for user [" + billingCodeSearchRequest.UserName + "] matching patern [" + billingCodeSearchRequest.UserName + "].");
+            logger.Debug("Searching billing codes for user [" + billingCodeSearchRequest.UserName + "] matching patern [" + billingCodeSearchRequest.SearchPattern + "].");
 
             var response = await Client.TryRequest<BillingCodeSearchRequest, BillingCode[]>("BillingCodeService.searchBillingCodes", billingCodeSearchRequest, null, true).ConfigureAwait(false);
 
