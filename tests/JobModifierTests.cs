@@ -270,7 +270,7 @@ namespace Tests
         // As SpoolerService does: the job's info and data from the job store, printed by IJobDeliverer; what the
         // printer received when it was reached.
         private async Task<(PrintResult, string)> Print(PrintRequest request, string job, JobLanguage[] languages,
-            JobDeliveryProgressSource progress = null)
+            JobDeliveryProgressSource progress)
         {
             var jobStore = container.Resolve<IJobStore>();
             var jobInfo = new JobInfo { Id = request.PrintJob.JobGuid, Title = "Report", Size = job.Length, JobLanguages = languages };
