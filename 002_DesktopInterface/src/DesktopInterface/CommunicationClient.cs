@@ -67,7 +67,7 @@ namespace DesktopInterface
 
                 logger.Error(exception, $"Failed to reconnect to [{ymqClient?.ServerAddress}]");
             }
-            else if (task.IsCompleted)
+            else if (task.Status == TaskStatus.RanToCompletion)
             {
                 var success = task.GetAwaiter().GetResult();
 

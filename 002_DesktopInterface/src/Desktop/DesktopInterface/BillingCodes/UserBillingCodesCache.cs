@@ -23,9 +23,9 @@ namespace DesktopInterface.BillingCodes
 					{
 						cache.Add(userName, createCache(userName));
 					}
-				}
 
-				return cache[userName];
+					return cache[userName];
+				}
 			}
 		}
 	}

@@ -89,8 +89,9 @@ namespace DesktopInterface.Providers
 				if (!jobList.Contains(jobGuidTitlePair))
 				{
 					jobList.Add(jobGuidTitlePair);
-					selectedJobs = TransformToString(jobList);
 				}
+
+				selectedJobs = TransformToString(jobList);
 			}
 
 			ShowOrUpdateWindow(selectedJobs);
@@ -104,8 +105,9 @@ namespace DesktopInterface.Providers
 				if (jobList.Contains(jobGuidTitlePair))
 				{
 					jobList.Remove(jobGuidTitlePair);
-					selectedJobs = TransformToString(jobList);
 				}
+
+				selectedJobs = TransformToString(jobList);
 			}
 
 			ShowOrUpdateWindow(selectedJobs);
