@@ -99,6 +99,10 @@ namespace Spooler
                         if (response.Content != null)
                         {
                             context.Response.ContentType = response.Content.Headers.ContentType?.ToString();
+                            foreach (var header in response.Content.Headers.Where(h => h.Key != "Content-Type" && h.Key != "Content-Length"))
+                            {
+                                context.Response.Headers.Add(header.Key, string.Join(", ", header.Value));
+                            }
                             await response.Content.CopyToAsync(context.Response.OutputStream).ConfigureAwait(false);
                         }
                     }
