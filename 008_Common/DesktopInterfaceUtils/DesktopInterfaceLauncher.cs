@@ -37,7 +37,9 @@ namespace DesktopInterfaceUtils
                 try
                 {
                     logger.Info($"Launching Desktop Interface [{path}].");
+                    var previous = started;
                     started = Process.Start(new ProcessStartInfo(Path.GetFullPath(path), arguments ?? "") { UseShellExecute = false });
+                    previous?.Dispose();
                 }
                 catch (Exception e)
                 {

@@ -26,7 +26,8 @@ namespace JobReceiver
         public async Task ExtractPreview(JobInfo jobInfo, Task cancellation)
         {
             byte[] thumbnail;
-            using (var package = new ZipArchive(File.OpenRead(GetPath<JobData>(jobInfo)), ZipArchiveMode.Read))
+            using (var data = File.OpenRead(GetPath<JobData>(jobInfo)))
+            using (var package = new ZipArchive(data, ZipArchiveMode.Read))
             {
                 var thumbnailEntry = package.GetEntry(thumbnailEntryName);
                 if (thumbnailEntry == null)
