@@ -120,6 +120,28 @@ namespace Tests
             }
         }
 
+        // A title and a user name with quotes, and a job with no vendor specifics: the header stays well formed.
+        [Theory]
+        [InlineData(PrinterVendor.Samsung, "@PJL SET COMMENT DOCNAME=\"Q3 final\"\n", "@PJL SET COMMENT USERNAME=\"alice A\"\n",
+            "@PJL SET COMMENT \"Username: alice A\"\n")]
+        [InlineData(PrinterVendor.Sharp, "@PJL JOB NAME=\"42__Q3 final\"\n")]
+        [InlineData(PrinterVendor.Lexmark, "@PJL LJOBINFO USERID = \"alice A\" HOSTID = \"SafeQ\"\n")]
+        [InlineData(PrinterVendor.Ricoh, "@PJL SET USERCODE=\"\"\n", "%%BeginProlog\n () () (")]
+        public async Task QuotedTitleAndUserName_AndNoVendorSpecifics_KeepTheHeaderWellFormed(PrinterVendor vendor, params string[] expected)
+        {
+            InstallSpooler();
+            var request = new PrintRequest("request", new PrintJob(42, Guid.NewGuid(), "Q3 \"final\"", Guid.NewGuid(), new FinishingOptions(), null),
+                new User("alice \"A\"", "Alice A"), Request(vendor).Printer);
+
+            var (result, output) = await Print(request, pjlJob, JobLanguage.PostScript);
+
+            Assert.Equal(ResultCode.Ok, result.ResultCode);
+            foreach (var text in expected)
+            {
+                Assert.Contains(text, output);
+            }
+        }
+
         [Fact]
         public async Task ForceBasicAndPjlReplace_AddTheBasicGroupsAndTheReplacements()
         {

@@ -16,7 +16,7 @@ namespace JobModifier
         public LexmarkPjlModifications(PrintRequest printRequest)
         {
             Modifications = new List<HeaderModification>();
-            var userName = printRequest.User.UserName;
+            var userName = HeaderModificationExtensions.ToQuotedText(printRequest.User.UserName);
             this.Modifications.Replace("^@PJL\\s+LJOBINFO\\s+USERID", $"@PJL LJOBINFO USERID = \"{userName}\" HOSTID = \"SafeQ\"", true);
             this.Modifications.ReplaceQuotedValue("USERID", userName, true);
             this.Modifications.ReplaceQuotedValue("USERNAME", userName, true);            

@@ -14,7 +14,7 @@ namespace JobModifier
         public RicohPjlModifications(PrintRequest printRequest)
         {
             Modifications = new List<HeaderModification>();
-            Modifications.ReplaceQuotedValue("USERCODE", printRequest.PrintJob.VendorSpecifics.RicohUserCode, true);
+            Modifications.ReplaceQuotedValue("USERCODE", printRequest.PrintJob.VendorSpecifics?.RicohUserCode, true);
 
             var finishingOptions = printRequest.PrintJob.FinishingOptions;
             ApplyStapling(finishingOptions.Stapling);

@@ -23,9 +23,9 @@ namespace JobModifier
             Modifications.ReplaceValue("HOLD", "OFF", true);
             Modifications.ReplaceQuotedValue("USERNAME", printRequest.User.UserName, true);
             Modifications.ReplaceQuotedValue("JOBNAME", jobName, true);
-            Modifications.Replace("^@PJL\\s+SET\\s+COMMENT\\s+DOCNAME\\s*=", $"@PJL SET COMMENT DOCNAME=\"{printRequest.PrintJob.JobTitle}\"", true);
-            Modifications.Replace("^@PJL\\s+SET\\s+COMMENT\\s+USERNAME\\s*=", $"@PJL SET COMMENT USERNAME=\"{printRequest.User.UserName}\"", true);
-            Modifications.Replace("^@PJL\\s+SET\\s+COMMENT\\s+\"Username:", $"@PJL SET COMMENT \"Username: {printRequest.User.UserName}\"", true);
+            Modifications.Replace("^@PJL\\s+SET\\s+COMMENT\\s+DOCNAME\\s*=", $"@PJL SET COMMENT DOCNAME=\"{HeaderModificationExtensions.ToQuotedText(printRequest.PrintJob.JobTitle)}\"", true);
+            Modifications.Replace("^@PJL\\s+SET\\s+COMMENT\\s+USERNAME\\s*=", $"@PJL SET COMMENT USERNAME=\"{HeaderModificationExtensions.ToQuotedText(printRequest.User.UserName)}\"", true);
+            Modifications.Replace("^@PJL\\s+SET\\s+COMMENT\\s+\"Username:", $"@PJL SET COMMENT \"Username: {HeaderModificationExtensions.ToQuotedText(printRequest.User.UserName)}\"", true);
         }
     }
 }

@@ -30,7 +30,7 @@ namespace JobModifier
         {
             string jobIdText = printRequest.PrintJob.JobId.ToString() + "__";
             int allowedTitleBytesCount = pjlJobNameMaxByteCount - printRequest.Printer.JobEncoding.GetByteCount(jobIdText);
-            string jobName = printRequest.PrintJob.JobTitle.Truncate(allowedTitleBytesCount, printRequest.Printer.JobEncoding);
+            string jobName = HeaderModificationExtensions.ToQuotedText(printRequest.PrintJob.JobTitle).Truncate(allowedTitleBytesCount, printRequest.Printer.JobEncoding);
             jobName = jobIdText + jobName;
 
             Modifications.Replace("@PJL\\s+JOB", "@PJL JOB NAME=\"" + jobName + "\"", true);

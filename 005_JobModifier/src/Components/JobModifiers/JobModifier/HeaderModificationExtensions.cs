@@ -17,7 +17,7 @@ namespace JobModifier
 			Replace(modifications, ".*@PJL\\s+SET\\s+" + variableName + "\\s*=", "@PJL SET " + variableName + "=" + "\"" + ToQuotedText(newValue) + "\"", addWhenNotFoundBeforeInsertionLine);
 		}
 
-		private static string ToQuotedText(string value)
+		public static string ToQuotedText(string value)
 		{
 			return value == null ? null : new string(value.Where(c => c != '"' && !char.IsControl(c)).ToArray());
 		}

@@ -19,7 +19,7 @@ namespace JobModifier
         {
             Modifications = new List<HeaderModification>();
 
-            var ricohUserCode = request.PrintJob.VendorSpecifics.RicohUserCode;
+            var ricohUserCode = request.PrintJob.VendorSpecifics?.RicohUserCode;
             var ricohTimestamp = DateTime.Now.ToString("yyyyMMddHHmm");
             Modifications.Replace(@"^\s+\(.*\{setuserinfo\} stopped", $" () ({ricohUserCode}) ({ricohTimestamp}) {{setuserinfo}} stopped");
             Modifications.Replace(@"^\s*/UserCode", $"/UserCode ({ricohUserCode})", false);
