@@ -29,7 +29,7 @@ namespace Tests
             " () (0) (200001010000) {setuserinfo} stopped\n%%BeginResource: procset\n%%EndResource\n%%EndProlog\n%%BeginSetup\n" +
             "<</NumCopies 1>> setpagedevice\n%%EndSetup\n\t<</TSBPrivate (DSSC PRINT USERLOGIN=bob) >> setpagedevice\nshowpage\n%%EOF\n" +
             uel + "@PJL EOJ\n" + uel;
-        private const string pjlJob = uel + "@PJL JOB NAME=\"Draft\"\n@PJL SET USERNAME=\"bob\"\n@PJL SET JOBNAME=\"Draft\"\n" +
+        private const string pjlJob = uel + "@PJL JOB NAME=\"Draft\"\n@PJL SET USERNAME=\"bob\"\n@PJL SET JOBNAME=\"Draft\"\n@PJL SET JOBBUNDLEPRINTSIDE=OUTSIDE\n" +
             "@PJL COMMENT DSSC PRINT USERLOGIN=bob\n@PJL SET PROCESSINGACTION=APPEND\n@PJL SET PROCESSINGTYPE=\"STAPLING\"\n" +
             "@PJL SET PROCESSINGOPTION=\"NONE\"\n@PJL SET PROCESSINGBOUNDARY=MOPY\n@PJL ENTER LANGUAGE=POSTSCRIPT\n" + body;
         private const string pdf = "%PDF-1.4\n1 0 obj << >> endobj\n%%EOF\n";
@@ -66,7 +66,8 @@ namespace Tests
             Family(new[] { PrinterVendor.Sharp },
                 new FinishingOptions { Binding = Binding.LongEdge, Stapling = Stapling.PortLeft, Punching = Punching.JP3EU3, Folding = Folding.Trifold },
                 "@PJL JOB NAME=\"42__Report\"\n", "@PJL SET USERNAME=\"Alice A\"\n", "@PJL SET PCLOGINID=\"alice\"\n", "@PJL SET JOBSTAPLE=STAPLEBOTH\n",
-                "@PJL SET PUNCH-NUMBER=THREE\n", "@PJL SET BINDING=RIGHTEDGE\n", "@PJL SET FOLD=\"#2%0$1\"\n"),
+                "@PJL SET PUNCH-NUMBER=THREE\n", "@PJL SET BINDING=RIGHTEDGE\n", "@PJL SET FOLD=\"#2%0$1\"\n",
+                "@PJL SET JOBBUNDLE=OFF\n", "@PJL SET JOBBUNDLEPRINTSIDE=OUTSIDE\n"),
             Family(new[] { PrinterVendor.Ricoh },
                 new FinishingOptions { Stapling = Stapling.Top, Punching = Punching.EU4EU4, Folding = Folding.ZFold, Binding = Binding.ShortEdge },
                 "@PJL SET USERCODE=\"RC7\"\n", "@PJL SET STAPLE=TOP2PORT\n", "@PJL SET PUNCHHOLE=EU4\n", "@PJL SET FOLD=ZRIGHT\n",

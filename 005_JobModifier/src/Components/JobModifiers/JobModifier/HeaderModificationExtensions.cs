@@ -24,7 +24,7 @@ namespace JobModifier
 
 		public static void ReplaceValue(this List<HeaderModification> modifications, string variableName, string newValue, bool addWhenNotFoundBeforeInsertionLine = true)
 		{
-			Replace(modifications, ".*@PJL\\s+SET\\s+" + variableName, "@PJL SET " + variableName + "=" + newValue, addWhenNotFoundBeforeInsertionLine);
+			Replace(modifications, ".*@PJL\\s+SET\\s+" + variableName + "\\s*=", "@PJL SET " + variableName + "=" + newValue, addWhenNotFoundBeforeInsertionLine);
 		}
 
 		public static void ReplaceProcessingGroupByType(this List<HeaderModification> modifications, string pattern, string replacement, bool addWhenNotFoundBeforeInsertionLine = true)
