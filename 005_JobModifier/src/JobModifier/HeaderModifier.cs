@@ -205,7 +205,7 @@ namespace JobModifier
                 Detections = patterns.Select(pattern => new Regex(pattern.StartsWith(".*") ? pattern.Substring(2) : pattern, RegexOptions.Multiline)).ToArray();
                 Replacements = patterns.Select(pattern => new Regex(pattern.StartsWith(".*") ? "^" + pattern : pattern, RegexOptions.Multiline)).ToArray();
                 LineCounts = patterns.Select(pattern => pattern.Count(c => c == '\n')).ToArray();
-                FirstLineDetections = Detections.Select((detection, i) => LineCounts[i] > 1 ? new Regex(detection.ToString().Split('\n')[0], RegexOptions.Multiline) : null).ToArray();
+                FirstLineDetections = Detections.Select((detection, i) => LineCounts[i] > 0 ? new Regex(detection.ToString().Split('\n')[0], RegexOptions.Multiline) : null).ToArray();
                 Found = new bool[patterns.Count];
             }
 
