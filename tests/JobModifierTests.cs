@@ -29,7 +29,7 @@ namespace Tests
             " () (0) (200001010000) {setuserinfo} stopped\n%%BeginResource: procset\n%%EndResource\n%%EndProlog\n%%BeginSetup\n" +
             "<</NumCopies 1>> setpagedevice\n%%EndSetup\n\t<</TSBPrivate (DSSC PRINT USERLOGIN=bob) >> setpagedevice\nshowpage\n%%EOF\n" +
             uel + "@PJL EOJ\n" + uel;
-        private const string pjlJob = uel + "@PJL JOB NAME=\"Draft\"\n@PJL SET USERNAME=\"bob\"\n@PJL SET JOBNAME=\"Draft\"\n" +
+        private const string pjlJob = uel + "@PJL JOB NAME=\"Draft\"\n@PJL SET USERNAME=\"bob\"\n@PJL SET JOBNAME=\"Draft\"\n@PJL SET JOBBUNDLEPRINTSIDE=OUTSIDE\n" +
             "@PJL COMMENT DSSC PRINT USERLOGIN=bob\n@PJL SET PROCESSINGACTION=APPEND\n@PJL SET PROCESSINGTYPE=\"STAPLING\"\n" +
             "@PJL SET PROCESSINGOPTION=\"NONE\"\n@PJL SET PROCESSINGBOUNDARY=MOPY\n@PJL ENTER LANGUAGE=POSTSCRIPT\n" + body;
         private const string pdf = "%PDF-1.4\n1 0 obj << >> endobj\n%%EOF\n";
@@ -66,7 +66,8 @@ namespace Tests
             Family(new[] { PrinterVendor.Sharp },
                 new FinishingOptions { Binding = Binding.LongEdge, Stapling = Stapling.PortLeft, Punching = Punching.JP3EU3, Folding = Folding.Trifold },
                 "@PJL JOB NAME=\"42__Report\"\n", "@PJL SET USERNAME=\"Alice A\"\n", "@PJL SET PCLOGINID=\"alice\"\n", "@PJL SET JOBSTAPLE=STAPLEBOTH\n",
-                "@PJL SET PUNCH-NUMBER=THREE\n", "@PJL SET BINDING=RIGHTEDGE\n", "@PJL SET FOLD=\"#2%0$1\"\n"),
+                "@PJL SET PUNCH-NUMBER=THREE\n", "@PJL SET BINDING=RIGHTEDGE\n", "@PJL SET FOLD=\"#2%0$1\"\n",
+                "@PJL SET JOBBUNDLE=OFF\n", "@PJL SET JOBBUNDLEPRINTSIDE=OUTSIDE\n"),
             Family(new[] { PrinterVendor.Ricoh },
                 new FinishingOptions { Stapling = Stapling.Top, Punching = Punching.EU4EU4, Folding = Folding.ZFold, Binding = Binding.ShortEdge },
                 "@PJL SET USERCODE=\"RC7\"\n", "@PJL SET STAPLE=TOP2PORT\n", "@PJL SET PUNCHHOLE=EU4\n", "@PJL SET FOLD=ZRIGHT\n",
@@ -117,6 +118,28 @@ namespace Tests
                     else
                         Assert.Contains(text, output);
                 }
+            }
+        }
+
+        // A title and a user name with quotes, and a job with no vendor specifics: the header stays well formed.
+        [Theory]
+        [InlineData(PrinterVendor.Samsung, "@PJL SET COMMENT DOCNAME=\"Q3 final\"\n", "@PJL SET COMMENT USERNAME=\"alice A\"\n",
+            "@PJL SET COMMENT \"Username: alice A\"\n")]
+        [InlineData(PrinterVendor.Sharp, "@PJL JOB NAME=\"42__Q3 final\"\n")]
+        [InlineData(PrinterVendor.Lexmark, "@PJL LJOBINFO USERID = \"alice A\" HOSTID = \"SafeQ\"\n")]
+        [InlineData(PrinterVendor.Ricoh, "@PJL SET USERCODE=\"\"\n", "%%BeginProlog\n () () (")]
+        public async Task QuotedTitleAndUserName_AndNoVendorSpecifics_KeepTheHeaderWellFormed(PrinterVendor vendor, params string[] expected)
+        {
+            InstallSpooler();
+            var request = new PrintRequest("request", new PrintJob(42, Guid.NewGuid(), "Q3 \"final\"", Guid.NewGuid(), new FinishingOptions(), null),
+                new User("alice \"A\"", "Alice A"), Request(vendor).Printer);
+
+            var (result, output) = await Print(request, pjlJob, JobLanguage.PostScript);
+
+            Assert.Equal(ResultCode.Ok, result.ResultCode);
+            foreach (var text in expected)
+            {
+                Assert.Contains(text, output);
             }
         }
 

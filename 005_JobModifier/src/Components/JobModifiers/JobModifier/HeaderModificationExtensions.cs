@@ -17,14 +17,14 @@ namespace JobModifier
 			Replace(modifications, ".*@PJL\\s+SET\\s+" + variableName + "\\s*=", "@PJL SET " + variableName + "=" + "\"" + ToQuotedText(newValue) + "\"", addWhenNotFoundBeforeInsertionLine);
 		}
 
-		private static string ToQuotedText(string value)
+		public static string ToQuotedText(string value)
 		{
 			return value == null ? null : new string(value.Where(c => c != '"' && !char.IsControl(c)).ToArray());
 		}
 
 		public static void ReplaceValue(this List<HeaderModification> modifications, string variableName, string newValue, bool addWhenNotFoundBeforeInsertionLine = true)
 		{
-			Replace(modifications, ".*@PJL\\s+SET\\s+" + variableName, "@PJL SET " + variableName + "=" + newValue, addWhenNotFoundBeforeInsertionLine);
+			Replace(modifications, ".*@PJL\\s+SET\\s+" + variableName + "\\s*=", "@PJL SET " + variableName + "=" + newValue, addWhenNotFoundBeforeInsertionLine);
 		}
 
 		public static void ReplaceProcessingGroupByType(this List<HeaderModification> modifications, string pattern, string replacement, bool addWhenNotFoundBeforeInsertionLine = true)
