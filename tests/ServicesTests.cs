@@ -210,6 +210,31 @@ namespace Tests
         }
 
         [Fact]
+        public async Task GetJobPreview_KillsTheParserProcessWhenTheServiceStops()
+        {
+            await StartSpoolerService();
+            var jobId = Guid.NewGuid();
+            var data = Path.Combine(store, jobId + ".job");
+            // The job's data comes through a pipe: the parser process runs until the pipe is closed.
+            System.Diagnostics.Process.Start("mkfifo", data).WaitForExit();
+            await container.Resolve<IJobStore>().Save(jobId, new JobInfo { Id = jobId, IsParsable = true, JobLanguages = new[] { JobLanguage.PostScript } });
+            _ = Request<string, JobPreview>("SpoolerService.GetJobPreview", jobId.ToString());
+
+            string parser;
+            using (var pipe = new FileStream(data, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+            {
+                pipe.Write(postScript, 0, postScript.Length);
+                pipe.Flush();
+                parser = Until(() => ProcessWith(jobId.ToString()));
+                await spooler.Stop();
+                spooler = null;
+            }
+
+            await Until(() => !Directory.Exists(parser));
+            Assert.False(File.Exists(Path.Combine(store, jobId + ".preview")));
+        }
+
+        [Fact]
         public async Task GetJobPreview_Takes3DJobPreviewsFromTheirPackageThumbnail()
         {
             await StartSpoolerService();
@@ -383,6 +408,19 @@ namespace Tests
 
             Assert.Null(await container.Resolve<IOfflinePrinter>().GetPrintRequest(new JobTicket(Guid.NewGuid(), "Q3 report", "alice"), new List<Printer>(), "alice"));
         }
+
+        // The /proc folder of the process whose command line holds the text, or null.
+        private static string ProcessWith(string commandLinePart) => Directory.EnumerateDirectories("/proc").FirstOrDefault(process =>
+        {
+            try
+            {
+                return File.ReadAllText(Path.Combine(process, "cmdline")).Contains(commandLinePart);
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+        });
 
         private static byte[] Package(params (string Name, byte[] Content)[] entries)
         {

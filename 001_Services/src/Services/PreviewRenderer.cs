@@ -96,7 +96,7 @@ namespace Services
           var timeout = Task.Delay(rendererTimeout);
 
           var exitedTask = await Task.WhenAny(parserProcess, timeout).ConfigureAwait(false);
-          if ((exitedTask != parserProcess) || !exitedTask.IsCompleted)
+          if ((exitedTask != parserProcess) || !parserProcess.Result)
           {
             rendering.Process.Kill();
 
