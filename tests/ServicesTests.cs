@@ -367,6 +367,16 @@ namespace Tests
         }
 
         [Fact]
+        public async Task Print_GivesNoResultForAJobNotInTheStore()
+        {
+            await StartSpoolerService();
+            var request = new PrintRequest("7:spoc1:127.0.0.1", new PrintJob(7, Guid.NewGuid(), "Q3 report", Guid.Parse(spoolerName), new FinishingOptions(), null),
+                new User("alice", "Alice"), Printer("printer-1"));
+
+            Assert.Null(await ((IPrinter)spooler).Print(request, false));
+        }
+
+        [Fact]
         public async Task OfflinePrinter_PersistLastUsedPrinter_KeepsEachPrinterOnce()
         {
             InstallSpooler();

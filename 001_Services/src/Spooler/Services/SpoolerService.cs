@@ -335,7 +335,7 @@ namespace Services
             {
                 jobProgressSources.TryRemove(request.PrintJob.JobGuid.ToString(), out var jobProgressSource);
                 jobDeliveryProgressSourceFactory.Release(jobProgressSource);
-                jobProgressSource.Dispose();
+                jobProgressSource?.Dispose();
             }
         }
 
