@@ -186,6 +186,8 @@ namespace Tests
             var kept = await AddJob(new JobInfo(), postScript);
             var deleted = await AddJob(new JobInfo(), postScript);
 
+            // A request without a list fails in its handling; the spooler goes on and stops cleanly.
+            Assert.True(await Send<List<string>>("SpoolerService.DeleteJobs", null));
             Assert.True(await Send("SpoolerService.DeleteJobs", new List<string> { "not-a-job-id", deleted.ToString() }));
 
             await Until(() => Directory.GetFiles(store, deleted + ".*").Length == 0);

@@ -584,7 +584,14 @@ namespace Services
             {
                 requestHandling.Add(handling);
             }
-            await handling.ConfigureAwait(false);
+            try
+            {
+                await handling.ConfigureAwait(false);
+            }
+            catch (Exception e)
+            {
+                logger.Error(e, "Request handling failed.");
+            }
             lock (requestHandling)
             {
                 requestHandling.Remove(handling);
