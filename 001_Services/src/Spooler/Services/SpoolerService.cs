@@ -216,6 +216,7 @@ namespace Services
             previousNotifier.Stop();
             stopped.SetResult(true);
 
+            lock (spoolerPrintLock)
             lock (requestHandling)
             {
                 return Task.WhenAll(printRequestHandling.Values.Concat(requestHandling));
