@@ -186,6 +186,8 @@ namespace Tests
             var kept = await AddJob(new JobInfo(), postScript);
             var deleted = await AddJob(new JobInfo(), postScript);
 
+            // A request without a list fails in its handling; the spooler goes on and stops cleanly.
+            Assert.True(await Send<List<string>>("SpoolerService.DeleteJobs", null));
             Assert.True(await Send("SpoolerService.DeleteJobs", new List<string> { "not-a-job-id", deleted.ToString() }));
 
             await Until(() => Directory.GetFiles(store, deleted + ".*").Length == 0);
@@ -207,6 +209,31 @@ namespace Tests
             Assert.Equal(preview, File.ReadAllBytes(Path.Combine(store, rendered + ".preview")));
             Assert.Equal((RequestResult.Succeeded, (JobPreview)null), (none.Result, none.Reply));
             Assert.False(File.Exists(Path.Combine(store, notRendered + ".preview")));
+        }
+
+        [Fact]
+        public async Task GetJobPreview_KillsTheParserProcessWhenTheServiceStops()
+        {
+            await StartSpoolerService();
+            var jobId = Guid.NewGuid();
+            var data = Path.Combine(store, jobId + ".job");
+            // The job's data comes through a pipe: the parser process runs until the pipe is closed.
+            System.Diagnostics.Process.Start("mkfifo", data).WaitForExit();
+            await container.Resolve<IJobStore>().Save(jobId, new JobInfo { Id = jobId, IsParsable = true, JobLanguages = new[] { JobLanguage.PostScript } });
+            _ = Request<string, JobPreview>("SpoolerService.GetJobPreview", jobId.ToString());
+
+            string parser;
+            using (var pipe = new FileStream(data, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+            {
+                pipe.Write(postScript, 0, postScript.Length);
+                pipe.Flush();
+                parser = Until(() => ProcessWith(jobId.ToString()));
+                await spooler.Stop();
+                spooler = null;
+            }
+
+            await Until(() => !Directory.Exists(parser));
+            Assert.False(File.Exists(Path.Combine(store, jobId + ".preview")));
         }
 
         [Fact]
@@ -342,6 +369,16 @@ namespace Tests
         }
 
         [Fact]
+        public async Task Print_GivesNoResultForAJobNotInTheStore()
+        {
+            await StartSpoolerService();
+            var request = new PrintRequest("7:spoc1:127.0.0.1", new PrintJob(7, Guid.NewGuid(), "Q3 report", Guid.Parse(spoolerName), new FinishingOptions(), null),
+                new User("alice", "Alice"), Printer("printer-1"));
+
+            Assert.Null(await ((IPrinter)spooler).Print(request, false));
+        }
+
+        [Fact]
         public async Task OfflinePrinter_PersistLastUsedPrinter_KeepsEachPrinterOnce()
         {
             InstallSpooler();
@@ -383,6 +420,19 @@ namespace Tests
 
             Assert.Null(await container.Resolve<IOfflinePrinter>().GetPrintRequest(new JobTicket(Guid.NewGuid(), "Q3 report", "alice"), new List<Printer>(), "alice"));
         }
+
+        // The /proc folder of the process whose command line holds the text, or null.
+        private static string ProcessWith(string commandLinePart) => Directory.EnumerateDirectories("/proc").FirstOrDefault(process =>
+        {
+            try
+            {
+                return File.ReadAllText(Path.Combine(process, "cmdline")).Contains(commandLinePart);
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+        });
 
         private static byte[] Package(params (string Name, byte[] Content)[] entries)
         {

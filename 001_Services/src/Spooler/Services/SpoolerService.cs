@@ -216,6 +216,7 @@ namespace Services
             previousNotifier.Stop();
             stopped.SetResult(true);
 
+            lock (spoolerPrintLock)
             lock (requestHandling)
             {
                 return Task.WhenAll(printRequestHandling.Values.Concat(requestHandling));
@@ -335,7 +336,7 @@ namespace Services
             {
                 jobProgressSources.TryRemove(request.PrintJob.JobGuid.ToString(), out var jobProgressSource);
                 jobDeliveryProgressSourceFactory.Release(jobProgressSource);
-                jobProgressSource.Dispose();
+                jobProgressSource?.Dispose();
             }
         }
 
@@ -584,7 +585,14 @@ namespace Services
             {
                 requestHandling.Add(handling);
             }
-            await handling.ConfigureAwait(false);
+            try
+            {
+                await handling.ConfigureAwait(false);
+            }
+            catch (Exception e)
+            {
+                logger.Error(e, "Request handling failed.");
+            }
             lock (requestHandling)
             {
                 requestHandling.Remove(handling);
