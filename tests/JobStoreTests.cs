@@ -89,6 +89,20 @@ namespace Tests
         }
 
         [Fact]
+        public void InitializeFailsAgainUntilTheStoreFolderCanBeCreated()
+        {
+            File.WriteAllText(store, "");
+            Install(new JobStoreInstaller(), new RemoteProxiesInstaller());
+            var jobStore = container.Resolve<IJobStore>();
+
+            Assert.False(jobStore.Initialize());
+            Assert.False(jobStore.Initialize());
+            File.Delete(store);
+            Assert.True(jobStore.Initialize());
+            Assert.True(Directory.Exists(store));
+        }
+
+        [Fact]
         public async Task InitializeMigratesOldControllerAndReceivingFolders()
         {
             var fromController = Guid.NewGuid();
@@ -212,6 +226,25 @@ namespace Tests
 
             var persisted = DateTime.ParseExact(File.ReadAllText(name + ".time"), "yyyy-MM-dd HH:mm:ss", null);
             Assert.True(DateTime.Now - persisted < TimeSpan.FromSeconds(30));
+        }
+
+        [Fact]
+        public async Task CronTriggerRunsARunMissedSinceTheLastTriggerTimeAtOnce()
+        {
+            Install(new JobStoreInstaller(), new RemoteProxiesInstaller());
+            var name = Path.Combine(folder, "daily");
+            File.WriteAllText(name + ".time", DateTime.Today.AddDays(-2).AddSeconds(1).ToString("yyyy-MM-dd HH:mm:ss"));
+            var triggered = new SemaphoreSlim(0);
+            using (var trigger = container.Resolve<CronTrigger>())
+            {
+                trigger.Initialize("0 0 0 * * ?", () =>
+                {
+                    triggered.Release();
+                    return Task.CompletedTask;
+                }, name);
+
+                Assert.True(await triggered.WaitAsync(TimeSpan.FromSeconds(10)));
+            }
         }
 
         [Fact]

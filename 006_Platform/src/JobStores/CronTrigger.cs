@@ -142,7 +142,8 @@ namespace JobStores
 
             intendedNextTriggerTime = nextTriggerTime;
             
-            var timeUntilNextTriggerTime = nextTriggerTime <= lastTriggerTime ? TimeSpan.Zero : nextTriggerTime - lastTriggerTime;
+            var now = DateTime.Now;
+            var timeUntilNextTriggerTime = nextTriggerTime <= now ? TimeSpan.Zero : nextTriggerTime - now;
             
             if (timeUntilNextTriggerTime > maxSafeTimerInterval)
             {

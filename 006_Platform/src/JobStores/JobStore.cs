@@ -93,6 +93,7 @@ namespace JobStores
 
             if (!localStore.Initialize())
             {
+                Interlocked.Exchange(ref initialized, 0);
                 return false;
             }
 
@@ -368,7 +369,7 @@ namespace JobStores
             logger.Debug($"[{documentsToDelete.Count}] redundant job files found for controller [{controllerId}].");
             logger.Trace($"Job files to be deleted [{string.Join(", ", documentsToDelete)}].");
 
-            documentsToDelete.ForEach(document => Delete(document));
+            await Task.WhenAll(documentsToDelete.Select(document => Delete(document))).ConfigureAwait(false);
         }
 
         /// <summary>
