@@ -57,7 +57,7 @@ namespace JobStores
             string diskSpaceCheckInterval = jobStoreConfiguration.GetKey(nameof(IJobStoreConfiguration.DiskSpaceCheckIntervalInSeconds));
             string minimumDiskSpaceRequired = jobStoreConfiguration.GetKey(nameof(IJobStoreConfiguration.MinimumDiskSpaceRequired));
 
-            if (changedValues.Contains(minimumDiskSpaceRequired) || changedValues.Contains(diskSpaceCheckInterval))
+            if (spaceChecker != null && (changedValues.Contains(minimumDiskSpaceRequired) || changedValues.Contains(diskSpaceCheckInterval)))
             {
                 spaceChecker.Dispose();
                 spaceCheckerFactory.Release(spaceChecker);

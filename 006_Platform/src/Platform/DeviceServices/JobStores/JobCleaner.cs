@@ -93,6 +93,7 @@ namespace JobStores
 
         protected virtual void Dispose(bool disposing)
         {
+            jobStoreConfiguration.ConfigurationChanged -= ConfigurationChanged;
             trigger?.Dispose();
             trigger = null;
             jobListProvider.Stop();
