@@ -76,7 +76,7 @@ namespace RemoteProxies
         public static extern uint DhcpDeRegisterParamChange(
             uint Flags,
             IntPtr Reserved,
-            ref IntPtr handle);
+            IntPtr handle);
 
         [DllImportAttribute("kernel32.dll", SetLastError = true)]
         public static extern uint WaitForSingleObject(
