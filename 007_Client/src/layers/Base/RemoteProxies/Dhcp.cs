@@ -58,6 +58,10 @@ namespace RemoteProxies
                 logger.Trace(ex, $"Error occured when registering for watching DHCP changes on interface {interfaceId}.");
                 return false;
             }
+            finally
+            {
+                DhcpNative.FreeIfNotNull(option9Params.Params);
+            }
         }
 
         private static DhcpNative.ParametersArray GetOption9Parameters()
@@ -123,7 +127,7 @@ namespace RemoteProxies
         {
             try
             {
-                return DhcpNative.DhcpDeRegisterParamChange(1, IntPtr.Zero, ref handle) == DhcpNative.Success;
+                return DhcpNative.DhcpDeRegisterParamChange(1, IntPtr.Zero, handle) == DhcpNative.Success;
             }
             catch (Exception ex)
             {
@@ -151,12 +155,12 @@ namespace RemoteProxies
                     logger.Trace($"Dhcp9 request for interface {interfaceId} did not succeed. Cannot proceed");
                     return addresses;
                 }
-                if (recdParamsArrayPtr.Params == IntPtr.Zero)
+                var parameters = recdParamsArrayPtr.Params.ToStructure<DhcpNative.Parameters>();
+                if (parameters.Data == IntPtr.Zero)
                 {
                     logger.Trace($"Dhcp9 request for interface {interfaceId} did not recieve any data.");
                     return addresses;
                 }
-                var parameters = recdParamsArrayPtr.Params.ToStructure<DhcpNative.Parameters>();
                 var byteArray = parameters.Data.ToByteArray((int)parameters.nBytesData);
                 const int byteCountInAddress = 4;
                 for (var i = 0; i < byteArray.Length / byteCountInAddress; i++)
