@@ -100,7 +100,7 @@ namespace RemoteProxies
 
         private async Task<HttpRequestMessage> CreateRequest<TRequest>(string service, TRequest requestData, Dictionary<string, string> headers)
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, $"{Address}/{service}");
+            var request = new HttpRequestMessage(HttpMethod.Post, $"{Address}{service}");
             await AuthorizeRequest(request).ConfigureAwait(false);
             logger.Debug($"Requesting [{Address}/{service}].");
 
@@ -228,7 +228,11 @@ namespace RemoteProxies
 
             var gZipStream = new System.IO.Compression.GZipStream(stream, System.IO.Compression.CompressionLevel.Fastest, true);
 
-            return content.Copy(gZipStream, bufferSize).ContinueWith(task => gZipStream.Dispose());
+            return content.Copy(gZipStream, bufferSize).ContinueWith(task =>
+            {
+                gZipStream.Dispose();
+                task.GetAwaiter().GetResult();
+            });
         }
 
         protected override bool TryComputeLength(out long length)
