@@ -97,6 +97,9 @@ namespace RemoteProxies
 
 			var reply =	await TryRequestWithActivity<AuthenticationType, string>(username, "UiService.GetAuthenticatedUserName", authenticationType, true).ConfigureAwait(false);
 
+            if (reply.Result != RequestResult.Succeeded)
+                throw new ApplicationException("Failed to obtain user credentials from authentication dialog.");
+
 			safeQDomainUserNameMap[reply.Reply] = username;
 
 			return reply.Reply;
