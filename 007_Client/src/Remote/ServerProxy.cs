@@ -141,6 +141,7 @@ namespace RemoteProxies
                 await serverLocator.Start().ConfigureAwait(false);
             }
 
+            Client.ConnectionLost -= ConnectionLost;
             Client.ConnectionLost += ConnectionLost;
             var connecting = Client.Connect();
             var connectionTimeout = Task.Delay(configuration.ConnectionLostTimeout);
