@@ -110,12 +110,13 @@ namespace RemoteProxies
 
 		public async Task<Response> TrySend<TRequest>(string service, TRequest requestData, Dictionary<string, string> headers = null)
 		{
-			if (CurrentClient == null)
+			var currentClient = CurrentClient;
+			if (currentClient == null)
 			{
 				TryConnect();
 				return new Response(ResponseStatus.CouldNotSend);
 			}
-			var response = await CurrentClient.TrySend(service, requestData, headers).ConfigureAwait(false);
+			var response = await currentClient.TrySend(service, requestData, headers).ConfigureAwait(false);
 			if (response.Status == ResponseStatus.CouldNotSend)
 			{
 				TryConnect();
@@ -125,12 +126,13 @@ namespace RemoteProxies
 
 		public async Task<Response<TReply>> SendRequest<TRequest, TReply>(string service, TRequest requestData, Dictionary<string, string> headers = null)
 		{
-			if (CurrentClient == null)
+			var currentClient = CurrentClient;
+			if (currentClient == null)
 			{
 				TryConnect();
 				return new Response<TReply>(default(TReply), ResponseStatus.CouldNotSend);
 			}
-			var response = await CurrentClient.SendRequest<TRequest, TReply>(service, requestData, headers).ConfigureAwait(false);
+			var response = await currentClient.SendRequest<TRequest, TReply>(service, requestData, headers).ConfigureAwait(false);
 			if (response.Status == ResponseStatus.CouldNotSend)
 			{
 				TryConnect();
