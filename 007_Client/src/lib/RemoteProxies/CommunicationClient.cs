@@ -26,7 +26,7 @@ namespace RemoteProxies
 		private IClientCluster ymqCluster;
 		private readonly IHttpCluster httpCluster;
 		private TaskCompletionSource<Boolean> switchingLocation;
-		private readonly static object reconnectionTaskLock = new object();
+		private readonly static SemaphoreSlim reconnectionTaskLock = new SemaphoreSlim(1, 1);
 		private readonly static SemaphoreSlim connectionSemaphore = new SemaphoreSlim(1, 1);
 		internal TimeSpan pauseBetweenAttemptsToCheckPrimarySpoc = TimeSpan.FromSeconds(60);
 
@@ -58,9 +58,14 @@ namespace RemoteProxies
 			switchingLocation = new TaskCompletionSource<Boolean>();
 
 			logger.Debug("Location has changed, disconnecting from old Spooler Controller and connecting to new location.");
-			Connect().Wait();
-
-			switchingLocation.SetResult(true);
+			try
+			{
+				Connect().Wait();
+			}
+			finally
+			{
+				switchingLocation.SetResult(true);
+			}
 		}
 
 		public async Task<Boolean> Connect()
@@ -168,7 +173,7 @@ namespace RemoteProxies
 
 		private async Task ReconnectFspWhenPrimaryAddressAvailable()
 		{
-			if (!Monitor.TryEnter(reconnectionTaskLock))
+			if (!reconnectionTaskLock.Wait(0))
 			{
 				return;
 			}
@@ -180,7 +185,7 @@ namespace RemoteProxies
 			}
 			finally
 			{
-				Monitor.Exit(reconnectionTaskLock);
+				reconnectionTaskLock.Release();
 			}
 		}
 
@@ -259,7 +264,7 @@ namespace RemoteProxies
 		{
 			if (locationConfiguration.Current.Spooling)
 			{
-				if (await ymqCluster.TrySend(service, data).ConfigureAwait(false))
+				if (await (ymqCluster?.TrySend(service, data) ?? Task.FromResult(false)).ConfigureAwait(false))
 				{
 					return new Response();
 				}
@@ -278,7 +283,7 @@ namespace RemoteProxies
 				await switchingLocation.Task.ConfigureAwait(false);
 			}
 
-			var connecting = locationConfiguration.Current.Spooling ? ymqCluster.Connecting : httpCluster.Connecting;
+			var connecting = locationConfiguration.Current.Spooling ? ymqCluster?.Connecting : httpCluster.Connecting;
 
 			if (connecting is null)
 			{
@@ -313,7 +318,13 @@ namespace RemoteProxies
 						return Response<TReply>.Failed;
 					}
 
-					var r = await ymqCluster.TryRequest<TRequest, TReply>(service, data, TimeSpan.FromTicks(configuration.ConnectionLostTimeout.Ticks * (Int64)Math.Pow(2, i))).ConfigureAwait(false);
+					var cluster = ymqCluster;
+					if (cluster == null)
+					{
+						return Response<TReply>.CouldNotSend;
+					}
+
+					var r = await cluster.TryRequest<TRequest, TReply>(service, data, TimeSpan.FromTicks(configuration.ConnectionLostTimeout.Ticks * (Int64)Math.Pow(2, i))).ConfigureAwait(false);
 
 					if (r.Result == RequestResult.Succeeded || r.Result == RequestResult.Failed || !shouldRetry)
 					{
