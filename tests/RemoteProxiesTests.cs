@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 using Configuration;
 using Contracts;
@@ -145,6 +146,7 @@ namespace Tests
             var jobGuid = Guid.NewGuid();
             SetSetting("defaultLocationSpooling", "false");
             SetSetting("discoveryMode", "Automatic");
+            SetSetting("compression", "true");
             StartServerSpooler((service, context) => service == "ConfigurationService.GetServerSpoolerIPs"
                 ? new[] { "127.0.0.1", "127.0.0.7" }
                 : (object)new List<string> { jobGuid.ToString() });
@@ -158,6 +160,41 @@ namespace Tests
             Assert.Equal(new Uri($"http://127.0.0.1:{spoolerPort}/"), client.Address);
             Assert.Equal(jobGuid.ToString(), jobs.Data.Single());
             Assert.Equal(new[] { "ping", "ConfigurationService.GetServerSpoolerIPs", "JobsService.GetJobList" }, received.Where(s => s != "ConfigurationService.getConfigurationAsMap"));
+            // Data that cannot be read to its end is not sent as if it were whole.
+            Assert.Equal(ResponseStatus.CouldNotSend, (await client.TryRequest<Stream, List<string>>("JobsService.Upload", new FailingStream())).Status);
+        }
+
+        // Job data whose reading fails after its first blocks, as on a failing disk.
+        private class FailingStream : MemoryStream
+        {
+            public FailingStream() : base(new byte[200000]) { }
+
+            public override int Read(byte[] buffer, int offset, int count) => Position < 100000 ? base.Read(buffer, offset, count) : throw new IOException("Read error.");
+        }
+
+        [Fact]
+        public async Task AServerSpoolerOnABackupControllerGoesBackToThePrimaryEachTimeTheLocalControllerAnswers()
+        {
+            var restPort = FreePort();
+            var hello = new SemaphoreSlim(0);
+            SetSetting("isServer", "true");
+            SetSetting("controllerHttpRestApiPort", restPort.ToString());
+            SetSetting("defaultLocationAddresses", "127.0.0.2,127.0.0.1");
+            // The local Controller's REST API answers hello once its Ymq server is up again.
+            Serve($"http://127.0.0.1:{restPort}/", context => hello.Wait(TimeSpan.FromSeconds(10)));
+            StartController("127.0.0.1");
+            var primary = StartController("127.0.0.2");
+            Install(new RemoteProxiesInstaller());
+            var client = container.Resolve<ICommunicationClient>();
+
+            for (var i = 0; i < 5; i++)
+            {
+                primary.Stop();
+                Assert.True(await client.Connect());
+                primary.Start();
+                hello.Release();
+                await Until(() => client.Address.Host == "127.0.0.2");
+            }
         }
 
         [Fact]
@@ -263,6 +300,14 @@ namespace Tests
             Assert.Null(await ((IJobListProvider)proxy).GetJobList("spoc1"));
             Assert.False(await ((IPrintNotifier)proxy).Send(new PrintProgress("1:spoc1:host", Guid.NewGuid())));
             await Assert.ThrowsAsync<ApplicationException>(() => ((IUserServer)proxy).CheckUserName("alice"));
+
+            // Nor after a switch to a location whose Controller does not answer either: requests fail, they do not hang.
+            var locations = container.Resolve<ILocationConfiguration>();
+            locations.SetAsCurrentLocation(locations.Locations["office"] = new Location { Id = "office", Name = "Office", Spooling = true, Addresses = new[] { "127.0.0.6" } });
+            Record.Exception(() => locations.Save());
+            var authorizing = proxy.AuthorizeInIms();
+            Assert.Same(authorizing, await Task.WhenAny(authorizing, Task.Delay(10000)));
+            Assert.False(await authorizing);
         }
 
         [Fact]

@@ -38,6 +38,19 @@ namespace Tests
             Assert.Equal(new[] { "ping", "UserService.checkUserExists", "UserService.checkUserExists" }, received.Where(s => !s.StartsWith("ConfigurationService.")));
         }
 
+        [Fact]
+        public async Task AnAuthenticationDialogClosedWithoutCredentialsIsAFailure()
+        {
+            Install(new RemoteProxiesInstaller());
+            var uiProxy = container.Resolve<IUiProxy>();
+            Assert.True(uiProxy.Start());
+            await ConnectDesktopInterface(@"DOMAIN\alice", services => services.Register("UiService.GetAuthenticatedUserName",
+                new Func<ActivityIdWrapper<AuthenticationType>, string>(request => throw new InvalidOperationException("User credentials were not supplied."))));
+            uiProxy.WaitForUi();
+
+            await Assert.ThrowsAsync<ApplicationException>(() => uiProxy.GetUserName("alice", AuthenticationType.Card));
+        }
+
         // Stands in for the Desktop Interface, whose token would come from an Azure AD sign-in: a Ymq client named by the
         // user's NT4 account name, answering the services registered.
         private async Task ConnectDesktopInterface(string nt4AccountName, Action<IServices> register)
