@@ -243,7 +243,9 @@ namespace Tests
 
             Assert.Equal((HttpStatusCode.OK, body), await GetJobData(jobId, "Card", "1234"));
             Assert.Equal((HttpStatusCode.OK, body), await GetJobData(jobId, "Password", "alice:secret"));
+            var temporaryFiles = Directory.GetFiles(Path.GetTempPath(), "*.tmp");
             Assert.Equal(HttpStatusCode.Unauthorized, (await GetJobData(jobId, "Card", "5678")).Item1);
+            Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "*.tmp").Except(temporaryFiles));
             Assert.Equal(HttpStatusCode.Unauthorized, (await GetJobData(jobId, "Password", "alice:wrong")).Item1);
             Assert.Equal(HttpStatusCode.Unauthorized, (await GetJobData(jobId, "Basic", "alice:secret")).Item1);
             Assert.Equal(HttpStatusCode.NotFound, (await GetJobData(Guid.NewGuid(), "Card", "1234")).Item1);

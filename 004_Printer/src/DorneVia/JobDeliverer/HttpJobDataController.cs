@@ -53,16 +53,25 @@ namespace JobDeliverer
 
             var modifiedJobFilePath = Path.GetTempFileName();
 
-            var jobInfo = await jobStore.Load<JobInfo>(jobId).ConfigureAwait(false);
+            try
+            {
+                var jobInfo = await jobStore.Load<JobInfo>(jobId).ConfigureAwait(false);
 
-            if (await userServer.UserIsJobOwner(username, jobId).ConfigureAwait(false))
-            {
-                await WriteModifiedJobToStream(jobInfo, username, modifiedJobFilePath).ConfigureAwait(false);
+                if (await userServer.UserIsJobOwner(username, jobId).ConfigureAwait(false))
+                {
+                    await WriteModifiedJobToStream(jobInfo, username, modifiedJobFilePath).ConfigureAwait(false);
+                }
+                else
+                {
+                    File.Delete(modifiedJobFilePath);
+                    logger.Warn("Job owner of job {0} did not match the username of autheticaticated user.", jobId);
+                    return Request.CreateResponse(HttpStatusCode.Unauthorized);
+                }
             }
-            else
+            catch
             {
-                logger.Warn("Job owner of job {0} did not match the username of autheticaticated user.", jobId);
-                return Request.CreateResponse(HttpStatusCode.Unauthorized);
+                File.Delete(modifiedJobFilePath);
+                throw;
             }
 
             var bufferSize = configuration.JobStreamingBufferSize;
