@@ -114,6 +114,7 @@ namespace JobDeliverer
             catch (Exception e)
             {
                 printWebRequest?.Abort();
+                monitoringCancellation?.Cancel();
 
                 if (e is TimeoutException)
                 {
@@ -556,6 +557,7 @@ namespace JobDeliverer
                             break;
 
                         default:
+                            timeInStoppedState = TimeSpan.Zero;
                             await Task.Delay(deliveryConfiguration.IppPrintMonitoringInterval).ConfigureAwait(false);
                             break;
                     }
@@ -625,7 +627,7 @@ namespace JobDeliverer
             catch (Exception e)
             {
                 logger.Error(e, $"Failed to cancel job [{jobId}] on [{printerUri}]");
-                printWebRequest.Abort();
+                cancelJobRequest.Abort();
                 return false;
             }
         }

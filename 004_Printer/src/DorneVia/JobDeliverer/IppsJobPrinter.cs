@@ -40,7 +40,7 @@ namespace JobDeliverer
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing)
+            if (!disposing)
             {
                 return;
             }

@@ -142,7 +142,7 @@ namespace JobDeliverer
         private string GetUniquePrintedJobFileName(Guid jobId)
         {
             string randomFileName = Path.GetRandomFileName().Replace(".", "");
-            return $"{jobId}_{DateTime.Now:yyyyMMddhhmmss}_{randomFileName}.prn";
+            return $"{jobId}_{DateTime.Now:yyyyMMddHHmmss}_{randomFileName}.prn";
         }
     }
 }

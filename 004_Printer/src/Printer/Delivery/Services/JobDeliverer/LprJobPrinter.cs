@@ -33,7 +33,7 @@ namespace JobDeliverer
 
             if (request.IsDirectPrint)
             {
-                initResult = await RepeatedlyTryToInitializeLprConnection(request).ConfigureAwait(false);
+                initResult = await RepeatedlyTryToInitializeLprConnection(request, jobSize).ConfigureAwait(false);
             }
 
             if (initResult == true)
@@ -64,7 +64,7 @@ namespace JobDeliverer
             return true;
         }
 
-        private async Task<bool> RepeatedlyTryToInitializeLprConnection(PrintRequest request)
+        private async Task<bool> RepeatedlyTryToInitializeLprConnection(PrintRequest request, long? jobSize)
         {
             var attempt = 2;
             var initResult = false;
@@ -72,7 +72,7 @@ namespace JobDeliverer
             {
                 await Task.Delay(deliveryConfiguration.DirectPrintRetryTimeout).ConfigureAwait(false);
                 logger.Debug($"Trying to establish connection with the printer [{request.Printer.Name}], attempt [{attempt}/{deliveryConfiguration.DirectPrintRetryAttempts}]");
-                initResult = await InitializeLprConnection(request).ConfigureAwait(false);
+                initResult = await InitializeLprConnection(request, jobSize).ConfigureAwait(false);
                 attempt++;
             }
 
