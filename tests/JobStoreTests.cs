@@ -226,24 +226,19 @@ namespace Tests
 
             var persisted = DateTime.ParseExact(File.ReadAllText(name + ".time"), "yyyy-MM-dd HH:mm:ss", null);
             Assert.True(DateTime.Now - persisted < TimeSpan.FromSeconds(30));
-        }
 
-        [Fact]
-        public async Task CronTriggerRunsARunMissedSinceTheLastTriggerTimeAtOnce()
-        {
-            Install(new JobStoreInstaller(), new RemoteProxiesInstaller());
-            var name = Path.Combine(folder, "daily");
+            // A daily run missed since the persisted last trigger time runs at once, not as late as it was missed.
             File.WriteAllText(name + ".time", DateTime.Today.AddDays(-2).AddSeconds(1).ToString("yyyy-MM-dd HH:mm:ss"));
-            var triggered = new SemaphoreSlim(0);
+            var missed = new SemaphoreSlim(0);
             using (var trigger = container.Resolve<CronTrigger>())
             {
                 trigger.Initialize("0 0 0 * * ?", () =>
                 {
-                    triggered.Release();
+                    missed.Release();
                     return Task.CompletedTask;
                 }, name);
 
-                Assert.True(await triggered.WaitAsync(TimeSpan.FromSeconds(10)));
+                Assert.True(await missed.WaitAsync(TimeSpan.FromSeconds(10)));
             }
         }
 
