@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -212,10 +213,13 @@ namespace Tests
             Install(new JobStoreInstaller(), new RemoteProxiesInstaller());
             var name = Path.Combine(folder, "cleaner");
             var triggered = new SemaphoreSlim(0);
+            string persistedText = null;
             using (var trigger = container.Resolve<CronTrigger>())
             {
                 trigger.Initialize("* * * * * ?", () =>
                 {
+                    // Read here: the previous run's time is written, and this run's write only follows the action.
+                    if (File.Exists(name + ".time")) persistedText = File.ReadAllText(name + ".time");
                     triggered.Release();
                     return Task.CompletedTask;
                 }, name);
@@ -224,10 +228,11 @@ namespace Tests
                 Assert.True(await triggered.WaitAsync(TimeSpan.FromSeconds(10)));
             }
 
-            var persisted = DateTime.ParseExact(File.ReadAllText(name + ".time"), "yyyy-MM-dd HH:mm:ss", null);
+            var persisted = DateTime.ParseExact(persistedText, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             Assert.True(DateTime.Now - persisted < TimeSpan.FromSeconds(30));
 
             // A daily run missed since the persisted last trigger time runs at once, not as late as it was missed.
+            name = Path.Combine(folder, "daily");
             File.WriteAllText(name + ".time", DateTime.Today.AddDays(-2).AddSeconds(1).ToString("yyyy-MM-dd HH:mm:ss"));
             var missed = new SemaphoreSlim(0);
             using (var trigger = container.Resolve<CronTrigger>())
