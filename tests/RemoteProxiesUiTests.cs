@@ -30,7 +30,8 @@ namespace Tests
             });
             var users = (IUserServer)await StartSpooler();
 
-            var checking = users.CheckUserName("alice");
+            // Off the test thread: a 401 that comes back at once blocks the request's thread until the Desktop Interface connects.
+            var checking = Task.Run(() => users.CheckUserName("alice"));
             await ConnectDesktopInterface(@"DOMAIN\alice", services => services.Register<ActivityIdWrapper<HttpAuthenticationConfiguration>, string>(
                 "UiService.GetAuthenticationToken", request => "Bearer " + request.Payload["resource"]));
 
