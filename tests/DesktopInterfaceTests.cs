@@ -175,7 +175,8 @@ namespace Tests
             StartUiProxy();
 
             await WaitForUi();
-            configurationCheck.Stop();
+            // Not Stop(): a check under way starts the timer again, and its restarts would reach the next test's spooler.
+            configurationCheck.Interval = int.MaxValue;
         }
 
         [Fact]
