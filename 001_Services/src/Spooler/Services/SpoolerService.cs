@@ -574,8 +574,8 @@ namespace Services
                 { "PrintRequest", JsonConvert.SerializeObject(request).Base64Encode() },
             };
             var response = await client.TrySend("ReceiveJob", job.Data, metadata).ConfigureAwait(false);
-            logger.Debug($"Transferring far roaming job [{job.JobInfo.Id}] to Spooler at [{nextSpoolerAddress}] for printing was {((int)response.Status == 200 ? "successful" : "not successful")}.");
-            return (int)response.Status == 200 ? null : new PrintResult(request.RequestId, request.PrintJob.JobGuid, ResultCode.Failed,
+            logger.Debug($"Transferring far roaming job [{job.JobInfo.Id}] to Spooler at [{nextSpoolerAddress}] for printing was {(response.Status == ResponseStatus.Succeeded ? "successful" : "not successful")}.");
+            return response.Status == ResponseStatus.Succeeded ? null : new PrintResult(request.RequestId, request.PrintJob.JobGuid, ResultCode.Failed,
                 "Could not transfer far roaming job to Spooler at [" + nextSpoolerAddress + "]. ", PrintReport.FromRequest(request), 0, Environment.MachineName, configuration.GetSpoolerMode(), false);
         }
 
