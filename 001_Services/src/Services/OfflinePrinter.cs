@@ -42,7 +42,7 @@ namespace Services
           return null;
         }
 
-        printers = SetPrintersAvailability(printers, unavailablePrinters);
+        printers = MoveUnavailablePrintersLast(printers, unavailablePrinters);
 
         printer = await uiProxy.GetOfflinePrinter(jobInfoReceivedUserName, printers).ConfigureAwait(false);
         if (printer == null)
@@ -69,7 +69,7 @@ namespace Services
     }
 
 
-    private List<Printer> SetPrintersAvailability(List<Printer> printers, List<Printer> unavailablePrinters)
+    private List<Printer> MoveUnavailablePrintersLast(List<Printer> printers, List<Printer> unavailablePrinters)
     {
       var availablePrinters = printers.Except(unavailablePrinters).ToList();
       availablePrinters.AddRange(unavailablePrinters);
