@@ -15,7 +15,7 @@ namespace DesktopInterface
 
         public async Task<string> GetAuthenticationToken(HttpAuthenticationConfiguration configuration)
         {
-            GetAuthenticationContext(configuration);
+            EnsureAuthenticationContext(configuration);
             AuthenticationResult authenticationResult;
 
             var userPrincipalName = GetUserPrincipalName();
@@ -56,7 +56,7 @@ namespace DesktopInterface
             }
         }
 
-        void GetAuthenticationContext(HttpAuthenticationConfiguration configuration)
+        void EnsureAuthenticationContext(HttpAuthenticationConfiguration configuration)
         {
             if (authenticationContext == null || authenticationContext.Authority.TrimEnd('/') != configuration["AzureActiveDirectoryAuthorizationEndpoint"].TrimEnd('/'))
             {
