@@ -95,8 +95,8 @@ namespace DesktopInterface.Providers
 						}
 						else
 						{
-							var jobstring = currentWindow.MainContentControl.Content as ProcessingInProgressControl;
-							jobstring?.ProcessingFinished();
+							var contentControl = currentWindow.MainContentControl.Content as ProcessingInProgressControl;
+							contentControl?.ProcessingFinished();
 							currentWindow = null;
 						}
 					}
