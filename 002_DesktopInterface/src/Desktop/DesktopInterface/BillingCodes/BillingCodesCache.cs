@@ -40,8 +40,7 @@ namespace DesktopInterface.BillingCodes
 
 		public async Task<BillingCode[]> SearchBillingCodes(string searchPattern)
 		{
-			var searchResult = await userServer.SearchBillingCodes(new BillingCodeSearchRequest(UserName, searchPattern)).ConfigureAwait(false);
-			return searchResult;
+			return await userServer.SearchBillingCodes(new BillingCodeSearchRequest(UserName, searchPattern)).ConfigureAwait(false);
 		}
 
 		public void Drop()
@@ -120,8 +119,7 @@ namespace DesktopInterface.BillingCodes
 
 		public async Task<BillingCode[]> GetRecentlyUsed()
 		{
-			var result = await userServer.LoadRecentlyUsedBillingCodes(new BillingCodeRequest(UserName)).ConfigureAwait(false);
-			recentlyUsed = result;
+			recentlyUsed = await userServer.LoadRecentlyUsedBillingCodes(new BillingCodeRequest(UserName)).ConfigureAwait(false);
 			logger.Debug($"Returning [{recentlyUsed.Length}] recently used billing codes.");
 
 			return recentlyUsed;
