@@ -78,7 +78,7 @@ namespace DesktopInterface.BillingCodes
 			return cache.ContainsKey(billingCodeId);
 		}
 
-		private void AddToCache(long billingCodeId, BillingCode[] billingCode)
+		private void AddToCache(long billingCodeId, BillingCode[] billingCodes)
 		{
 			logger.Debug("Adding billing code [{0}] to cache.", billingCodeId == superRootId ? "roots" : billingCodeId.ToString());
 			if (cache.Count == 0)
@@ -87,7 +87,7 @@ namespace DesktopInterface.BillingCodes
 				logger.Debug("Billing code cache expiration timestamp updated, it will expire at [" + cacheTimestamp.Add(this.receiveConfiguration.BillingCodesCacheExpiration).ToString("yyyy-MM-dd HH:mm:ss") + "].");
 			}
 
-			cache[billingCodeId] = billingCode;
+			cache[billingCodeId] = billingCodes;
 		}
 
 		public async Task<BillingCode[]> GetChildren(BillingCode billingCode)
