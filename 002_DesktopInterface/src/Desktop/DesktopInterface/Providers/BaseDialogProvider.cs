@@ -59,7 +59,7 @@ namespace DesktopInterface.Providers
 			var roots = await userBillingCodesCache[jobInfo.SafeQUserName].GetRoots().ConfigureAwait(false);
 			if (!roots.Any())
 			{
-				logger.Info($"No root billing codes found, immediately retrieving default value [{0}].");
+				logger.Info("No root billing codes found, immediately retrieving default value [0].");
 				return 0;
 			}
 
