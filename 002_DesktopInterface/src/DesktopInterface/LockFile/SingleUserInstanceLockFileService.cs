@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 
 namespace DesktopInterface.LockFile
@@ -36,7 +37,7 @@ namespace DesktopInterface.LockFile
 
 		private string FindSafeQUserProfileDirectory()
 		{
-			var localProfileDirectory = environmentWrapper.GetFolderPath(global::System.Environment.SpecialFolder.UserProfile);
+			var localProfileDirectory = environmentWrapper.GetFolderPath(Environment.SpecialFolder.UserProfile);
 			var safeqProfileDirectory =  Path.Combine(localProfileDirectory, SafeQDirectory);
 
 			return safeqProfileDirectory;

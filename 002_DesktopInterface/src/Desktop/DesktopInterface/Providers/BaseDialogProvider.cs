@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Configuration;
@@ -37,8 +38,8 @@ namespace DesktopInterface.Providers
 				return;
 			}
 
-			var cultureInfo = new global::System.Globalization.CultureInfo(commonConfiguration.Culture);
-			global::System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = cultureInfo;
+			var cultureInfo = new CultureInfo(commonConfiguration.Culture);
+			CultureInfo.DefaultThreadCurrentUICulture = cultureInfo;
 			logger.Debug("Setting current UI culture to " + commonConfiguration.Culture);
 		}
 
