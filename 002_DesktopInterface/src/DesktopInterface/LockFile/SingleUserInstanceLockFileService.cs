@@ -38,9 +38,7 @@ namespace DesktopInterface.LockFile
 		private string FindSafeQUserProfileDirectory()
 		{
 			var localProfileDirectory = environmentWrapper.GetFolderPath(Environment.SpecialFolder.UserProfile);
-			var safeqProfileDirectory =  Path.Combine(localProfileDirectory, SafeQDirectory);
-
-			return safeqProfileDirectory;
+			return Path.Combine(localProfileDirectory, SafeQDirectory);
 		}
 	}
 }
