@@ -28,12 +28,12 @@ namespace DesktopInterface
 
         public virtual Task<string> GetUsername()
         {
-            var searchMethodFactory = new HowToFindUserPrincipalName()
+            var searchSteps = new HowToFindUserPrincipalName()
                 .TryTo(UseDomainService)
                 .TryTo(RunWhoamiOnPath)
                 .TryTo(RunWhoamiFromCustomLocation);
 
-            return searchMethodFactory.ExecuteStepsUntilUsernameIsFound();
+            return searchSteps.ExecuteStepsUntilUsernameIsFound();
         }
 
         Task<string> UseDomainService()
