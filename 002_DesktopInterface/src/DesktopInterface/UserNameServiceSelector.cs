@@ -5,7 +5,7 @@ using Configuration;
 
 namespace DesktopInterface
 {
-    public class DirectoryServiceSelector : DefaultTypedFactoryComponentSelector
+    public class UserNameServiceSelector : DefaultTypedFactoryComponentSelector
     {
         protected override Type GetComponentType(MethodInfo method, object[] arguments)
         {
