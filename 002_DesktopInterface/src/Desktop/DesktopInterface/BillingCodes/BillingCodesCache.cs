@@ -40,8 +40,7 @@ namespace DesktopInterface.BillingCodes
 
 		public async Task<BillingCode[]> SearchBillingCodes(string searchPattern)
 		{
-			var searchResult = await userServer.SearchBillingCodes(new BillingCodeSearchRequest(UserName, searchPattern)).ConfigureAwait(false);
-			return searchResult;
+			return await userServer.SearchBillingCodes(new BillingCodeSearchRequest(UserName, searchPattern)).ConfigureAwait(false);
 		}
 
 		public void Drop()
@@ -79,7 +78,7 @@ namespace DesktopInterface.BillingCodes
 			return cache.ContainsKey(billingCodeId);
 		}
 
-		private void AddToCache(long billingCodeId, BillingCode[] billingCode)
+		private void AddToCache(long billingCodeId, BillingCode[] billingCodes)
 		{
 			logger.Debug("Adding billing code [{0}] to cache.", billingCodeId == superRootId ? "roots" : billingCodeId.ToString());
 			if (cache.Count == 0)
@@ -88,7 +87,7 @@ namespace DesktopInterface.BillingCodes
 				logger.Debug("Billing code cache expiration timestamp updated, it will expire at [" + cacheTimestamp.Add(this.receiveConfiguration.BillingCodesCacheExpiration).ToString("yyyy-MM-dd HH:mm:ss") + "].");
 			}
 
-			cache[billingCodeId] = billingCode;
+			cache[billingCodeId] = billingCodes;
 		}
 
 		public async Task<BillingCode[]> GetChildren(BillingCode billingCode)
@@ -120,8 +119,7 @@ namespace DesktopInterface.BillingCodes
 
 		public async Task<BillingCode[]> GetRecentlyUsed()
 		{
-			var result = await userServer.LoadRecentlyUsedBillingCodes(new BillingCodeRequest(UserName)).ConfigureAwait(false);
-			recentlyUsed = result;
+			recentlyUsed = await userServer.LoadRecentlyUsedBillingCodes(new BillingCodeRequest(UserName)).ConfigureAwait(false);
 			logger.Debug($"Returning [{recentlyUsed.Length}] recently used billing codes.");
 
 			return recentlyUsed;
