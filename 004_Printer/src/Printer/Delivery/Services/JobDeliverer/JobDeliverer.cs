@@ -95,8 +95,7 @@ namespace JobDeliverer
                 {
                     try
                     {
-                        var size = await jobDataProcessor.GeneratePrintedJobDataToStream(request, job, jobModifier, printedJobStream).ConfigureAwait(false);
-                        printedJobSize = size;
+                        printedJobSize = await jobDataProcessor.GeneratePrintedJobDataToStream(request, job, jobModifier, printedJobStream).ConfigureAwait(false);
                     }
                     catch (Exception e)
                     {
