@@ -316,11 +316,10 @@ namespace JobDeliverer
 
             printWebRequest = CreateWebRequest(printerUri);
 
-            var stream = await printWebRequest.GetRequestStreamAsync()
+            sendingDocumentStream = await printWebRequest.GetRequestStreamAsync()
                 .WithTimeout(TimeSpan.FromSeconds(deliveryConfiguration.IppPrinterConnectionTimeout))
                 .ConfigureAwait(false);
 
-            sendingDocumentStream = stream;
             var ippOpenMessage = SendDocumentOperation.CreateIppMessage(
                     printerUri, userName, jobTitle, documentMimeType, jobId, deliveryConfiguration.IppVersion);
 
@@ -336,11 +335,10 @@ namespace JobDeliverer
 
             printWebRequest = CreateWebRequest(printerUri);
 
-            var stream = await printWebRequest.GetRequestStreamAsync()
+            sendingDocumentStream = await printWebRequest.GetRequestStreamAsync()
                 .WithTimeout(TimeSpan.FromSeconds(deliveryConfiguration.IppPrinterConnectionTimeout))
                 .ConfigureAwait(false);
 
-            sendingDocumentStream = stream;
             var ippOpenMessage = PrintJobOperation.CreateIppMessage(
                 printerUri, userName, jobTitle, documentMimeType, deliveryConfiguration.IppVersion);
 
