@@ -8,7 +8,7 @@ namespace JobDeliverer
 {
     public interface IJobDataProcessor
     {
-        Stream CreatePrintedJobFileIfNeeded(Guid jobId, bool printedJobDataAvailable, bool savePrintedJobFile);
+        Stream CreatePrintedJobFileIfNeeded(Guid jobId, bool calculateJobSizeBeforePrint, bool savePrintedJobFile);
         Task<long> GeneratePrintedJobDataToStream(PrintRequest request, Job job, IJobModifier modifier, Stream printedJobStream);
 
         /// <returns>
