@@ -45,7 +45,7 @@ namespace JobDeliverer
             {
                 httpClient = new HttpClient(new HttpClientHandler
                 {
-                    ServerCertificateCustomValidationCallback = (message, certificate2, arg3, arg4) => true
+                    ServerCertificateCustomValidationCallback = (message, certificate2, chain, errors) => true
                 })
                 {
                     Timeout = printerResponseTimeout,
