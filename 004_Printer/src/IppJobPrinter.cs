@@ -248,14 +248,14 @@ namespace JobDeliverer
 
             var createJobRequest = CreateWebRequest(printerUri);
 
-            var ippStateMessage = CreateJobOperation.CreateIppMessage(printerUri, username, deliveryConfiguration.IppVersion);
+            var createJobMessage = CreateJobOperation.CreateIppMessage(printerUri, username, deliveryConfiguration.IppVersion);
 
             Stream requestStream = await createJobRequest.GetRequestStreamAsync()
                 .WithTimeout(TimeSpan.FromSeconds(deliveryConfiguration.IppPrinterConnectionTimeout))
                 .ConfigureAwait(false);
             try
             {
-                await ippStateMessage.Serialize(requestStream).ConfigureAwait(false);
+                await createJobMessage.Serialize(requestStream).ConfigureAwait(false);
             }
             finally
             {
