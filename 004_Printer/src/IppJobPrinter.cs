@@ -248,14 +248,14 @@ namespace JobDeliverer
 
             var createJobRequest = CreateWebRequest(printerUri);
 
-            var ippStateMessage = CreateJobOperation.CreateIppMessage(printerUri, username, deliveryConfiguration.IppVersion);
+            var createJobMessage = CreateJobOperation.CreateIppMessage(printerUri, username, deliveryConfiguration.IppVersion);
 
             Stream requestStream = await createJobRequest.GetRequestStreamAsync()
                 .WithTimeout(TimeSpan.FromSeconds(deliveryConfiguration.IppPrinterConnectionTimeout))
                 .ConfigureAwait(false);
             try
             {
-                await ippStateMessage.Serialize(requestStream).ConfigureAwait(false);
+                await createJobMessage.Serialize(requestStream).ConfigureAwait(false);
             }
             finally
             {
@@ -316,11 +316,10 @@ namespace JobDeliverer
 
             printWebRequest = CreateWebRequest(printerUri);
 
-            var stream = await printWebRequest.GetRequestStreamAsync()
+            sendingDocumentStream = await printWebRequest.GetRequestStreamAsync()
                 .WithTimeout(TimeSpan.FromSeconds(deliveryConfiguration.IppPrinterConnectionTimeout))
                 .ConfigureAwait(false);
 
-            sendingDocumentStream = stream;
             var ippOpenMessage = SendDocumentOperation.CreateIppMessage(
                     printerUri, userName, jobTitle, documentMimeType, jobId, deliveryConfiguration.IppVersion);
 
@@ -336,11 +335,10 @@ namespace JobDeliverer
 
             printWebRequest = CreateWebRequest(printerUri);
 
-            var stream = await printWebRequest.GetRequestStreamAsync()
+            sendingDocumentStream = await printWebRequest.GetRequestStreamAsync()
                 .WithTimeout(TimeSpan.FromSeconds(deliveryConfiguration.IppPrinterConnectionTimeout))
                 .ConfigureAwait(false);
 
-            sendingDocumentStream = stream;
             var ippOpenMessage = PrintJobOperation.CreateIppMessage(
                 printerUri, userName, jobTitle, documentMimeType, deliveryConfiguration.IppVersion);
 
