@@ -50,12 +50,12 @@ namespace JobModifier
 			if (!ParserApi.SetModifierStreamCallback(parserHandle, callbackPtr, GCHandle.ToIntPtr(instanceHandle)))
 				throw new ApplicationException("Failed to set modification callback.");
 
-			SetFinishingOptinos(request.PrintJob.FinishingOptions);
+			SetFinishingOptions(request.PrintJob.FinishingOptions);
 
 			return base.Initialize(jobData);
 		}
 
-		private void SetFinishingOptinos(FinishingOptions finishingOptions)
+		private void SetFinishingOptions(FinishingOptions finishingOptions)
 		{
 			if (finishingOptions.Side.IsSimplex())
 			{
