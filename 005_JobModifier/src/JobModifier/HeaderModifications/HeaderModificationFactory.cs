@@ -92,7 +92,7 @@ namespace JobModifier
 
             if (request.PrintJob.FinishingOptions.PjlReplace != null)
             {
-                pjlModifications.AddPjlModification(request, new SyvevikPjlModifications(request));
+                pjlModifications.AddPjlModification(request, new GenericPjlModifications(request));
             }
 
             return pjlModifications;

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace JobModifier
 {
-    class SyvevikPjlModifications : IHeaderModificationGroup
+    class GenericPjlModifications : IHeaderModificationGroup
     {
         public List<HeaderModification> Modifications { get; }
 
@@ -15,7 +15,7 @@ namespace JobModifier
 
         public string StopDoingModificationsAfterThis { get; }
 
-        public SyvevikPjlModifications(PrintRequest request)
+        public GenericPjlModifications(PrintRequest request)
         {
             Modifications = new List<HeaderModification>();
 
