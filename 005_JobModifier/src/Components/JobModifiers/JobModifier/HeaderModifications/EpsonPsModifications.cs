@@ -21,9 +21,7 @@ namespace JobModifier
 			}
 			int? copiesCount = finishingOptions.CopiesCount;
 			Modifications.Replace("NumCopies \\d+", $"NumCopies {copiesCount}", false);
-			List<HeaderModification> modifications = Modifications;
-			int? num = copiesCount;
-			modifications.Replace("\\d+\\s\\s/languagelevel where \\{pop languagelevel\\}\\{1\\} ifelse", num.ToString() + "  /languagelevel where {pop languagelevel}{1} ifelse", false);
+			Modifications.Replace("\\d+\\s\\s/languagelevel where \\{pop languagelevel\\}\\{1\\} ifelse", copiesCount.ToString() + "  /languagelevel where {pop languagelevel}{1} ifelse", false);
 		}
 	}
 }
