@@ -22,8 +22,7 @@ namespace JobModifier
         protected override Stream Initialize(Stream jobData)
         {
             var initialPdf = base.Initialize(jobData);
-            var transformedPdf = ApplyPageRange(initialPdf, request.PrintJob.FinishingOptions.PageRange);
-            return transformedPdf;
+            return ApplyPageRange(initialPdf, request.PrintJob.FinishingOptions.PageRange);
         }
 
         private Stream ApplyPageRange(Stream inputPdf, PageRange pageRange)
