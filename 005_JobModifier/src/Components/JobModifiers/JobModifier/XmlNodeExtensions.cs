@@ -37,8 +37,7 @@ namespace JobModifier
 
 		public static string ToXmlString(this Syntax syntax)
 		{
-			int syntaxNumber = (int)syntax;
-			if (syntaxNumber >= 0 && syntaxNumber <= 3)
+			if (syntax >= Syntax.Name && syntax <= Syntax.Enum)
 			{
 				return syntax.ToString().ToLowerInvariant();
 			}
