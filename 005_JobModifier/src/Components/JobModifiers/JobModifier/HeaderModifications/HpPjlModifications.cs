@@ -144,8 +144,7 @@ namespace JobModifier
 		{
 			if (punching != Punching.None)
 			{
-				string punchingPosition = GetPunchingPosition(punching);
-				string text = punchingPosition + GetPunchingHoles(punching);
+				string text = GetPunchingPosition(punching) + GetPunchingHoles(punching);
 				Modifications.ReplaceProcessingGroupByType(CreateMultilinePattern("PUNCH"), CreateMultilineReplacement("PUNCH", (text != string.Empty) ? text : "NONE"));
 			}
 		}
