@@ -400,8 +400,7 @@ namespace JobStores
             }
 
 
-            var currentlyReceivingJobs = receivingJobs.Except(receivingJobsFromLastClean);
-            return currentlyReceivingJobs;
+            return receivingJobs.Except(receivingJobsFromLastClean);
         }
 
         public List<Guid> GetReceivingJobs() => GetReceivingJobs(localStore.ListDocuments(""));
