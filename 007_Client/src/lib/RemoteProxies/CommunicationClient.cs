@@ -276,7 +276,7 @@ namespace RemoteProxies
 
 		public async Task<Boolean> PendingConnection()
 		{
-			var currentLocationName = locationConfiguration.CurrentLocationId;
+			var currentLocationId = locationConfiguration.CurrentLocationId;
 
 			if (switchingLocation is not null && !switchingLocation.Task.IsCompleted)
 			{
@@ -291,7 +291,7 @@ namespace RemoteProxies
 			}
 
 			if (!connecting.IsCompleted && !await connecting.ConfigureAwait(false) &&
-				currentLocationName != locationConfiguration.CurrentLocationId)
+				currentLocationId != locationConfiguration.CurrentLocationId)
 			{
 				// Location has changed, try new connection.
 				return await PendingConnection().ConfigureAwait(false);
