@@ -206,15 +206,15 @@ namespace RemoteProxies
 
 		private async Task GetControllerId()
 		{
-			var getId = await this.TryRequest<Byte, String>("ConfigurationService.getSpocGuid", 0).ConfigureAwait(false);
-			if (getId.Status == ResponseStatus.Succeeded)
+			var response = await this.TryRequest<Byte, String>("ConfigurationService.getSpocGuid", 0).ConfigureAwait(false);
+			if (response.Status == ResponseStatus.Succeeded)
 			{
-				logger.Info($"Current Controller Guid is [{getId.Data}].");
-				Id = getId.Data;
+				logger.Info($"Current Controller Guid is [{response.Data}].");
+				Id = response.Data;
 			}
 			else
 			{
-				logger.Error($"Controller Guid cannot be retreived, [{getId.Status}]");
+				logger.Error($"Controller Guid cannot be retreived, [{response.Status}]");
 			}
 		}
 
@@ -324,11 +324,11 @@ namespace RemoteProxies
 						return Response<TReply>.CouldNotSend;
 					}
 
-					var r = await cluster.TryRequest<TRequest, TReply>(service, data, TimeSpan.FromTicks(configuration.ConnectionLostTimeout.Ticks * (Int64)Math.Pow(2, i))).ConfigureAwait(false);
+					var request = await cluster.TryRequest<TRequest, TReply>(service, data, TimeSpan.FromTicks(configuration.ConnectionLostTimeout.Ticks * (Int64)Math.Pow(2, i))).ConfigureAwait(false);
 
-					if (r.Result == RequestResult.Succeeded || r.Result == RequestResult.Failed || !shouldRetry)
+					if (request.Result == RequestResult.Succeeded || request.Result == RequestResult.Failed || !shouldRetry)
 					{
-						return new Response<TReply>(r);
+						return new Response<TReply>(request);
 					}
 				}
 				else
@@ -338,11 +338,11 @@ namespace RemoteProxies
 						dataStream.Seek(0, SeekOrigin.Begin);
 					}
 
-					var r = await httpCluster.SendRequest<TRequest, TReply>(service, data, parameters).ConfigureAwait(false);
+					var response = await httpCluster.SendRequest<TRequest, TReply>(service, data, parameters).ConfigureAwait(false);
 
-					if (r.Status == ResponseStatus.Succeeded || r.Status == ResponseStatus.Failed || !shouldRetry)
+					if (response.Status == ResponseStatus.Succeeded || response.Status == ResponseStatus.Failed || !shouldRetry)
 					{
-						return r;
+						return response;
 					}
 				}
 
