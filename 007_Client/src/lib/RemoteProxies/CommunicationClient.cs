@@ -151,7 +151,7 @@ namespace RemoteProxies
 				Task.Run(ReconnectFspWhenPrimaryAddressAvailable);
 			}
 
-			GetControllerId();
+			UpdateControllerId();
 
 			if (locationConfiguration.DiscoveryMode != DiscoveryMode.Automatic || !configuration.UpdateLocations)
 				return;
@@ -204,7 +204,7 @@ namespace RemoteProxies
 			}).ConfigureAwait(false);
 		}
 
-		private async Task GetControllerId()
+		private async Task UpdateControllerId()
 		{
 			var response = await this.TryRequest<Byte, String>("ConfigurationService.getSpocGuid", 0).ConfigureAwait(false);
 			if (response.Status == ResponseStatus.Succeeded)
