@@ -23,11 +23,11 @@ namespace RemoteProxies
             foreach (var adapter in activeAdapters)
             {
                 var addresses = adapter.GetIPProperties().UnicastAddresses.Where(address => address.Address.AddressFamily == AddressFamily.InterNetwork).ToArray();
-                var firstAddress = addresses.Select(address => address.Address.ToString()).ToArray();
-                if (firstAddress.Length > 0)
+                var ipAddresses = addresses.Select(address => address.Address.ToString()).ToArray();
+                if (ipAddresses.Length > 0)
                 {
                     activeAdapterIds.Add(adapter.Id);
-                    logger.Debug($"Found active adapter [{firstAddress[0]}] with id [{adapter.Id}].");
+                    logger.Debug($"Found active adapter [{ipAddresses[0]}] with id [{adapter.Id}].");
                 }
             }
             return activeAdapterIds;
