@@ -36,10 +36,9 @@ namespace RemoteProxies
         private List<NetworkInterface> GetActiveIPv4NetworkAdapters()
         {
             var networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
-            var activeInterfaces = networkInterfaces
+            return networkInterfaces
                 .Where(a => a.Supports(NetworkInterfaceComponent.IPv4) && a.OperationalStatus == OperationalStatus.Up)
                 .ToList();
-            return activeInterfaces;
         }
     }
 }
