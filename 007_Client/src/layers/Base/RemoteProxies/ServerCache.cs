@@ -37,10 +37,10 @@ namespace RemoteProxies
                 if (DateTime.Now - devicesLastLoaded >= devicesExpiry)
                 {
                     logger.Debug($"Devices cache has expired, getting new Devices from the server.");
-                    var devicesTask = await getDevices().ConfigureAwait(false);
-                    if (devicesTask != null)
+                    var loadedDevices = await getDevices().ConfigureAwait(false);
+                    if (loadedDevices != null)
                     {
-                        devices = devicesTask;
+                        devices = loadedDevices;
                         devicesLastLoaded = DateTime.Now;
                     }
                 }
