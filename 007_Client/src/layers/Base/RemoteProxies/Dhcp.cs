@@ -66,7 +66,7 @@ namespace RemoteProxies
 
         private static DhcpNative.ParametersArray GetOption9Parameters()
         {
-            var option9Parameters = new DhcpNative.ParametersArray
+            return new DhcpNative.ParametersArray
             {
                 nParams = 1,
                 Params = new DhcpNative.Parameters
@@ -78,7 +78,6 @@ namespace RemoteProxies
                     nBytesData = 0
                 }.ToPtr()
             };
-            return option9Parameters;
         }
 
         private void WatchDhcpChange(string interfaceId, IntPtr handle)
