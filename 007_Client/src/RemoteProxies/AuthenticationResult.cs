@@ -1,8 +1,7 @@
 namespace RemoteProxies
 {
     /// <summary>
-    /// The Controller's answer to an authentication (in RemoteProxies, since ADAL's AuthenticationResult meets Contracts
-    /// in the Desktop Interface).
+    /// The Controller's answer to an authentication.
     /// </summary>
     public class AuthenticationResult
     {
