@@ -151,7 +151,7 @@ namespace RemoteProxies
 				Task.Run(ReconnectFspWhenPrimaryAddressAvailable);
 			}
 
-			GetControllerId();
+			UpdateControllerId();
 
 			if (locationConfiguration.DiscoveryMode != DiscoveryMode.Automatic || !configuration.UpdateLocations)
 				return;
@@ -204,17 +204,17 @@ namespace RemoteProxies
 			}).ConfigureAwait(false);
 		}
 
-		private async Task GetControllerId()
+		private async Task UpdateControllerId()
 		{
-			var getId = await this.TryRequest<Byte, String>("ConfigurationService.getSpocGuid", 0).ConfigureAwait(false);
-			if (getId.Status == ResponseStatus.Succeeded)
+			var response = await this.TryRequest<Byte, String>("ConfigurationService.getSpocGuid", 0).ConfigureAwait(false);
+			if (response.Status == ResponseStatus.Succeeded)
 			{
-				logger.Info($"Current Controller Guid is [{getId.Data}].");
-				Id = getId.Data;
+				logger.Info($"Current Controller Guid is [{response.Data}].");
+				Id = response.Data;
 			}
 			else
 			{
-				logger.Error($"Controller Guid cannot be retreived, [{getId.Status}]");
+				logger.Error($"Controller Guid cannot be retreived, [{response.Status}]");
 			}
 		}
 
@@ -276,7 +276,7 @@ namespace RemoteProxies
 
 		public async Task<Boolean> PendingConnection()
 		{
-			var currentLocationName = locationConfiguration.CurrentLocationId;
+			var currentLocationId = locationConfiguration.CurrentLocationId;
 
 			if (switchingLocation is not null && !switchingLocation.Task.IsCompleted)
 			{
@@ -291,7 +291,7 @@ namespace RemoteProxies
 			}
 
 			if (!connecting.IsCompleted && !await connecting.ConfigureAwait(false) &&
-				currentLocationName != locationConfiguration.CurrentLocationId)
+				currentLocationId != locationConfiguration.CurrentLocationId)
 			{
 				// Location has changed, try new connection.
 				return await PendingConnection().ConfigureAwait(false);
@@ -324,11 +324,11 @@ namespace RemoteProxies
 						return Response<TReply>.CouldNotSend;
 					}
 
-					var r = await cluster.TryRequest<TRequest, TReply>(service, data, TimeSpan.FromTicks(configuration.ConnectionLostTimeout.Ticks * (Int64)Math.Pow(2, i))).ConfigureAwait(false);
+					var request = await cluster.TryRequest<TRequest, TReply>(service, data, TimeSpan.FromTicks(configuration.ConnectionLostTimeout.Ticks * (Int64)Math.Pow(2, i))).ConfigureAwait(false);
 
-					if (r.Result == RequestResult.Succeeded || r.Result == RequestResult.Failed || !shouldRetry)
+					if (request.Result == RequestResult.Succeeded || request.Result == RequestResult.Failed || !shouldRetry)
 					{
-						return new Response<TReply>(r);
+						return new Response<TReply>(request);
 					}
 				}
 				else
@@ -338,11 +338,11 @@ namespace RemoteProxies
 						dataStream.Seek(0, SeekOrigin.Begin);
 					}
 
-					var r = await httpCluster.SendRequest<TRequest, TReply>(service, data, parameters).ConfigureAwait(false);
+					var response = await httpCluster.SendRequest<TRequest, TReply>(service, data, parameters).ConfigureAwait(false);
 
-					if (r.Status == ResponseStatus.Succeeded || r.Status == ResponseStatus.Failed || !shouldRetry)
+					if (response.Status == ResponseStatus.Succeeded || response.Status == ResponseStatus.Failed || !shouldRetry)
 					{
-						return r;
+						return response;
 					}
 				}
 
