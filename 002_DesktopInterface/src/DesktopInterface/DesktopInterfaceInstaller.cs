@@ -53,7 +53,7 @@ namespace DesktopInterface
                                         .ImplementedBy<AzureActiveDirectoryAuthentication>());
 
             container.Register(Component.For<IUserNameServiceFactory>()
-                                        .AsFactory(new UserNameServiceSelector()));
+                                        .AsFactory(new DirectoryServiceSelector()));
             container.Register(Component.For<Nt4UsernameService>().LifestyleTransient());
             container.Register(Component.For<PrincipalNameService>().LifestyleTransient());
             container.Register(Component.For<OnlyUsernameService>().LifestyleTransient());

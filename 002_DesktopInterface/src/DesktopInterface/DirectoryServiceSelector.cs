@@ -5,7 +5,7 @@ using Configuration;
 
 namespace DesktopInterface
 {
-    public class UserNameServiceSelector : DefaultTypedFactoryComponentSelector
+    public class DirectoryServiceSelector : DefaultTypedFactoryComponentSelector
     {
         protected override Type GetComponentType(MethodInfo method, object[] arguments)
         {
