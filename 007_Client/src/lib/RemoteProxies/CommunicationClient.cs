@@ -324,11 +324,11 @@ namespace RemoteProxies
 						return Response<TReply>.CouldNotSend;
 					}
 
-					var request = await cluster.TryRequest<TRequest, TReply>(service, data, TimeSpan.FromTicks(configuration.ConnectionLostTimeout.Ticks * (Int64)Math.Pow(2, i))).ConfigureAwait(false);
+					var reply = await cluster.TryRequest<TRequest, TReply>(service, data, TimeSpan.FromTicks(configuration.ConnectionLostTimeout.Ticks * (Int64)Math.Pow(2, i))).ConfigureAwait(false);
 
-					if (request.Result == RequestResult.Succeeded || request.Result == RequestResult.Failed || !shouldRetry)
+					if (reply.Result == RequestResult.Succeeded || reply.Result == RequestResult.Failed || !shouldRetry)
 					{
-						return new Response<TReply>(request);
+						return new Response<TReply>(reply);
 					}
 				}
 				else
