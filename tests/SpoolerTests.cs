@@ -229,7 +229,7 @@ namespace Tests
         // working directory is then the test folder.
         private async Task<Process> StartSpooler(params (string key, string value)[] more)
         {
-            var build = Path.Combine(repository, "009_Spooler", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48");
+            var build = Path.Combine(repository, "Spooler", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48");
             var bin = Path.Combine(folder, "bin");
             foreach (var file in Directory.GetFiles(build, "*", SearchOption.AllDirectories))
             {
