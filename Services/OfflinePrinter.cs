@@ -56,9 +56,7 @@ namespace Services
         var job = new PrintJob(offlineJobId, jobTicket.JobGuid, jobTicket.JobTitle, configuration.SpoolerId,
                                new FinishingOptions(), vendorSpecifics);
         var user = new User(jobTicket.UserName, jobTicket.UserName);
-        var printRequest = new PrintRequest(Guid.NewGuid().ToString(), job, user, printer, true, null);
-
-        return printRequest;
+        return new PrintRequest(Guid.NewGuid().ToString(), job, user, printer, true, null);
       }
       catch (Exception exception)
       {
